@@ -143,7 +143,7 @@ sealed class BattleSalute : MonoBehaviour
     var duration = shoulder ? 1.12f : .95f;
     // The pose ends when time runs out, the companion starts acting or changes stance, or the held
     // item differs from the one posed.
-    if(age >= duration || !actor || actor.Data == null || actor.IsDead() || actor.Pose != BattlePose.Stand ||
+    if(age >= duration || !actor || actor.Data == null || actor.IsDead() || actor.Pose != RestPose.None ||
       actor.InAttack() || actor.InDodge() || actor.IsStaggering() || actor.IsBlocking() ||
       actor.Data.GetInt(left ? ZDOVars.s_leftItem : ZDOVars.s_rightItem) != heldHash)
     {

@@ -275,7 +275,7 @@ namespace Ellavex.SagaCompanions
             return weapon.m_shared.m_skillType switch
             {
                 Skills.SkillType.Swords or Skills.SkillType.Clubs or
-                Skills.SkillType.Spears or Skills.SkillType.Axes => left ? BattlePose.CuffLeft : BattlePose.CuffRight,
+                Skills.SkillType.Spears or Skills.SkillType.Axes => left ? BattlePose.ShoulderLeft : BattlePose.ShoulderRight,
                 _ => BattlePose.None,
             };
         }
@@ -486,7 +486,7 @@ namespace Ellavex.SagaCompanions
         /// 0.16 is a speed of 0.4 m/s, squared.
         /// </summary>
         private bool RestingForAdvice => CalmForAdvice && GetVelocity().sqrMagnitude < 0.16f &&
-            (Pose is RestPose.Chair or (>= RestPose.Sit and <= RestPose.Bed) ||
+            (Pose is RestPose.Chair or (>= RestPose.Ship and <= RestPose.Bed) ||
              (Pose == RestPose.None && IsOnGround()));
 
         /// <summary>Samples the followed player's biome every two seconds while

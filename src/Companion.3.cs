@@ -17,6 +17,8 @@ public sealed partial class Companion: Humanoid, Interactable {
  /// one full stack. Any other item type returns 0.
  /// </summary>
  private int MissingFrom(ItemDrop.ItemData item){ if(item?.m_shared==null||item.m_stack<=0||Gear.Bound(item)||item.m_shared.m_questItem)return 0; var own=m_inventory.GetAllItems(); if(Gear.ReadyFood(item)){int have=0;var names=new HashSet<string>();foreach(var x in own)if(Gear.ReadyFood(x)){names.Add(x.m_shared.m_name);if(x.m_shared.m_name==item.m_shared.m_name)have+=x.m_stack;}if(have==0&&names.Count>=3)return 0;return Math.Max(0,Math.Min(WorldRules.RecruitRations,item.m_shared.m_maxStackSize)-have);}switch(item.m_shared.m_itemType){case ItemDrop.ItemData.ItemType.Ammo: case ItemDrop.ItemData.ItemType.AmmoNonEquipable: string ammo=item.m_shared.m_ammoType;bool UsesAmmo(ItemDrop.ItemData a)=>SameAmmo(a,ammo);if(!BoundKit.GetAllItems().Any(UsesAmmo)&&!own.Any(UsesAmmo))return 0;return Math.Max(0,item.m_shared.m_maxStackSize-own.Where(a=>a.m_shared.m_name==item.m_shared.m_name).Sum(a=>a.m_stack));}return 0;}
+ /// <summary>Whether the item uses or is ammunition of that type.</summary>
+ private static bool SameAmmo(ItemDrop.ItemData item,string ammo)=>item.m_shared.m_ammoType==ammo;
  internal bool WantsFrom(Container chest) =>chest.GetInventory()?.GetAllItems().Any(i=>AmountFrom(i)>0)==true;
  /// <summary>
  /// The amount is capped by free carry weight. With a limit of 300, 290 carried and 0.3 per unit,

@@ -78,7 +78,7 @@ namespace Ellavex.SagaCompanions
             ItemDrop.ItemData remembered = ReadChoice(LastChoice);
             ItemDrop.ItemData preferredMelee = ReadChoice(MeleeChoice) ?? remembered;
             ItemDrop.ItemData preferredArcher = ReadChoice(RangedChoice) ?? remembered;
-            FormationRole formation = Following && Patron != 0 ? Formation : FormationRole.Frontline;
+            FormationRole formation = Following && Patron != 0 ? Formation : FormationRole.Automatic;
             // A better melee weapon counts even without a fire weakness:
             ItemDrop.ItemData melee = null, archer = null, backup = null, ranged = null;
             foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
@@ -715,9 +715,9 @@ namespace Ellavex.SagaCompanions
             RestPose pose = Pose;
             TryDrink();
             if (pose == RestPose.Bed || pose == RestPose.CampBed) return;
-            if (pose == RestPose.Frontline) Brain.UpdateOrder(this);
+            if (pose == RestPose.None) Brain.UpdateOrder(this);
             if (!talking) UpdateVoice();
-            if (pose != RestPose.Frontline) return;
+            if (pose != RestPose.None) return;
             CollectGroundResources();
             if (Time.time >= nextPackCheck)
             {

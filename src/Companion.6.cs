@@ -297,8 +297,8 @@ public sealed partial class Companion : Humanoid, Interactable {
             Reweigh(m_inventory);
         }
     }
-    private bool PlanStack(ItemDrop.ItemData item, int amount, int preferred,
-        List<(int X, int Y, int Amount)> slots) {
+    private bool PlanStack(ItemDrop.ItemData item, int amount, int preferred = -1,
+        List<(int X, int Y, int Amount)> slots = null) {
         int remaining = amount;
         // First tops up matching stacks in available slots, then fills free slots in FreeSlots
         // order. It returns false if any amount is left over.

@@ -2,7 +2,6 @@ using System;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using Ellavex.SagaCompanions.Remote;
 
 namespace Ellavex.SagaCompanions
 {
@@ -625,7 +624,7 @@ namespace Ellavex.SagaCompanions
             // A kick only follows a punch that actually cost health, and only while not on the
             // 2-second cooldown, posed, committed or dodging.
             if (GetHealth() >= before || IsDead() || GetHealth() <= 0f ||
-                Time.time < nextPatronKick || Pose != PoseState.Default || Committed ||
+                Time.time < nextPatronKick || Pose != RestPose.None || Committed ||
                 InDodge() || !CanReachPatron(attacker))
                 return;
             ReadyForDanger();
@@ -761,7 +760,7 @@ namespace Ellavex.SagaCompanions
             }
             // Clears pose, links, anchor, sync connection and velocities so the companion arrives
             // standing and unattached.
-            z.Set(PoseKey, (int)PoseState.Default);
+            z.Set(PoseKey, (int)RestPose.None);
             z.Set(Link, "");
             z.Set("zvc_anchorId", ZDOID.None);
             z.Set(Night, 0L);

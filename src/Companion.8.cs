@@ -413,12 +413,12 @@ namespace Ellavex.SagaCompanions
                 Claim(p);
                 return CommissionText(p);
             }
-            if ((order != Order.CollectFee && order != Order.AlternativeDelivery) || !QuestAccepted(p))
+            if ((order != Order.Recruit && order != Order.AlternativeDelivery) || !QuestAccepted(p))
                 return Plugin.Text("Accepte d’abord ma quête.", "Accept my quest first.");
             Inventory bag = p.GetInventory();
             if (GuardianCommission)
             {
-                if (order != Order.CollectFee)
+                if (order != Order.Recruit)
                     return CommissionText(p);
                 ItemDrop.ItemData parcel = bag.GetAllItems().Find(i => QuestParcel.Matches(i, Data.GetString(ContractKey),
                     p.GetPlayerID(), Data.GetString(EscrowKey)));
@@ -607,7 +607,7 @@ namespace Ellavex.SagaCompanions
                     speaker = CompanionVoice.Create(m_head, GetHeadPoint());
                 // Even parts hum and odd parts speak. The take index is part / 2 wrapped by the
                 // number of takes, so part 4 uses take 2 when three takes exist.
-                Line line = part % 2 == 0 ? Line.Hum : Line.Words;
+                Line line = part % 2 == 0 ? Line.LastWords : Line.Fallen;
                 AudioClip clip = Voices.Clip(VoiceStyle, line, part / 2 % Voices.Takes(line));
                 if (clip)
                     speaker.TellAdvice(clip, ear);

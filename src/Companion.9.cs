@@ -142,7 +142,7 @@ internal static bool SkyState(ZDO z) =>
 !z.GetBool(SpiritKey) && z.GetString(DeathEvent).Length == 0 &&
 z.GetFloat(ZDOVars.s_health, 1f) > 0 &&
 (RestPose)z.GetInt(PoseKey) != RestPose.CampBed && (RestPose)z.GetInt(PoseKey) != RestPose.Bed &&
-!z.GetBool("zsf_retreat") && z.GetInt(ConditionsKey) == (int)Condition.None &&
+!z.GetBool("zsf_retreat") && z.GetInt(ConditionsKey) == 0 &&
 z.GetZDOID("zsf_visible_threat") == ZDOID.None &&
 z.GetLong("zsf_leaseEnd") <= ZNet.instance.GetTime().Ticks;
 
@@ -209,9 +209,9 @@ if(!Brain.CanSeeTarget(p))continue;
 nearest=p;reach=(p.transform.position-here).sqrMagnitude;nearestKey=key;nearestPrevious=previous;}
 if(!nearest){TryIdleGesture();return;}
 greetedHere.Add(nearest);
-Line line=nearestPrevious==0?Line.Hello:Line.HelloAgain;int take=Record(nearestKey,nearestPrevious,now,line);
+Line line=nearestPrevious==0?Line.Meet:Line.MeetAgain;int take=Record(nearestKey,nearestPrevious,now,line);
 // A first hello always waves; later hellos alternate wave and thumbs-up by take parity.
-TrySocialGesture(nearest,line==Line.Hello||take%2==0?"wave":"thumbsup");
+TrySocialGesture(nearest,line==Line.Meet||take%2==0?"wave":"thumbsup");
 nextIdleGesture=0;SayTake(line,take,false);
 }
 
@@ -226,7 +226,7 @@ return Plugin.Text("Ce Viking attend ta réponse.","The Viking waits for your an
 // conversation.
 int welcomeKey=SocialMemory.Key(player,false);long welcome=Data.GetLong(welcomeKey);Data.Set(welcomeKey,SocialMemory.Stamp(now,(int)(welcome%8)));
 if(!greetedHere.Contains(guest))greetedHere.Add(guest);
-Line line=previous==0?Line.ConversationStart:Line.ConversationAgain;int take=Record(key,previous,now,line);
+Line line=previous==0?Line.FirstTalk:Line.Talk;int take=Record(key,previous,now,line);
 if(previous==0)TrySocialGesture(guest,"bow");
 SayTake(line,take,true);return Voices.Subtitle(line,take);
 }
@@ -348,7 +348,7 @@ ammo=NextNoticeDue(Plugin.AmmoAlerts.Value&&LowAmmo,ammoNoticeKey),food=NextNoti
 // long.MaxValue from both means neither reminder is due.
 long dueTime=Math.Min(ammo,food);if(dueTime==long.MaxValue)return;
 // Ammo wins a tie with food.
-bool ammoFirst=ammo<=food;Line line=ammoFirst?Line.NoAmmo:Line.NoFood;int total=Voices.Takes(line);
+bool ammoFirst=ammo<=food;Line line=ammoFirst?Line.LowAmmo:Line.NoFood;int total=Voices.Takes(line);
 int take=SocialMemory.Take(dueTime,UnityEngine.Random.Range(0,total),total);AudioClip clip=Voices.Clip(VoiceStyle,line,take);
 if(!clip)return;if(!speaker)speaker=CompanionVoice.Create(m_head,GetHeadPoint());
 speaker.Say(clip,ear,line,take,gameObject,GetHeadPoint()-transform.position+Vector3.up*.43f);
@@ -357,7 +357,10 @@ nextLocalSupplyVoice=Time.unscaledTime+Mathf.Max(3.6f,clip.length+.8f);
 // player; with an empty prefix only those two keys go.
 foreach(string key in p.m_customData.Where(kv=>(NoticePrefix.Length!=0||kv.Key==PatronData.Prefix+"ammo"||kv.Key==PatronData.Prefix+"food")&&
 (kv.Key.StartsWith(NoticePrefix,StringComparison.Ordinal)||kv.Key.StartsWith(PatronData.Prefix,StringComparison.Ordinal))).Select(kv=>kv.Key).ToArray())p.m_customData.Remove(key);
-p.m_customData[ammoFirst?ammoNoticeKey:foodNoticeKey]=SocialMemory.Stamp(now,take).ToString(CultureInfo.InvariantCulture);}
+p.m_customData[ammoFirst?ammoNoticeKey:foodNoticeKey]=SocialMemory.Stamp(now,take).ToString(CultureInfo.InvariantCulture);
+// The stored stamp once its interval has passed (0 when never reminded), long.MaxValue when not due.
+long NextNoticeDue(bool active,string key){if(!active)return long.MaxValue;long stamp=p.m_customData.TryGetValue(key,out string text)&&long.TryParse(text,NumberStyles.Integer,CultureInfo.InvariantCulture,out long value)?value:0;
+return SocialMemory.Due(stamp,now,interval)?stamp:long.MaxValue;}}
 #endregion
 #region Singing
 internal bool CanSing => Patron!=0&&!Spirit&&!PendingDeath&&!IsDead()&&Pose!=RestPose.Bed&&Pose!=RestPose.CampBed&&!Withdrawing&&!InAttack()&&!InDodge()&&!Brain.GetTargetCreature()&&!Data.GetBool(ZDOVars.s_haveTargetHash);

@@ -76,11 +76,6 @@ public sealed partial class Companion
     bool excessCargo;
     const string BeforeUtilityProgression = "zvc_packBeforeUtility37";
 
-    static ZoneSystem stoneWorld;
-    static Vector3 stonePosition;
-    static bool stoneFound;
-    static float nextStoneLookup;
-
     internal const string HandlerKey = "zsf_guestFollow";
     ZDOID guestCharacter;
     float guestLastSeen;

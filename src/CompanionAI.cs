@@ -77,7 +77,7 @@ public sealed class CompanionAI : MonsterAI
             // waterOrderUntil 0.7 s ahead on each update, so the dive stops within 0.7 s once that
             // method stops running.
             if (__instance is not Companion self || !self.Mine || !self.Following ||
-                self.Pose != RestPose.Stand || !SeafarerRules.Enabled ||
+                self.Pose != RestPose.None || !SeafarerRules.Enabled ||
                 !self.Brain || Time.time >= self.Brain.waterOrderUntil ||
                 self.Brain.immersion <= 0f || !__instance.InWater()) return;
             // The swim depth moves toward the ordered immersion for this update only.
@@ -235,8 +235,8 @@ public sealed class CompanionAI : MonsterAI
     private bool RallyMovement(float dt, Character enemy)
     {
         BattlePose pose = actor.RallyFor(enemy);
-        if (pose == BattlePose.Plain || !AllowsTarget(enemy) || !CanSeeTarget(enemy)) return false;
-        if (pose == BattlePose.Approach || pose == BattlePose.Brace)
+        if (pose == BattlePose.None || !AllowsTarget(enemy) || !CanSeeTarget(enemy)) return false;
+        if (pose == BattlePose.ShoulderRight || pose == BattlePose.ShoulderLeft)
         {
             float gap = Vector3.Distance(transform.position, enemy.transform.position) - enemy.GetRadius();
             // Closing in only happens between 4 and 20 m from the enemy's edge, with a path.
@@ -351,14 +351,14 @@ public sealed class CompanionAI : MonsterAI
                 // Being addressed is an order to stand.
                 actor.CancelCombat();
                 StopMoving();
-                if (actor.Pose == RestPose.Stand) LookAt(listening.GetEyePoint());
+                if (actor.Pose == RestPose.None) LookAt(listening.GetEyePoint());
                 return true;
             }
             if (AnswerRecall(dt)) return true;
         }
         // Spirits, companions about to die and companions not standing are left to other code.
         // Sneaking is ended so the pose is not kept.
-        if (!actor || actor.Spirit || actor.PendingDeath || actor.Pose != RestPose.Stand)
+        if (!actor || actor.Spirit || actor.PendingDeath || actor.Pose != RestPose.None)
         {
             if (actor && actor.Mine && Sneaking) SetSneaking(false);
             return false;
@@ -531,7 +531,7 @@ public sealed class CompanionAI : MonsterAI
         SetAlerted(true);
         float swing = ExpectedSwing(z);
         SwingReaction reaction = actor.Reaction(swing, z.GetBool("zvc_swingBlockable", false));
-        if (reaction == SwingReaction.None) return false;
+        if (reaction == SwingReaction.Absorb) return false;
         canRoll = canRoll && !actor.IsEncumbered() && actor.HaveStamina(actor.RollCost());
         int band = DefenceLessons.Band(swing, actor.GuardStrength, actor.GetBodyArmor());
         int topic = DefenceLessons.Topic(SwingKey(z), band);
@@ -802,7 +802,7 @@ public sealed class CompanionAI : MonsterAI
             ZDOID currentId = current ? current.GetZDOID() : ZDOID.None;
             if (actor.Data.GetZDOID(SharedTarget) != currentId) actor.Data.Set(SharedTarget, currentId);
             if (actor.Data.GetBool(SharedMelee, false) != melee) actor.Data.Set(SharedMelee, melee);
-            if (!leader || regroup || Sneaking || m_aiCannotTargetOthers || actor.Withdrawing) return;
+            if (!leader || regroup || Sneaking || actor.m_aiCannotTargetOthers || actor.Withdrawing) return;
             float radius = FollowRadius;
             if (!EscortRules.Inside(transform.position, leader.transform.position, radius)) return;
             EscortThreat worst = EscortThreat.None; float severity = float.MaxValue;
@@ -831,7 +831,7 @@ public sealed class CompanionAI : MonsterAI
                 if (cls != worst || distance < severity) { worst = cls; severity = distance; priorityTarget = candidate; }
             }
         }
-        if (!priorityTarget || priorityTarget == current || actor.Committed || actor.Withdrawing || m_aiCannotTargetOthers ||
+        if (!priorityTarget || priorityTarget == current || actor.Committed || actor.Withdrawing || actor.m_aiCannotTargetOthers ||
             !AllowsTarget(priorityTarget) || !PerceivesThreat(priorityTarget)) return;
         Target(this) = null; SelectTarget(this, priorityTarget); SetAlerted(true); SetTargetInfo(priorityTarget.GetZDOID());
         heard = CanHearTarget(priorityTarget); seen = CanSeeTarget(priorityTarget);
@@ -1201,7 +1201,7 @@ public sealed class CompanionAI : MonsterAI
         { data.Set(ReturningTo, 0L); return false; }
         // While seated or otherwise not standing, the recall stays active but the companion does
         // not move.
-        if (actor.Pose != RestPose.Stand) return true;
+        if (actor.Pose != RestPose.None) return true;
         RecordTrail(leader);
         if (!FollowByWater(null)) FollowTrail(dt, leader, !reached);
         return true;
@@ -1659,7 +1659,7 @@ public sealed class CompanionAI : MonsterAI
         // During a lease the companion leaves its formation slot alone.
         if (actor.Data.GetLong("zsf_leaseEnd", 0) > ZNet.instance.GetTime().Ticks) return false;
         if (!enemy) return FollowTrail(dt, leader, false);
-        if (actor.Formation == FormationRole.NoChange || !AllowsTarget(enemy) || !CanSeeTarget(enemy)) return false;
+        if (actor.Formation == FormationRole.Automatic || !AllowsTarget(enemy) || !CanSeeTarget(enemy)) return false;
         Vector3 forward = Vector3.ProjectOnPlane(enemy.transform.position - leader.transform.position, Vector3.up).normalized;
         if (actor.Formation == FormationRole.Melee)
         {
@@ -2030,7 +2030,7 @@ public sealed class CompanionAI : MonsterAI
     {
         if (!lastCoverSource) return false;
         Character enemy = lastCoverSource;
-        if (!GetTargetCreature() && RemembersShot(enemy) && !m_aiCannotTargetOthers && AllowsTarget(enemy))
+        if (!GetTargetCreature() && RemembersShot(enemy) && !actor.m_aiCannotTargetOthers && AllowsTarget(enemy))
         {
             SelectTarget(this, enemy);
             SetAlerted(true);
@@ -2193,7 +2193,7 @@ public sealed class CompanionAI : MonsterAI
     private bool FollowByWater(Character enemy)
     {
         Player player = actor.Following ? Leader() : null;
-        if (!player || actor.IsAttached() || actor.Pose != RestPose.Stand || CompanionTravel.Vessel(player))
+        if (!player || actor.IsAttached() || actor.Pose != RestPose.None || CompanionTravel.Vessel(player))
         {
             crossing = restingInWater = false;
             waterOrderUntil = 0f;

@@ -101,3 +101,11 @@ internal enum SpiritColor
     NorthernBlue, Turquoise, AuroraGreen,
     Amethyst, Amber, Rose, PerCompanion
 }
+
+internal static class PatronData
+{
+    /// <summary>
+    /// Prefix of the older per-patron ammo and food reminder keys in the player's custom data.
+    /// </summary>
+    internal const string Prefix = "zvc_patron_";
+}

@@ -606,7 +606,7 @@ internal sealed class CompanionTradeView : MonoBehaviour
         // gives 1.2; at 1920 px wide the cap is 1910/746 ≈ 2.56, so 1.2 stays.
         var scale = Mathf.Min(Mathf.Clamp(Screen.height / 900f, .55f, 2.4f) * zoom, (Screen.width - 10) / Width);
         var compact = Plugin.BagLayout.Value == InventoryLayout.Compact;
-        float editorHeight = Editing ? 127 : 0, navigationHeight = Plugin.BagLayout.Value == InventoryLayout.Normal ? 0 : 31, preferenceHeight = compact ? 76 : 50;
+        float editorHeight = Editing ? 127 : 0, navigationHeight = Plugin.BagLayout.Value == InventoryLayout.Classic ? 0 : 31, preferenceHeight = compact ? 76 : 50;
         var paneHeight = PlacePanes();
         var barHeight = selected != null ? 67 : Plugin.ShowOwnershipLegend.Value || message.Length > 0 ? 37 : 0;
         var fixedHeight = 38f + editorHeight + navigationHeight + (options ? preferenceHeight : 0) + barHeight + 8f;

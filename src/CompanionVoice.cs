@@ -103,7 +103,7 @@ internal sealed class CompanionVoice : MonoBehaviour {
             StopSinging();
         }
         // These lines interrupt whatever is playing and discard the queue.
-        if (line == Line.Thanks || line == Line.BossScream || line == Line.BossOath) { busyUntil = 0f; pendingActive = false; }
+        if (line == Line.Thanks || line == Line.BossOath) { busyUntil = 0f; pendingActive = false; }
         if (Time.unscaledTime < busyUntil) {
             if (Voices.Greeting(line) || (Voices.Conversation(line) && pendingActive)) return;
             pending = clip; pendingLine = line; pendingTake = take; pendingTalker = talker; pendingOffset = offset; pendingActive = true;

@@ -37,7 +37,7 @@ internal static class DefenceLessons
         // Other defences push z the opposite way.
         old.x = Mathf.Min(32.0f, old.x + 1.0f);
         float sign = good ? 1 : -1;
-        if (action == MeleeDefence.Block) old.y = Mathf.Lerp(old.y, sign, 0.45f);
+        if (action == MeleeDefence.Guard) old.y = Mathf.Lerp(old.y, sign, 0.45f);
         else old.z = Mathf.Lerp(old.z, action == MeleeDefence.Roll ? sign : -sign, 0.45f);
         return old;
     }

@@ -21,7 +21,7 @@ internal static class Experience
     {
         // A side below 3 samples loses to a side with 3 or more. The winner must lead by more than
         // 15%, so 24 beats 20 but 23 ties.
-        if (n < 3 && otherN >= 3) return 1; if (otherN < 3 && n >= 3) return -1; if (n < 3 || otherN < 3) return 0;
+        if (n < 3 && otherN >= 3) return -1; if (otherN < 3 && n >= 3) return 1; if (n < 3 || otherN < 3) return 0;
         return average > otherAverage * 1.15f ? 1 : otherAverage > average * 1.15f ? -1 : 0;
     }
     private static readonly Dictionary<ValueTuple<int, Skills.SkillType>, string> WeaponKeys = [];

@@ -11,8 +11,8 @@ internal static class FieldGuide
     /// by reference, so an unlisted boss gets OtherBoss and counts as known, while any other
     /// unlisted creature does not. Sharing one instance would make unlisted bosses unknown.
     /// </summary>
-    static readonly FieldNote Unknown = new("", Heightmap.Biome.None, VolleyTactic.Neutral);
-    static readonly FieldNote OtherBoss = new("", Heightmap.Biome.None, VolleyTactic.Neutral);
+    static readonly FieldNote Unknown = new("", Heightmap.Biome.None, VolleyTactic.Neutral, null);
+    static readonly FieldNote OtherBoss = new("", Heightmap.Biome.None, VolleyTactic.Neutral, null);
 
     /// <summary>
     /// NextTopic returns indexes into this array and takes one back as previous, so reordering or

@@ -128,7 +128,7 @@ internal static class PassengerSeats {
             if (__result || !__instance.m_attachPoint) return;
             Vector3 seat = __instance.m_attachPoint.position;
             foreach (Companion other in Companion.All)
-                if (other && other.Pose != RestPose.Walking && other.Pose != RestPose.Ground
+                if (other && other.Pose != RestPose.None && other.Pose != RestPose.Ground
                     && (other.transform.position - seat).sqrMagnitude < 0.35f) {
                     __result = true;
                     return;

@@ -161,7 +161,7 @@ namespace Ellavex.SagaCompanions
             colour.enabled = true;
             colour.color = Fade(false);
             ParticleSystemRenderer renderer = glow.GetComponent<ParticleSystemRenderer>();
-            RevivalArt.Paint(renderer, snow ? RevivalTexture.Snow : RevivalTexture.Spark, tint);
+            RevivalArt.Paint(renderer, snow ? RevivalTexture.Flake : RevivalTexture.Spark, tint);
         }
 
         internal static GameObject Create(Transform viking, RevivalStyle style,

@@ -28,6 +28,7 @@ namespace Ellavex.SagaCompanions
         /// An empty list still reserves one row. Example: 3 entries and no notice give 124 + 3 * 38
         /// = 238; no entries give 162.
         /// </summary>
+        internal const float Width = 560f;
         internal static float PanelHeight { get { return 124f + Math.Max(1, Entries.Count) * 38f + (string.IsNullOrEmpty(notice) ? 0f : 32f); } }
         /// <summary>
         /// A guest may pay only for the spirit in the current talk, and only after the server's

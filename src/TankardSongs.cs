@@ -99,8 +99,8 @@ internal static class TankardSongs
         expired.Clear();
         // Keys are gathered first because a Dictionary cannot change while it is enumerated. A
         // memory is dropped 600 s after its song window ends.
-        foreach (KeyValuePair<ZDOID, (float, int)> memory in last)
-            if (realtime - memory.Value.Item1 > 600f) expired.Add(memory.Key);
+        foreach (KeyValuePair<ZDOID, (float, int)> entry in last)
+            if (realtime - entry.Value.Item1 > 600f) expired.Add(entry.Key);
         foreach (ZDOID stale in expired) last.Remove(stale);
 
         Vector3 drinkerPosition = avatar.GetPosition();
