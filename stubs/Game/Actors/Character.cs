@@ -38,7 +38,7 @@ public class Character : MonoBehaviour, Hoverable
     public HitData.DamageModifiers m_damageModifiers;
     public WeakSpot[] m_weakSpots = new WeakSpot[0];
     public Transform m_head, m_eye;
-    public HitData m_lastHit;
+    [System.NonSerialized] public HitData m_lastHit;
 
     protected ZNetView m_nview;
     protected Rigidbody m_body;
@@ -94,7 +94,7 @@ public class Character : MonoBehaviour, Hoverable
         UpdateMotion(dt);
         m_noise = Mathf.Max(0f, m_noise - dt * 4f);
         m_pushbackTimer -= dt; m_jumpTimer -= dt;
-        if (!IsPlayer() && m_regenAllHPTime > 0f && GetHealth() < GetMaxHealth() && (m_lastHit == null || m_staggerDamage <= 0f)) SetHealth(GetHealth() + GetMaxHealth() / m_regenAllHPTime * dt);
+        if (!IsPlayer() && m_regenAllHPTime > 0f && GetHealth() > 0f && GetHealth() < GetMaxHealth() && (m_lastHit == null || m_staggerDamage <= 0f)) SetHealth(GetHealth() + GetMaxHealth() / m_regenAllHPTime * dt);
         m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetMaxHealth() * 0.05f * dt);
         if (!IsDead() && GetHealth() <= 0f) { m_isDead = true; OnDeath(); }
     }

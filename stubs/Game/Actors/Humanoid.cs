@@ -25,14 +25,14 @@ public class Humanoid : Character
     public RandomItem[] m_randomItems = new RandomItem[0];
     public ItemDrop m_unarmedWeapon;
     public string m_beardItem = "", m_hairItem = "";
-    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    [NonSerialized] public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem;
     public ItemDrop.ItemData m_hiddenLeftItem, m_hiddenRightItem;
-    public Attack m_currentAttack;
+    [NonSerialized] public Attack m_currentAttack;
     public bool m_currentAttackIsSecondary, m_blocking;
     public float m_attackDrawTime, m_lastCombatTimer = 999f, m_blockTimer = 9999f;
     public VisEquipment m_visEquipment;
-    public HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
+    [NonSerialized] public HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
     private bool m_defaultsGiven;
 
     protected override void Awake()

@@ -89,7 +89,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_spawnTime = Time.time;
         m_itemData = m_itemData.Clone();
         GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
-        if (prefab) m_itemData.m_dropPrefab = prefab;
+        if (prefab) { m_itemData.m_dropPrefab = prefab; m_itemData.m_shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared; }
         if (m_nview && m_nview.IsValid())
         {
             m_nview.Register("RequestOwn", RPC_RequestOwn);

@@ -21,7 +21,7 @@ public class Player : Humanoid
     public GameObject m_tombstone;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     [System.NonSerialized] public List<Food> m_foods = new List<Food>();
-    private readonly HashSet<string> m_knownMaterial = new HashSet<string>(), m_knownRecipes = new HashSet<string>();
+    [System.NonSerialized] private HashSet<string> m_knownMaterial = new HashSet<string>(), m_knownRecipes = new HashSet<string>();
     private Skills m_skills;
     private GameObject m_hovering;
     private Character m_hoveringCreature;
@@ -203,7 +203,7 @@ public class Player : Humanoid
 
     public override void CustomFixedUpdate(float dt)
     {
-        if (!IsDead())
+        if (!IsDead() && GetHealth() > 0f)
         {
             UpdateFood(dt);
             UpdateStats(dt);
