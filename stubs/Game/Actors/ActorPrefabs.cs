@@ -45,7 +45,7 @@ internal static class ActorPrefabs
         foreach (string row in Materials.Split('|'))
         {
             string[] f = row.Split(' ');
-            Item(f[0], "$item_" + f[1], Enum.Parse<T>(f[2]), Num(f[3]), (int)Num(f[4]), s => s.m_value = (int)Num(f[5]));
+            Item(f[0], "$item_" + f[1], Enum.Parse<T>(f[2]), Num(f[3]), (int)Num(f[4]), s => { s.m_value = (int)Num(f[5]); s.m_teleportable = f[0] != "DragonEgg"; });
         }
         foreach (string row in Foods.Split('|'))
         {
@@ -116,8 +116,8 @@ internal static class ActorPrefabs
         });
 
         GameObject tombstone = Prefab("Player_tombstone");
-        tombstone.AddComponent<Container>();
         tombstone.AddComponent<TombStone>();
+        tombstone.AddComponent<Container>();
         BuildPlayer(unarmed, tombstone);
 
         Creature("Troll", "$enemy_troll", Character.Faction.ForestMonsters, 600f, Melee("troll_groundslam", T.TwoHandedWeapon, S.Clubs, 70f, 0f, "attack", s => s.m_attack.m_attackType = Attack.AttackType.Area));
@@ -133,6 +133,8 @@ internal static class ActorPrefabs
         GameObject fallen = Creature("FallenWarrior", "$enemy_fallenvalkyrie", Character.Faction.Undead, 400f, Melee("FallenWarrior_Sword", T.OneHandedWeapon, S.Swords, 0f, 100f, "swing_longsword"));
         VisEquipment fallenVis = fallen.AddComponent<VisEquipment>();
         fallenVis.m_bodyModel = Child(fallen, "Body").gameObject.AddComponent<SkinnedMeshRenderer>();
+        fallenVis.m_bodyModel.sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = "FallenWarrior" };
+        fallenVis.m_bodyModel.sharedMaterial.SetColor("_TintColor", Color.white);
         return new List<GameObject>(s_list);
     }
 
@@ -158,6 +160,7 @@ internal static class ActorPrefabs
     private static GameObject Item(string name, string sharedName, T type, float weight, int stack, Action<ItemDrop.ItemData.SharedData> setup)
     {
         GameObject go = Prefab(name);
+        go.layer = LayerMask.NameToLayer("item");
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoxCollider>();
         ItemDrop drop = go.AddComponent<ItemDrop>();
@@ -210,6 +213,7 @@ internal static class ActorPrefabs
 
     private static void Body(GameObject go, float radius, float height)
     {
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<Rigidbody>();
         CapsuleCollider c = go.AddComponent<CapsuleCollider>();
         c.radius = radius; c.height = height;
@@ -242,6 +246,7 @@ internal static class ActorPrefabs
         vis.m_leftHand = Child(go, "LeftHand");
         vis.m_rightHand = Child(go, "RightHand");
         vis.m_bodyModel = Child(go, "Body").gameObject.AddComponent<SkinnedMeshRenderer>();
+        vis.m_bodyModel.sharedMaterial = new Material(Shader.Find("Custom/Player")) { name = "PlayerBody" };
         player.m_visEquipment = vis;
     }
 

@@ -114,7 +114,7 @@ public class Character : MonoBehaviour, Hoverable
         else if (ZoneSystem.instance && ZoneSystem.instance.GetGroundHeight(p, out float ground))
         {
             if (m_swimming) p.y = Mathf.Max(ground, Mathf.Min(p.y, liquid - m_swimDepth));
-            else p.y = ground;
+            else p.y = Ship.Deck(p, ground);
         }
         m_onGround = !m_swimming && m_jumpTimer <= 0f;
         if (!IsAttached()) transform.position = p;
@@ -210,7 +210,7 @@ public class Character : MonoBehaviour, Hoverable
     public float GetStaggerPercentage() => Mathf.Clamp01(m_staggerDamage / Mathf.Max(1f, GetMaxHealth() * m_staggerDamageFactor));
 
     public float GetLiquidLevel() => ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
-    public Ship GetStandingOnShip() => null;
+    public Ship GetStandingOnShip() => IsOnGround() ? Ship.Under(transform.position) : null;
     public Vector3 GetVelocity() => m_currentVel;
     public Vector3 GetMoveDir() => m_moveDir;
     public void SetMoveDir(Vector3 dir) => m_moveDir = Vector3.ClampMagnitude(dir, 1f);
@@ -243,7 +243,7 @@ public class Character : MonoBehaviour, Hoverable
     public void ApplyPushback(Vector3 dir, float pushForce)
     {
         if (pushForce <= 0f) return;
-        m_currentVel = dir.normalized * pushForce * 0.5f;
+        m_currentVel = dir.normalized * pushForce * 0.1f;
         m_pushbackTimer = 0.3f;
     }
 

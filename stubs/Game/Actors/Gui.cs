@@ -3,11 +3,19 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Audio;
+using UnityEngine.EventSystems;
 
-public class InventoryElement : MonoBehaviour
+// A cell of the inventory grid: a left click picks up or places, a right click uses; a drag picks up where it starts.
+public class InventoryElement : MonoBehaviour, IPointerClickHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDropHandler
 {
     public TMP_Text m_amount;
     public Vector2i m_pos;
+    InventoryGrid Grid => GetComponentInParent<InventoryGrid>();
+    public void OnPointerClick(PointerEventData e) => Grid.OnClick(this, e.button == PointerEventData.InputButton.Right);
+    public void OnBeginDrag(PointerEventData e) { if (InventoryGui.instance.GetDragItem() == null) Grid.OnClick(this, false); }
+    public void OnDrag(PointerEventData e) { }
+    public void OnEndDrag(PointerEventData e) { }
+    public void OnDrop(PointerEventData e) { if (InventoryGui.instance.GetDragItem() != null) Grid.OnClick(this, false); }
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -17,12 +25,22 @@ public class InventoryGrid : MonoBehaviour
     public Inventory m_inventory;
     public readonly List<InventoryElement> m_elements = new List<InventoryElement>();
 
+    public float m_elementSpace = 70f;
+
     public Inventory GetInventory() => m_inventory;
+
+    internal void OnClick(InventoryElement e, bool right)
+    {
+        ItemDrop.ItemData item = m_inventory?.GetItemAt(e.m_pos.x, e.m_pos.y);
+        if (right) InventoryGui.instance.OnRightClickItem(this, item, e.m_pos);
+        else InventoryGui.instance.OnSelectedItem(this, item, e.m_pos, ZInput.GetKey(KeyCode.LeftShift, true) ? Modifier.Split : Modifier.Select);
+    }
 
     public void UpdateInventory(Inventory inventory)
     {
         m_inventory = inventory;
         int count = inventory.GetWidth() * inventory.GetHeight();
+        ((RectTransform)transform).sizeDelta = new Vector2(inventory.GetWidth(), inventory.GetHeight()) * m_elementSpace;
         while (m_elements.Count < count)
         {
             GameObject go = Instantiate(m_elementPrefab, transform, false);
@@ -35,6 +53,7 @@ public class InventoryGrid : MonoBehaviour
             e.gameObject.SetActive(i < count);
             if (i >= count) continue;
             e.m_pos = new Vector2i(i % inventory.GetWidth(), i / inventory.GetWidth());
+            ((RectTransform)e.transform).anchoredPosition = new Vector2((e.m_pos.x + 0.5f - inventory.GetWidth() * 0.5f) * m_elementSpace, (inventory.GetHeight() * 0.5f - e.m_pos.y - 0.5f) * m_elementSpace);
             ItemDrop.ItemData item = inventory.GetItemAt(e.m_pos.x, e.m_pos.y);
             e.m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack + "/" + item.m_shared.m_maxStackSize : "";
         }
@@ -67,12 +86,20 @@ public class InventoryGui : MonoBehaviour
     {
         instance = this;
         if (!GetComponentInParent<Canvas>()) gameObject.AddComponent<Canvas>();
-        if (!m_player) m_player = NewRect("Player", transform);
+        if (!m_player)
+        {
+            // The player's pack panel sits in the upper half of the screen.
+            m_player = NewRect("Player", transform);
+            m_player.sizeDelta = new Vector2(600f, 320f);
+            m_player.anchoredPosition = new Vector2(-300f, 250f);
+        }
         if (!m_playerGrid)
         {
             m_playerGrid = NewRect("PlayerGrid", m_player).gameObject.AddComponent<InventoryGrid>();
             RectTransform element = NewRect("InventoryElement", transform);
             element.gameObject.SetActive(false);
+            element.sizeDelta = new Vector2(64f, 64f);
+            element.gameObject.AddComponent<UnityEngine.UI.Image>();
             InventoryElement e = element.gameObject.AddComponent<InventoryElement>();
             e.m_amount = NewRect("amount", element).gameObject.AddComponent<TextMeshProUGUI>();
             m_playerGrid.m_elementPrefab = element.gameObject;
@@ -224,9 +251,19 @@ public class EnemyHud : MonoBehaviour
         gui.transform.SetParent(transform, false);
         RectTransform health = (RectTransform)new GameObject("Health", typeof(RectTransform)).transform;
         health.SetParent(gui.transform, false);
+        health.sizeDelta = new Vector2(100f, 10f);
+        // The health bar's fill shrinks with the health left; the bar itself keeps its size.
+        RectTransform fill = (RectTransform)new GameObject("Fill", typeof(RectTransform)).transform;
+        fill.SetParent(health, false);
+        fill.anchorMin = Vector2.zero;
+        fill.anchorMax = Vector2.one;
+        fill.pivot = new Vector2(0f, 0.5f);
+        fill.sizeDelta = Vector2.zero;
         RectTransform label = (RectTransform)new GameObject("Name", typeof(RectTransform)).transform;
         label.SetParent(gui.transform, false);
-        data = new HudData { m_character = c, m_ai = c.GetBaseAI(), m_gui = gui, m_healthRoot = health, m_name = label.gameObject.AddComponent<TextMeshProUGUI>() };
+        label.sizeDelta = new Vector2(200f, 20f);
+        label.anchoredPosition = new Vector2(0f, 16f);
+        data = new HudData { m_character = c, m_ai = c.GetBaseAI(), m_gui = gui, m_healthRoot = fill, m_name = label.gameObject.AddComponent<TextMeshProUGUI>() };
         data.m_name.text = c.GetHoverName();
         if (c == Player.m_localPlayer?.GetHoverCreature()) data.m_hoverTimer = 0f;
         m_huds[c] = data;

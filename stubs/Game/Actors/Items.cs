@@ -282,9 +282,11 @@ public class Inventory
         bool moved;
         if (there == null)
         {
-            ItemDrop.ItemData moving = item;
-            if (amount == item.m_stack) fromInventory.m_inventory.Remove(item);
-            else { moving = item.Clone(); moving.m_stack = amount; item.m_stack -= amount; }
+            // The moved part is a copy; the source stack shrinks by it and leaves its inventory when empty.
+            ItemDrop.ItemData moving = item.Clone();
+            moving.m_stack = amount;
+            item.m_stack -= amount;
+            if (item.m_stack <= 0) fromInventory.m_inventory.Remove(item);
             moving.m_gridPos = new Vector2i(x, y);
             m_inventory.Add(moving);
             moved = true;

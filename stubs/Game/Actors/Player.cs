@@ -1,4 +1,5 @@
 // Plain stand-in for the game, written from this project's callers.
+using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -61,7 +62,14 @@ public class Player : Humanoid
     {
         m_localPlayer = this;
         m_localPlayerExists = true;
-        if (!EnemyHud.instance) new GameObject("EnemyHud", typeof(RectTransform)).AddComponent<EnemyHud>();
+        if (!EnemyHud.instance)
+        {
+            // The overhead HUDs live on the game's HUD canvas.
+            var hud = new GameObject("EnemyHud", typeof(RectTransform));
+            if (Hud.instance) hud.transform.SetParent(Hud.instance.transform, false);
+            else hud.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            hud.AddComponent<EnemyHud>();
+        }
         if (!AudioMan.instance) new GameObject("AudioMan").AddComponent<AudioMan>();
         if (m_playerID == 0L)
         {
@@ -106,7 +114,7 @@ public class Player : Humanoid
         }
         UpdateTeleport(dt);
         UpdateHover();
-        if (m_attachedToBed && !m_sleeping && (m_bedTimer += dt) > 1f) SetSleeping(true);
+        if (m_attachedToBed && !m_sleeping && (m_bedTimer += dt) > 1f && EnvMan.instance && EnvMan.instance.CanSleep()) SetSleeping(true);
         if (TakeInput())
         {
             if (ZInput.GetButtonDown("Use") && m_hovering) Interact(m_hovering, false, ZInput.GetKey(KeyCode.LeftShift, true));
@@ -151,6 +159,15 @@ public class Player : Humanoid
             else if (d > m_maxInteractDistance) continue;
             if (score < best) { best = score; hover = mb.gameObject; }
         }
+        // Nothing to use in sight: the first collider the look ray meets within reach is hovered.
+        if (!hover)
+            foreach (RaycastHit hit in Physics.RaycastAll(eye, look, m_maxInteractDistance).OrderBy(h => h.distance))
+                if (!hit.collider.transform.IsChildOf(transform)) { hover = hit.collider.attachedRigidbody ? hit.collider.attachedRigidbody.gameObject : hit.collider.gameObject; break; }
+    }
+
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
     public GameObject GetHoverObject() => m_hovering;

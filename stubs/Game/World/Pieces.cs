@@ -157,18 +157,37 @@ public class Ship : MonoBehaviour
 {
     public BoxCollider m_floatCollider;
     readonly List<Player> m_players = new();
+    static readonly List<Ship> s_ships = new();
+
+    void Awake() => s_ships.Add(this);
+    void OnDestroy() => s_ships.Remove(this);
 
     void FixedUpdate()
     {
         // Players standing over the deck count as aboard.
         m_players.Clear();
+        foreach (Player p in Player.GetAllPlayers())
+            if (p && Over(p.transform.position)) m_players.Add(p);
+    }
+
+    bool Over(Vector3 at)
+    {
         Bounds deck = m_floatCollider ? m_floatCollider.bounds : new Bounds(transform.position, new Vector3(4f, 2f, 10f));
         Vector3 min = deck.min, max = deck.max + Vector3.up * 4f;
-        foreach (Player p in Player.GetAllPlayers())
-        {
-            Vector3 at = p ? p.transform.position : Vector3.zero;
-            if (p && at.x >= min.x && at.x <= max.x && at.y >= min.y && at.y <= max.y && at.z >= min.z && at.z <= max.z) m_players.Add(p);
-        }
+        return at.x >= min.x && at.x <= max.x && at.y >= min.y - 0.5f && at.y <= max.y && at.z >= min.z && at.z <= max.z;
+    }
+
+    // The ship whose deck is under a point, and the height of its hull's top there (else the given ground).
+    internal static Ship Under(Vector3 at) => s_ships.Find(s => s && s.Over(at));
+
+    internal static float Deck(Vector3 at, float ground)
+    {
+        Ship ship = Under(at);
+        if (!ship) return ground;
+        foreach (Collider c in ship.GetComponentsInChildren<Collider>())
+            if (c.enabled && !c.isTrigger && c != ship.m_floatCollider && c.Raycast(new Ray(at + Vector3.up * 2f, Vector3.down), out RaycastHit hit, 4f))
+                ground = Mathf.Max(ground, hit.point.y);
+        return ground;
     }
 
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);

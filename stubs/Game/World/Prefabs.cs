@@ -88,7 +88,9 @@ internal static class WorldPrefabs
         list.Add(portal);
 
         GameObject ship = Make(root, "Karve");
+        ship.layer = LayerMask.NameToLayer("vehicle");
         ship.AddComponent<ZSyncTransform>();
+        Child(ship, "hull", new Vector3(0f, 0.4f, 0f), new Vector3(2.6f, 0.4f, 7.6f));
         GameObject deck = Child(ship, "floatcollider", new Vector3(0f, 0.5f, 0f), new Vector3(3f, 0.4f, 8f));
         ship.AddComponent<Ship>().m_floatCollider = deck.GetComponent<BoxCollider>();
         Child(ship, "rudder", new Vector3(0f, 0.8f, -3.2f)).AddComponent<ShipControlls>().m_attachPoint = Child(ship, "helm", new Vector3(0f, 1f, -3.5f)).transform;

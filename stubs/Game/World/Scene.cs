@@ -152,6 +152,7 @@ public static class GameWorld
         zones.m_locations = WorldPrefabs.Locations;
         Root.AddComponent<Game>().m_playerPrefab = playerPrefab;
         Root.AddComponent<EnvMan>();
+        Root.AddComponent<AudioMan>();
         Root.AddComponent<Pathfinding>();
         Root.SetActive(true);
 
@@ -178,6 +179,7 @@ public static class GameWorld
         cameraObject.transform.SetParent(Root.transform, false);
         cameraObject.AddComponent<Camera>();
         cameraObject.AddComponent<GameCamera>();
+        cameraObject.AddComponent<AudioListener>();
         cameraObject.transform.position = player.transform.position + new Vector3(0f, 2.5f, -4f);
     }
 

@@ -86,9 +86,12 @@ namespace UnityEngine
             if (p == u_parent) return;
             if (p != null && p.IsChildOf(this)) return;
             Vector3 pos = position, scale = lossyScale; Quaternion rot = rotation;
+            // A rect keeps its anchored position in the new parent's rect.
+            Vector2? anchored = !worldPositionStays && this is RectTransform r ? r.anchoredPosition : null;
             u_parent?.u_children.Remove(this);
             u_parent = p;
             p?.u_children.Add(this);
+            if (anchored.HasValue) ((RectTransform)this).anchoredPosition = anchored.Value;
             if (worldPositionStays)
             {
                 position = pos; rotation = rot;

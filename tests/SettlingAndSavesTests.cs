@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using BepInEx;
+using Ellavex.SagaCompanions;
+using UnityEngine;
+using Xunit;
+
+namespace VikingCompanions.Tests;
+
+[Collection("World")]
+public sealed class SettlingAndSavesTests
+{
+    // The stand-in world's abandoned, roofed house (location WoodHouse1) and a place 55 m from it.
+    static readonly Vector3 House = new(64f, 32f, 20f), Outside = new(64f, 32.3f, 75f);
+    // An open meadow of this test class's own, far from the start and the house.
+    static readonly Vector3 Meadow = new(-420f, 32.3f, 310f);
+    static readonly string[] AllNames = CompanionNames.Pools.SelectMany(p => p).ToArray();
+
+    static void MoveTo(Vector3 point)
+    {
+        World.Player.transform.position = point;
+        Engine.Run(0.5f);
+    }
+
+    // The player waits outside while a night or two pass, so every spawner's interval has run out.
+    static void WaitOutside()
+    {
+        MoveTo(Outside);
+        EnvMan.instance.SkipToMorning();
+        EnvMan.instance.SkipToMorning();
+        Engine.Run(5f);
+    }
+
+    // Vikings at the house: within its location's 12 m radius (a settled one wanders a little).
+    static Companion[] In(Vector3 home) =>
+        Companion.All.Where(c => c && Utils.DistanceXZ(c.transform.position, home) < 12f).ToArray();
+
+    static void Hire(Companion viking)
+    {
+        viking.Data.Set("zsf_owner", World.Player.GetPlayerID());
+        viking.Data.Set("zsf_hiredOnce", true);
+        Engine.Run(2.5f);
+    }
+
+    [Fact]
+    public void WildVikingSettlesInAVisitedRoofedHomeOnceUntilAHire()
+    {
+        float chance = Plugin.SpawnChance.Value;
+        Plugin.SpawnChance.Value = 100f;
+        try
+        {
+            // Nobody has entered the house's zone yet: nobody settles there.
+            WaitOutside();
+            Assert.Empty(In(House));
+            // The player walks through the house and steps back out: a wild Viking moves in.
+            MoveTo(House + Vector3.up * 0.5f);
+            WaitOutside();
+            Companion viking = Assert.Single(In(House));
+            ZDO data = viking.Data;
+            Assert.Equal((int)Heightmap.Biome.Meadows, data.GetInt("zvc_birthBiome"));
+            Assert.Contains(data.GetString("zvc_regionalKit"), new[] { "meadow-club", "meadow-axes" });
+            Assert.Contains(data.GetString("zsf_name"), AllNames);
+            Assert.Equal(0L, data.GetLong("zsf_owner"));
+            Assert.NotEmpty(viking.GetInventory().GetAllItems());
+            // Another round: no second one beside it.
+            WaitOutside();
+            Assert.Single(In(House));
+            // Once hired away, the house stays empty for the resettlement time.
+            Hire(viking);
+            ZNetScene.instance.Destroy(viking.gameObject);
+            WaitOutside();
+            Assert.Empty(In(House));
+        }
+        finally { Plugin.SpawnChance.Value = chance; }
+    }
+
+    [Fact]
+    public void OnlyAVacantRoofedHomeAwayFromOtherWildVikingsQualifies()
+    {
+        // Roof, floor and walls inside the house; not on the doorstep, nor in an open meadow.
+        Assert.True(AbandonedHomes.Interior(House + Vector3.up * 1.5f, out Vector3 floor));
+        Assert.Equal(32.28f, floor.y, 2);
+        Assert.False(AbandonedHomes.Interior(House + new Vector3(0f, 1.5f, -7f), out _));
+        Assert.False(AbandonedHomes.Interior(Meadow + Vector3.up, out _));
+        // Vacant only with no player within 24 m and no workbench nearby.
+        MoveTo(House + new Vector3(0f, 0.3f, 15f));
+        Assert.False(AbandonedHomes.Vacant(floor));
+        MoveTo(Outside);
+        Assert.True(AbandonedHomes.Vacant(floor));
+        GameObject bench = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), House + new Vector3(0f, 0f, 12f), Quaternion.identity);
+        Assert.False(AbandonedHomes.Vacant(floor));
+        ZNetScene.instance.Destroy(bench);
+        // A wild Viking keeps others out within the spacing (60 m), not beyond.
+        MoveTo(Meadow);
+        Companion wild = Vikings.Spawn(false);
+        Assert.True(AbandonedHomes.WildNearby(wild.transform.position + new Vector3(40f, 0f, 0f), true));
+        Assert.False(AbandonedHomes.WildNearby(wild.transform.position + new Vector3(70f, 0f, 0f), true));
+        ZNetScene.instance.Destroy(wild.gameObject);
+        // Households of one village may live a quarter of the spacing apart (at least 8 m), and
+        // no more than two residents share an area.
+        var centre = new Vector3(500f, 32f, 0f);
+        SettlementHome Home(float x, bool village) => new(centre + new Vector3(x, 0f, 0f), centre, Heightmap.Biome.Meadows, village);
+        Assert.Equal(15f, Home(0f, true).Separation(Home(20f, true), 60f));
+        Assert.Equal(60f, Home(0f, false).Separation(Home(20f, false), 60f));
+        Assert.True(Home(0f, true).Allows(new[] { Home(20f, true) }, 160f, 60f));
+        Assert.False(Home(0f, true).Allows(new[] { Home(10f, true) }, 160f, 60f));
+        Assert.False(Home(0f, false).Allows(new[] { Home(70f, false) }, 160f, 60f));
+        Assert.False(Home(0f, true).Allows(new[] { Home(20f, true), Home(-20f, true) }, 160f, 60f));
+    }
+
+    [Fact]
+    public void RecentlyDrawnNamesWeighLessUntilTheyRecover()
+    {
+        // Three days of 1200 s: a name drawn just now weighs 5 %, half way 52.5 %, then fully.
+        Assert.Equal(0.05, CompanionNames.Weight(1000L, 1000.0, 3600.0, 5), 6);
+        Assert.Equal(0.525, CompanionNames.Weight(1000L, 2800.0, 3600.0, 5), 6);
+        Assert.Equal(1.0, CompanionNames.Weight(1000L, 9000.0, 3600.0, 5), 6);
+        Assert.Equal(1.0, CompanionNames.Weight(-1L, 1000.0, 3600.0, 5), 6);
+        // The roll that draws Einar from a fresh ledger passes him by once he was just drawn.
+        var fresh = new Dictionary<string, long>();
+        var drawn = new Dictionary<string, long> { ["Einar"] = 1000L };
+        Assert.Equal("Einar", CompanionNames.Pick(0, fresh, 1000.0, 3600.0, 5, 0.03));
+        Assert.Equal("Haldorik", CompanionNames.Pick(0, drawn, 1000.0, 3600.0, 5, 0.03));
+        Assert.Equal("Einar", CompanionNames.Pick(0, drawn, 4600.0, 3600.0, 5, 0.03));
+        // The host's draw for a newborn lands in the ledger at the world's time.
+        Companion viking = NewWild();
+        string name = viking.Data.GetString("zsf_name");
+        Assert.Contains(name, AllNames);
+        long now = (long)ZNet.instance.GetTimeSeconds();
+        Assert.InRange(CompanionNames.LastDraw(name), now - 5L, now);
+        ZNetScene.instance.Destroy(viking.gameObject);
+    }
+
+    static Companion NewWild()
+    {
+        MoveTo(Meadow);
+        Companion viking = Vikings.Spawn(false);
+        Engine.Run(1f);
+        return viking;
+    }
+
+    [Fact]
+    public void SavingAndLoadingTheWorldKeepsLedgerVisitsHiresAndPacks()
+    {
+        Companion viking = NewWild();
+        ZDOID id = viking.GetZDOID();
+        string name = viking.Data.GetString("zsf_name"), kit = viking.Data.GetString("zvc_regionalKit");
+        long drawn = CompanionNames.LastDraw(name);
+        // A resident of this meadow, hired: its home closes for the resettlement time.
+        SettlementHome home = SettlementHome.At(viking.transform.position, Heightmap.Biome.Meadows);
+        SettlementPopulation.Born(viking.Data, home);
+        Hire(viking);
+        Assert.False(SettlementPopulation.Allows(home));
+        ItemDrop.ItemData amber = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>().m_itemData.Clone();
+        amber.m_stack = 7;
+        Assert.True(viking.GetInventory().AddItem(amber));
+
+        GameWorld.Save();
+        string saved = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(GameWorld.WorldFile));
+        Assert.Contains($"zvc_names53 {name} {drawn}", saved);
+        Assert.Contains("zvc_hire54 1 ", saved);
+        Assert.Contains("zvc_visited_v1 ", saved);
+        // A zone first entered after the save is forgotten by the load; the rest comes back
+        // (read before any frame runs, so nothing is merely sampled again).
+        Vector3 later = Meadow + new Vector3(200f, 0f, 0f);
+        MoveTo(later);
+        Assert.True(VisitedZones.Has(later, Heightmap.Biome.Meadows));
+        GameWorld.Load();
+        Assert.False(VisitedZones.Has(later, Heightmap.Biome.Meadows));
+        Assert.True(VisitedZones.Has(Meadow, Heightmap.Biome.Meadows));
+        Assert.Equal(drawn, CompanionNames.LastDraw(name));
+        Assert.False(SettlementPopulation.Allows(home));
+        Assert.DoesNotContain(ZoneSystem.instance.GetGlobalKeys(), k => k.StartsWith("zvc_"));
+
+        // Back at its meadow, the Viking returns with its name, kit and pack; the world goes on.
+        MoveTo(Meadow);
+        Companion back = Assert.Single(Companion.All, c => c && c.GetZDOID() == id);
+        Assert.NotSame(viking, back);
+        Assert.Equal(name, back.Data.GetString("zsf_name"));
+        Assert.Equal(kit, back.Data.GetString("zvc_regionalKit"));
+        Assert.Equal(7, back.GetInventory().CountItems(amber.m_shared.m_name));
+        Assert.True(World.Player && !World.Player.IsDead());
+        ZNetScene.instance.Destroy(back.gameObject);
+        Companion next = NewWild();
+        ZNetScene.instance.Destroy(next.gameObject);
+    }
+
+    [Fact]
+    public void LocalTestSavesNeedTheMarkerAndAMatchingSaveDirArgument()
+    {
+        // In this process (no -savedir on its command line) the marker alone changes nothing.
+        string marker = Path.Combine(Paths.ConfigPath, "SagaCompanions.local-test");
+        string saves = Path.Combine(World.Folder, "local-saves");
+        Directory.CreateDirectory(saves);
+        string before = Utils.GetSaveDataPath();
+        File.WriteAllText(marker, saves);
+        try
+        {
+            LocalTestSaves.Apply();
+            Assert.False(LocalTestSaves.Active);
+            Assert.Equal(before, Utils.GetSaveDataPath());
+            Assert.True(FileHelpers.CloudStorageSupported);
+        }
+        finally { File.Delete(marker); }
+        // The start, launched with the marker in its config folder: a matching -savedir moves the
+        // saves there, another folder does not.
+        string folder = Path.Combine(World.Folder, "start");
+        Directory.CreateDirectory(Path.Combine(folder, "config"));
+        File.WriteAllText(Path.Combine(folder, "config", "SagaCompanions.local-test"), saves);
+        Assert.Contains("Local TEST saves: " + saves, RunTheStart(folder, "-savedir", saves));
+        Assert.DoesNotContain("Local TEST saves", RunTheStart(folder, "-savedir", World.Folder));
+    }
+
+    static string RunTheStart(string folder, params string[] arguments)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        start.ArgumentList.Add(Example());
+        start.ArgumentList.Add(folder);
+        start.ArgumentList.Add("0.2");
+        foreach (string argument in arguments) start.ArgumentList.Add(argument);
+        using Process process = Process.Start(start);
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+        return output;
+    }
+
+    // The start as the solution build left it (default or artifacts layout), else built apart.
+    static string Example([CallerFilePath] string source = "")
+    {
+        for (DirectoryInfo dir = new(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+            foreach (string built in new[] { "example/bin/Debug/net10.0/Example.dll", "Example/debug/Example.dll" })
+                if (File.Exists(Path.Combine(dir.FullName, built))) return Path.Combine(dir.FullName, built);
+        string artifacts = Path.Combine(World.Folder, "example-build");
+        string project = Path.Combine(Path.GetDirectoryName(source), "..", "example", "Example.csproj");
+        using (Process build = Process.Start("dotnet", new[] { "build", project, "--artifacts-path", artifacts })) build.WaitForExit();
+        return Path.Combine(artifacts, "bin", "Example", "debug", "Example.dll");
+    }
+}

@@ -1,0 +1,363 @@
+using System.Linq;
+using Ellavex.SagaCompanions;
+using UnityEngine;
+using Xunit;
+
+namespace VikingCompanions.Tests;
+
+[Collection("World")]
+public sealed class TalkAndHireTests
+{
+    private static readonly Vector3 Spot = new Vector3(-620f, 32f, 380f);
+    // A Viking spawned through the settings-menu path 3 m ahead of the player, at this class's own
+    // spot, with the given offer (a coin contract by default) and birth biome.
+    private static Companion Wild(string offer = "coins", Heightmap.Biome origin = Heightmap.Biome.Meadows) => Viking(false, offer, origin);
+
+    private static Companion Viking(bool recruited, string offer = "coins", Heightmap.Biome origin = Heightmap.Biome.Meadows)
+    {
+        Player p = World.Player;
+        p.transform.position = Spot;
+        p.transform.rotation = Quaternion.identity;
+        p.SetLookDir(Vector3.forward);
+        foreach (Companion old in Companion.All.Where(o => o && Vector3.Distance(o.transform.position, Spot) < 150f).ToList())
+            ZNetScene.instance.Destroy(old.gameObject);
+        Engine.Run(0.7f);
+        Companion c = Vikings.Spawn(recruited);
+        c.Data.Set(Companion.OfferKey, offer);
+        c.Data.Set(Recruitment.OriginKey, (int)origin);
+        return c;
+    }
+
+    private static void Talk(Companion c)
+    {
+        Player p = World.Player;
+        p.transform.position = c.transform.position + Vector3.back * 2f;
+        p.SetLookDir(c.GetCenterPoint() - p.GetEyePoint());
+        Engine.Frame();
+        Input.Tap(KeyCode.E);
+        Engine.Run(0.3f);
+        Assert.True(Dialogue.TalkingTo(c));
+    }
+
+    private static bool Shown(string text) => DrawnControls.Find(text) != null;
+
+    private static void Reply(string text)
+    {
+        Assert.True(DrawnControls.Click(text), "no reply " + text + "\n" + DrawnControls.Print());
+        Engine.Run(0.2f);
+    }
+
+    private static int Count(string item) => World.Player.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+
+    private static void Give(string item, int amount)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
+        ItemDrop.ItemData data = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        data.m_dropPrefab = prefab;
+        data.m_stack = amount;
+        World.Player.GetInventory().AddItem(data);
+    }
+
+    private static void Take(string item)
+    {
+        Inventory bag = World.Player.GetInventory();
+        bag.RemoveItem(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 100000);
+    }
+
+    private static void Done(Companion c)
+    {
+        if (Dialogue.MenuOpen) Input.Tap(KeyCode.Escape);
+        Engine.Run(0.2f);
+        if (c) ZNetScene.instance.Destroy(c.gameObject);
+        Engine.Frame();
+    }
+
+    [Fact]
+    public void TalkingOpensTheSpeechCardThatClosesOnEscapeDistanceAndWounds()
+    {
+        Companion c = Wild();
+        Assert.Contains("[<color=yellow><b>E</b></color>] Talk", c.GetHoverText());
+        Talk(c);
+        Assert.True(Shown(c.GetHoverName()));
+        Assert.True(Shown("Recruit · 50 coins"));
+        Assert.True(Shown("Say goodbye"));
+        Input.Tap(KeyCode.Escape);
+        Engine.Run(0.2f);
+        Assert.False(Dialogue.MenuOpen);
+        Assert.False(Shown("Say goodbye"));
+        Talk(c);
+        World.Player.transform.position += Vector3.back * 10f;
+        Engine.Run(0.2f);
+        Assert.False(Dialogue.MenuOpen);
+        // A wound taken while talking ends the talk.
+        Talk(c);
+        HitData hit = new HitData();
+        hit.m_damage.m_blunt = 5f;
+        c.Damage(hit);
+        Engine.Run(0.2f);
+        Assert.False(Dialogue.MenuOpen);
+        Done(c);
+        // A fallen companion answers as a spirit, with the recall reply.
+        c = Viking(true);
+        hit.m_damage.m_blunt = 100000f;
+        c.Damage(hit);
+        Engine.Run(2f);
+        Assert.True(c && c.Spirit);
+        Talk(c);
+        Assert.True(Shown("Spirit of " + c.DisplayName));
+        Assert.True(Shown("Recall · "));
+        Done(c);
+    }
+
+    [Fact]
+    public void HiringTakesTheCoinsOrRefusesWithoutThem()
+    {
+        Take("Coins");
+        Companion c = Wild();
+        Talk(c);
+        Reply("Recruit · 50 coins");
+        Assert.True(Shown("You need more coins."));
+        Assert.Equal(0L, c.Patron);
+        Give("Coins", 80);
+        Reply("Recruit · 50 coins");
+        Assert.Equal(30, Count("Coins"));
+        Assert.Equal(World.Player.GetPlayerID(), c.Data.GetLong(Companion.OwnerKey));
+        Assert.True(c.Following);
+        Assert.Contains(c.GetInventory().GetAllItems(), Gear.ReadyFood);
+        Assert.True(Shown("Stand guard"));
+        Assert.True(Shown("Release companion"));
+        Done(c);
+    }
+
+    [Fact]
+    public void PricesFollowTheBirthBiomeAndBossesLockTheirRegion()
+    {
+        Take("Coins");
+        Give("Coins", 200);
+        Companion c = Wild("coins", Heightmap.Biome.BlackForest);
+        Talk(c);
+        Assert.True(Shown("Defeat"));
+        Reply("Recruit · 125 coins");
+        Assert.Equal(0L, c.Patron);
+        Assert.Equal(200, Count("Coins"));
+        Assert.True(Shown(Recruitment.LockedText(Heightmap.Biome.BlackForest)));
+        ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+        try
+        {
+            Engine.Run(0.2f);
+            Reply("Recruit · 125 coins");
+            Assert.Equal(75, Count("Coins"));
+            Assert.Equal(World.Player.GetPlayerID(), c.Patron);
+        }
+        finally { ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"); }
+        Done(c);
+    }
+
+    [Fact]
+    public void ADeliveryIsPaidWithGoodsAndRefusedWhileAnyIsMissing()
+    {
+        Companion c = Wild("");
+        c.SetDelivery();
+        RecruitmentDelivery delivery = c.CurrentDelivery;
+        foreach (CommissionGood good in delivery.Goods) Take(good.Id);
+        Talk(c);
+        Assert.True(Shown("Bring me"));
+        Reply("Accept the quest");
+        Assert.True(c.QuestAccepted(World.Player));
+        CommissionGood last = delivery.Goods[^1];
+        foreach (CommissionGood good in delivery.Goods) Give(good.Id, good.Id == last.Id ? good.Count - 1 : good.Count);
+        Reply("Hand over");
+        Assert.Equal(0L, c.Patron);
+        Assert.Equal(last.Count - 1, Count(last.Id));
+        Give(last.Id, 1);
+        Reply("Hand over");
+        Assert.Equal(World.Player.GetPlayerID(), c.Patron);
+        foreach (CommissionGood good in delivery.Goods) Assert.Equal(0, Count(good.Id));
+        Done(c);
+    }
+
+    [Fact]
+    public void OrdersAreStoredAndFollowed()
+    {
+        Companion c = Viking(true);
+        Talk(c);
+        Reply("Orders");
+        Assert.True(Shown("Out of combat, I walk behind you."));
+        Reply("Stand guard");
+        Assert.False(c.Following);
+        Reply("Follow me");
+        Assert.True(c.Following);
+        Reply("Orders");
+        Reply("Melee · front line");
+        Assert.Equal(FormationRole.Melee, c.Formation);
+        Reply("Ranged · back line");
+        Assert.Equal(FormationRole.Ranged, c.Formation);
+        Reply("Match equipment");
+        Assert.Equal(FormationRole.Automatic, c.Formation);
+        Assert.True(Shown("Combat position · Match equipment"));
+        // A guard route: two stops marked with Alt held, then started.
+        Reply("Guard route");
+        Player p = World.Player;
+        Vector3 first = p.transform.position, second = first + Vector3.right * 12f;
+        Input.Press(KeyCode.LeftAlt);
+        Engine.Frame();
+        Reply("Mark my position");
+        p.transform.position = second;
+        Engine.Frame();
+        Reply("Mark my position");
+        Reply("Start this patrol");
+        Input.Release(KeyCode.LeftAlt);
+        Assert.False(Dialogue.MenuOpen);
+        Assert.True(c.RouteActive);
+        Assert.Equal(2, c.StopCount);
+        Assert.Equal(second, c.StopAt(1));
+        // It walks its round: on to the second stop once at the first.
+        float before = Utils.DistanceXZ(c.transform.position, second);
+        Engine.Run(3f);
+        Assert.True(Utils.DistanceXZ(c.transform.position, second) < before - 3f);
+        Done(c);
+    }
+
+    [Fact]
+    public void FeedingHealsWithTheChosenFood()
+    {
+        Companion c = Viking(true);
+        Take("CookedMeat");
+        Give("CookedMeat", 2);
+        c.SetHealth(20f);
+        Talk(c);
+        Reply("Heal");
+        Reply("cookedmeat");
+        Assert.Equal(1, Count("CookedMeat"));
+        Assert.True(c.GetHealth() > 20f);
+        Assert.True(c.HeartsActive);
+        Assert.True(Shown("thanks you!"));
+        Done(c);
+    }
+
+    [Fact]
+    public void ReleaseReturnsOrLeavesTheBelongings()
+    {
+        foreach (bool takeBack in new[] { true, false })
+        {
+            Companion c = Viking(true);
+            Take("Feathers");
+            Give("Feathers", 5);
+            ItemDrop.ItemData resin = World.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "Feathers");
+            c.GetInventory().MoveItemToThis(World.Player.GetInventory(), resin);
+            Talk(c);
+            Reply("Release companion");
+            Reply(takeBack ? "Take my belongings back" : "Let them keep my belongings");
+            Reply("Confirm");
+            Assert.Equal(0L, c.Patron);
+            Assert.False(Dialogue.MenuOpen);
+            Assert.Equal(takeBack ? 5 : 0, Count("Feathers"));
+            Assert.Equal(!takeBack, c.GetInventory().GetAllItems().Any(i => i.m_dropPrefab && i.m_dropPrefab.name == "Feathers"));
+            Done(c);
+        }
+    }
+
+    [Fact]
+    public void RenamingThroughThePencilAndRestylingAtTheBarber()
+    {
+        Companion c = Viking(true);
+        Talk(c);
+        DrawnControls.Click(DrawnControls.Find("Rename"));
+        Engine.Run(0.2f);
+        Input.Type(new string('\b', 30) + "<Astrid>");
+        Engine.Frame();
+        Input.Tap(KeyCode.Return);
+        Engine.Run(0.2f);
+        Assert.True(Shown("Use up to 24 letters"));
+        Assert.Equal("", c.Data.GetString("zsf_called"));
+        Input.Type(new string('\b', 30) + "Astrid Oakheart");
+        Engine.Frame();
+        Input.Tap(KeyCode.Return);
+        Engine.Run(0.2f);
+        Assert.Equal("Astrid Oakheart", c.Data.GetString("zsf_called"));
+        Assert.True(Shown("Astrid Oakheart"));
+        Done(null);
+        // Alt+Use at a barber station with the follower beside it.
+        Player p = World.Player;
+        GameObject station = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_barber"), p.transform.position + Vector3.forward * 0.5f, Quaternion.identity);
+        c.transform.position = station.transform.position + Vector3.right * 2f;
+        p.SetLookDir(station.transform.position - p.GetEyePoint());
+        Engine.Frame();
+        Assert.Contains("Style a companion", station.GetComponent<Barber>().GetHoverText());
+        Input.Press(KeyCode.LeftShift);
+        Input.Tap(KeyCode.E);
+        Engine.Run(0.2f);
+        Input.Release(KeyCode.LeftShift);
+        Engine.Run(0.2f);
+        Assert.True(Shown("Barber station"));
+        Appearance look = c.CurrentAppearance();
+        string nextBeard = BarberShop.Beards[(System.Math.Max(0, System.Array.IndexOf(BarberShop.Beards, look.Beard)) + 1) % BarberShop.Beards.Length];
+        Reply("Build");
+        Reply("›");
+        Reply("Apply appearance");
+        Assert.True(Shown("Appearance saved."));
+        Assert.True(c.Data.GetBool("zsf_styled"));
+        Assert.Equal(1 - look.Model, c.Data.GetInt("zsf_body"));
+        Assert.Equal(nextBeard, c.Data.GetString("zsf_beard"));
+        Done(c);
+        ZNetScene.instance.Destroy(station);
+    }
+
+    [Fact]
+    public void TheGuardianQuestRunsFromAcceptingToTheSealedPackHandedOver()
+    {
+        ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+        Companion c = Wild("search", Heightmap.Biome.BlackForest);
+        // A troll that guards a cave 120 m away (as QuestGuardian marks one next to a troll cave).
+        Vector3 cave = Spot + new Vector3(120f, 0f, 0f);
+        Character troll = Object.Instantiate(ZNetScene.instance.GetPrefab("Troll"), cave, Quaternion.identity).GetComponent<Character>();
+        Assert.NotNull(troll.GetComponent<QuestGuardian>());
+        ZDO guard = troll.GetComponent<ZNetView>().GetZDO();
+        guard.Set(QuestGuardian.Identity, System.Guid.NewGuid().ToString("N"));
+        guard.Set(QuestGuardian.Landmark, cave);
+        guard.Set(QuestGuardian.Home, cave);
+        try
+        {
+            Talk(c);
+            Assert.True(c.GuardianCommission);
+            Assert.True(Shown("Kill the troll guarding them"));
+            int weapons = c.BoundKit.GetAllItems().Count(i => i.IsWeapon());
+            Reply("Accept the quest");
+            Assert.True(c.QuestAccepted(World.Player));
+            Assert.True(weapons > 0);
+            Assert.Equal(0, c.BoundKit.GetAllItems().Count(i => i.IsWeapon()));
+            Assert.True(Shown("I cannot recover the pack"));
+            Reply("Hand over the delivery");
+            Assert.True(Shown("Bring me my sealed pack."));
+            Engine.Run(3.5f);
+            Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name == c.SavedName + " · Lost pack" && pin.m_pos == cave);
+            // The player kills the guardian: the sealed pack drops, and only the claimant may take it.
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = 100000f;
+            hit.SetAttacker(World.Player);
+            troll.Damage(hit);
+            Engine.Run(0.5f);
+            ItemDrop pack = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.name.StartsWith(QuestParcel.Name));
+            Assert.False(c.Pickup(pack.gameObject, false, false));
+            World.Player.transform.position = pack.transform.position + Vector3.back;
+            World.Player.SetLookDir(pack.transform.position - World.Player.GetEyePoint());
+            Engine.Frame();
+            Input.Tap(KeyCode.E);
+            Engine.Run(0.3f);
+            Assert.Equal(1, World.Player.GetInventory().GetAllItems().Count(i => i.m_dropPrefab && i.m_dropPrefab.name == QuestParcel.Name));
+            Talk(c);
+            Reply("Hand over the delivery");
+            Assert.Equal(World.Player.GetPlayerID(), c.Patron);
+            Assert.Equal(weapons, c.BoundKit.GetAllItems().Count(i => i.IsWeapon()));
+            Assert.Equal(0, World.Player.GetInventory().GetAllItems().Count(i => i.m_dropPrefab && i.m_dropPrefab.name == QuestParcel.Name));
+            Engine.Run(3.5f);
+            Assert.DoesNotContain(Minimap.instance.m_pins, pin => pin.m_name.EndsWith("Lost pack"));
+        }
+        finally
+        {
+            ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+            if (troll) ZNetScene.instance.Destroy(troll.gameObject);
+        }
+        Done(c);
+    }
+}
