@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using Ellavex.SagaCompanions;
 using UnityEngine;
@@ -218,7 +217,7 @@ public sealed class SettlingAndSavesTests
     static string RunTheStart(string folder, params string[] arguments)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        start.ArgumentList.Add(Example());
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
         start.ArgumentList.Add(folder);
         start.ArgumentList.Add("0.2");
         foreach (string argument in arguments) start.ArgumentList.Add(argument);
@@ -227,17 +226,5 @@ public sealed class SettlingAndSavesTests
         process.WaitForExit();
         Assert.Equal(0, process.ExitCode);
         return output;
-    }
-
-    // The start as the solution build left it (default or artifacts layout), else built apart.
-    static string Example([CallerFilePath] string source = "")
-    {
-        for (DirectoryInfo dir = new(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            foreach (string built in new[] { "example/bin/Debug/net10.0/Example.dll", "Example/debug/Example.dll" })
-                if (File.Exists(Path.Combine(dir.FullName, built))) return Path.Combine(dir.FullName, built);
-        string artifacts = Path.Combine(World.Folder, "example-build");
-        string project = Path.Combine(Path.GetDirectoryName(source), "..", "example", "Example.csproj");
-        using (Process build = Process.Start("dotnet", new[] { "build", project, "--artifacts-path", artifacts })) build.WaitForExit();
-        return Path.Combine(artifacts, "bin", "Example", "debug", "Example.dll");
     }
 }

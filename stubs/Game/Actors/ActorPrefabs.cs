@@ -192,8 +192,8 @@ internal static class ActorPrefabs
         Item(name, "$item_" + name.ToLowerInvariant(), type, 2f, 1, s =>
         {
             s.m_skillType = skill; s.m_damages.m_blunt = blunt; s.m_damages.m_slash = slash; s.m_useDurability = true; s.m_blockPower = 10f;
-            s.m_attack = new Attack { m_attackType = Attack.AttackType.Horizontal, m_attackAnimation = anim, m_attackRange = 1.8f, m_attackStamina = 8f };
-            s.m_secondaryAttack = new Attack { m_attackType = Attack.AttackType.Vertical, m_attackAnimation = anim + "_secondary", m_attackRange = 1.8f, m_attackStamina = 16f, m_damageMultiplier = 1.5f };
+            s.m_attack = new Attack { m_attackType = Attack.AttackType.Horizontal, m_attackAnimation = anim, m_attackRange = 2.2f, m_attackStamina = 8f };
+            s.m_secondaryAttack = new Attack { m_attackType = Attack.AttackType.Vertical, m_attackAnimation = anim + "_secondary", m_attackRange = 2.2f, m_attackStamina = 16f, m_damageMultiplier = 1.5f };
             s.m_aiAttackRange = 2f; s.m_aiAttackInterval = 1.5f; s.m_aiAttackMaxAngle = 20f;
             extra?.Invoke(s);
         });
