@@ -106,7 +106,7 @@ public sealed class FollowAndFightTests
         // Its axe hits are recorded as weapon experience on the foe's species.
         int species = "Greydwarf".GetStableHashCode();
         RunUntil(() => c.Data.GetVec3(Experience.Key(species, Skills.SkillType.Axes), Vector3.zero).x >= 1f, 10f);
-        Assert.True(c.Data.GetVec3(Experience.Key(species, Skills.SkillType.Axes), Vector3.zero).x >= 1f, $"dead {p.IsDead()} hp {p.GetHealth()} learn {c.Learns} tgt {c.Brain.GetTargetCreature()} foe {foe.GetHealth()} gap {Utils.DistanceXZ(c.transform.position, foe.transform.position)} w {c.GetCurrentWeapon()?.m_shared.m_name} pose {c.Pose}");
+        Assert.True(c.Data.GetVec3(Experience.Key(species, Skills.SkillType.Axes), Vector3.zero).x >= 1f);
         Assert.True(foe.GetHealth() < 400f);
         Clean(c, foe);
     }

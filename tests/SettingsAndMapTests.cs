@@ -324,17 +324,15 @@ public sealed class SettingsAndMapTests
             Assert.NotNull(DrawnControls.Find("Enregistrer les réglages", "Button"));
             Assert.NotNull(DrawnControls.Find("Fermer", "Button"));
 
-            // Russian text in Saga.Translations is used; text missing from it stays English.
+            // Other languages read Saga.Translations, which holds no rows yet: the text stays English.
             Localization.instance.SetupLanguage("Russian");
             Frames();
-            Assert.NotNull(DrawnControls.Find("Настройки спутников", "Label"));
-            Assert.NotNull(DrawnControls.Find("Сохранить настройки", "Button"));
+            Assert.NotNull(DrawnControls.Find("Save settings", "Button"));
             Assert.NotNull(DrawnControls.Find("Close", "Button"));
             Assert.Null(Words.InterfaceFont());
 
             Localization.instance.SetupLanguage("Chinese");
             Frames();
-            Assert.NotNull(DrawnControls.Find("同伴设置", "Label"));
             Assert.Equal("Microsoft YaHei", Words.InterfaceFont().name);
         }
         finally

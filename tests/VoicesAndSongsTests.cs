@@ -189,17 +189,20 @@ public sealed class VoicesAndSongsTests
             double at = (Math.Floor(now / day) + point) * day;
             SetClock(at > now ? at : at + day);
             int from = AudioSource.Played.Count;
-            Engine.Run(3f);
-            List<string> said = Heard(a, from).Concat(Heard(b, from)).ToList();
-            (Line line, int take) = Parse(Assert.Single(said));
-            Assert.Equal(point < 0.5 ? Line.Dawn : Line.Dusk, line);
-            Companion speaker = Heard(a, from).Count == 1 ? a : b;
-            Assert.Equal(Voices.Subtitle(line, take), Caption(speaker));
+            for (int i = 0; i < 90 && Remarks(a, from).Count + Remarks(b, from).Count == 0; i++) Engine.Frame();
+            Line cue = point < 0.5 ? Line.Dawn : Line.Dusk;
+            List<string> said = Remarks(a, from).Concat(Remarks(b, from)).ToList();
+            int take = Parse(Assert.Single(said)).take;
+            Assert.Equal(cue, Parse(said[0]).line);
+            Companion speaker = Remarks(a, from).Count == 1 ? a : b;
+            Assert.Equal(Voices.Subtitle(cue, take), Caption(speaker));
             // Nothing more in the same window.
             from = AudioSource.Played.Count;
             Engine.Run(3f);
-            Assert.Empty(Heard(a, from).Concat(Heard(b, from)));
+            Assert.Empty(Remarks(a, from).Concat(Remarks(b, from)));
         }
+        // Other lines (a tip at rest, supply calls) may come too.
+        static List<string> Remarks(Companion v, int from) => Heard(v, from).Where(c => c.Contains("_Dawn_") || c.Contains("_Dusk_")).ToList();
         // On to the next morning, as others expect daylight.
         SetClock((Math.Floor(ZNet.instance.GetTimeSeconds() / day) + 1.3) * day);
         Remove(a, b);
@@ -236,7 +239,8 @@ public sealed class VoicesAndSongsTests
         Assert.Equal("Tankard", P.GetCurrentWeapon()?.m_dropPrefab.name);
         int from = AudioSource.Played.Count;
         Input.ClickMouse(0);
-        Engine.Run(4f);
+        // The song starts 1.2 s after the drink; its caption once the toast is over.
+        for (int i = 0; i < 150 && !(Caption(a) ?? Caption(b) ?? "").StartsWith("♫"); i++) Engine.Frame();
         // Song clips are named style_song; voice lines have three parts.
         string sungA = Heard(a, from).Single(c => c.Split('_').Length == 2 && !c.StartsWith("band"));
         string sungB = Heard(b, from).Single(c => c.Split('_').Length == 2 && !c.StartsWith("band"));
