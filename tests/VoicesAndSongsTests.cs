@@ -240,7 +240,7 @@ public sealed class VoicesAndSongsTests
         int from = AudioSource.Played.Count;
         Input.ClickMouse(0);
         // The song starts 1.2 s after the drink; its caption once the toast is over.
-        for (int i = 0; i < 150 && !(Caption(a) ?? Caption(b) ?? "").StartsWith("♫"); i++) Engine.Frame();
+        for (int i = 0; i < 150 && !new[] { Caption(a), Caption(b) }.Any(c => c?.StartsWith("♫") == true); i++) Engine.Frame();
         // Song clips are named style_song; voice lines have three parts.
         string sungA = Heard(a, from).Single(c => c.Split('_').Length == 2 && !c.StartsWith("band"));
         string sungB = Heard(b, from).Single(c => c.Split('_').Length == 2 && !c.StartsWith("band"));
