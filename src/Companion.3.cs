@@ -48,12 +48,12 @@ public sealed partial class Companion: Humanoid, Interactable {
  /// a later tick.
  /// </summary>
  private void UpdateDance(){long now=ZNet.instance.GetTime().Ticks;bool shouldDance=Singing&&now>=chantStart&&Data.GetLong(SongDanceEnd,0)==chantEnd;Player guest=WorldRules.CampDanceProtocol?DancingGuest(now):null;if((!shouldDance&&!(bool)guest)||PerformingRevivalGesture(now)){StopDance();return;}RestPose pose=Pose;Player assignment=Following?ActiveLeader():null;if(RestingTonight||RouteActive||(pose!=RestPose.None&&pose!=RestPose.CampChair&&pose!=RestPose.Ground&&pose!=RestPose.SocialChair)||(pose!=RestPose.None&&Singing)||(pose==RestPose.None&&!IsOnGround())||IsSwimming()||InAttack()||InDodge()||IsBlocking()||IsStaggering()||Withdrawing||Brain.Sneaking||Brain.IsAlerted()||Brain.GetTargetCreature()||Time.time<startledUntil||Brain.NearbyAssailant()||Dialogue.ConversationPartner(this)||(assignment&&((bool)CompanionTravel.Vessel(assignment)||assignment.IsTeleporting()||(assignment.transform.position-transform.position).sqrMagnitude>Mathf.Pow(Mathf.Min(8f,WorldRules.Follow),2)))){InterruptDance();return;}if(Dancing||(IsChairPose(pose)&&!TryChairExit(out _)))return;if(campTarget||IsCampPose(pose))LeaveCamp();else if(pose==RestPose.Ground||pose==RestPose.SocialChair)LeaveSocialRest();StopSocialGesture();Brain.StopMoving();SetMoveDir(Vector3.zero);if(guest){Vector3 look=Vector3.ProjectOnPlane(guest.transform.position-transform.position,Vector3.up);if(look.sqrMagnitude>0.01f)SetLookDir(look.normalized);}SetHandsOnBack(true);Data.Set(DanceStart,now);DanceAnimation();}
- private void StopDance(){if(!Dancing)return;Data.Set(DanceStart,0);DanceAnimation();SetHandsOnBack(false);}
+ private void StopDance(){if(!Dancing)return;Data.Set(DanceStart,0L);DanceAnimation();SetHandsOnBack(false);}
  /// <summary>
  /// Recording the time makes DancingGuest ignore cues at or before it, so the same guest cue cannot
  /// restart the dance. Clearing SongDanceEnd does the same for the song.
  /// </summary>
- private void InterruptDance(){if(Dancing)ignoredDanceThrough=ZNet.instance.GetTime().Ticks;StopDance();if(Data!=null&&Data.GetLong(SongDanceEnd,0)!=0)Data.Set(SongDanceEnd,0);}
+ private void InterruptDance(){if(Dancing)ignoredDanceThrough=ZNet.instance.GetTime().Ticks;StopDance();if(Data!=null&&Data.GetLong(SongDanceEnd,0)!=0)Data.Set(SongDanceEnd,0L);}
  /// <summary>
  /// The trigger is re-fired once per elapsed DanceLength phrase so the emote loops. It is skipped
  /// while the same start and phrase were already played. A spirit, pending death or any pose forces

@@ -33,7 +33,7 @@ public sealed class FollowAndFightTests
 
     private static void Clean(params Component[] all)
     {
-        foreach (Component c in all) if (c) Object.Destroy(c.gameObject);
+        foreach (Component c in all) if (c) ZNetScene.instance.Destroy(c.gameObject);
         Engine.Frame();
     }
 

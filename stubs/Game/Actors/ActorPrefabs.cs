@@ -248,6 +248,17 @@ internal static class ActorPrefabs
         vis.m_bodyModel = Child(go, "Body").gameObject.AddComponent<SkinnedMeshRenderer>();
         vis.m_bodyModel.sharedMaterial = new Material(Shader.Find("Custom/Player")) { name = "PlayerBody" };
         player.m_visEquipment = vis;
+        // A humanoid rig under the animator: chest, head, and each arm down to the hand.
+        Transform chest = Child(go.transform.Find("Visual").gameObject, "Chest");
+        chest.localPosition = new Vector3(0f, 1.4f, 0f);
+        Child(chest.gameObject, "Head").localPosition = new Vector3(0f, 0.3f, 0f);
+        foreach (float x in new[] { -0.2f, 0.2f })
+        {
+            string side = x < 0f ? "Left" : "Right";
+            Transform upper = Child(chest.gameObject, side + "UpperArm"), lower = Child(upper.gameObject, side + "LowerArm");
+            upper.localPosition = new Vector3(x, 0f, 0f);
+            lower.localPosition = Child(lower.gameObject, side + "Hand").localPosition = new Vector3(0f, -0.3f, 0f);
+        }
     }
 
     private static GameObject Creature(string name, string displayName, Character.Faction faction, float health, GameObject weapon)

@@ -113,7 +113,8 @@ public class Character : MonoBehaviour, Hoverable
         if (m_jumpTimer > 0f) p.y += m_jumpForce * 0.5f * dt;
         else if (ZoneSystem.instance && ZoneSystem.instance.GetGroundHeight(p, out float ground))
         {
-            if (m_swimming) p.y = Mathf.Max(ground, Mathf.Min(p.y, liquid - m_swimDepth));
+            // The water holds a swimmer up at its swim depth: its body does not keep falling.
+            if (m_swimming) { p.y = Mathf.Max(ground, liquid - m_swimDepth); if (m_body) m_body.linearVelocity = Vector3.zero; }
             else p.y = Ship.Deck(p, ground);
         }
         m_onGround = !m_swimming && m_jumpTimer <= 0f;

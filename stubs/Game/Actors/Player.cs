@@ -224,6 +224,8 @@ public class Player : Humanoid
         {
             UpdateFood(dt);
             UpdateStats(dt);
+            // Moving ends an emote such as a dance.
+            if (m_emote != "" && m_moveDir.sqrMagnitude > 0.01f) { m_emote = ""; if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_emote, ""); }
             bool encumbered = IsEncumbered();
             if (encumbered != m_seman.HaveStatusEffect(SEMan.s_statusEffectEncumbered))
             {

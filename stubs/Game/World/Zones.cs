@@ -39,7 +39,17 @@ public class WorldGenerator
         return even ? Heightmap.Biome.Mistlands : Heightmap.Biome.Plains;
     }
 
-    public float GetHeight(Vector3 p) => GetBiome(p) switch
+    // A lake fills one meadow zone north-east of the start: its shores slope down to a floor 4 m below the water.
+    static readonly Vector2i s_lake = new Vector2i(7, 12);
+
+    public float GetHeight(Vector3 p)
+    {
+        Vector3 local = p - ZoneSystem.GetZonePos(s_lake);
+        float shore = ZoneSystem.c_ZoneSize / 2f - Mathf.Max(Mathf.Abs(local.x), Mathf.Abs(local.z));
+        return shore > 0f ? Mathf.Max(26f, 32f - shore * 0.5f) : LandHeight(p);
+    }
+
+    float LandHeight(Vector3 p) => GetBiome(p) switch
     {
         Heightmap.Biome.Ocean => 10f,
         Heightmap.Biome.Mountain => 90f,
