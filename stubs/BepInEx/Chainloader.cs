@@ -50,7 +50,7 @@ namespace BepInEx.Bootstrap
         private static PluginInfo Start(Type type)
         {
             var meta = type.GetCustomAttribute<BepInPlugin>();
-            var info = PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+            var info = PluginInfos[meta.GUID] = new PluginInfo();
             Log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
             try
             {

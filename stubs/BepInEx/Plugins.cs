@@ -41,7 +41,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -53,13 +52,11 @@ namespace BepInEx
                 ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute");
             // The loader registers the info before it creates the plug-in; a plug-in made any other way gets its own.
             if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) || info.Instance is not null)
-                info = new PluginInfo { Metadata = meta };
+                info = new PluginInfo();
             info.Instance = this;
-            Info = info;
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
         }
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }

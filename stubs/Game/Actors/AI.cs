@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class BaseAI : MonoBehaviour
 {
-    public enum AggravatedReason { Damage, Building, Theif }
+    public enum AggravatedReason { Damage }
 
     private static readonly List<BaseAI> s_instances = new List<BaseAI>();
 

@@ -187,13 +187,13 @@ public class Attack
 public class Projectile : MonoBehaviour
 {
     public HitData.DamageTypes m_damage;
-    public float m_aoe, m_ttl = 4f, m_gravity, m_drag, m_rayRadius, m_hitNoise = 10f;
+    public float m_aoe, m_ttl = 4f, m_gravity, m_drag, m_rayRadius;
     public bool m_dodgeable = true, m_blockable = true;
     private Character m_owner;
     private ZNetView m_nview;
     private Vector3 m_vel;
     private HitData m_originalHitData;
-    private ItemDrop.ItemData m_weapon, m_ammo;
+    private ItemDrop.ItemData m_weapon;
     private bool m_didHit;
     private float m_age;
 
@@ -207,11 +207,9 @@ public class Projectile : MonoBehaviour
     {
         m_owner = owner;
         m_vel = velocity;
-        m_hitNoise = hitNoise;
         m_originalHitData = hitData;
         if (hitData != null) { m_damage = hitData.m_damage; m_blockable = hitData.m_blockable; }
         m_weapon = item;
-        m_ammo = ammo;
         if (velocity.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(velocity.normalized);
     }
 

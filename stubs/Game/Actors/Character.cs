@@ -23,7 +23,7 @@ public class WeakSpot : MonoBehaviour
 
 public class Character : MonoBehaviour, Hoverable
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, MountainMonsters, PlainsMonsters, Boss, Dverger }
 
     private static readonly List<Character> s_characters = new List<Character>();
     private static readonly int s_maxHealthKey = "max_health".GetStableHashCode();
@@ -349,10 +349,7 @@ public class CharacterAnimEvent : MonoBehaviour
     public void DodgeMortal() { if (m_character && m_character.GetCurrentAnimHash() == ZSyncAnimation.GetHash("dodge")) m_character.SetAnimState(""); }
 }
 
-public class FootStep : MonoBehaviour
-{
-    public float m_footstepCullDistance = 20f;
-}
+public class FootStep : MonoBehaviour { }
 
 public class MeleeWeaponTrail : MonoBehaviour
 {

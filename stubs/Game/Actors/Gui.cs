@@ -20,7 +20,7 @@ public class InventoryElement : MonoBehaviour, IPointerClickHandler, IBeginDragH
 
 public class InventoryGrid : MonoBehaviour
 {
-    public enum Modifier { Select, Split, Move, Drop }
+    public enum Modifier { Select, Split, Drop }
     public GameObject m_elementPrefab;
     public Inventory m_inventory;
     public readonly List<InventoryElement> m_elements = new List<InventoryElement>();
@@ -62,9 +62,6 @@ public class InventoryGrid : MonoBehaviour
 
 public class SplitDialog : MonoBehaviour
 {
-    public ItemDrop.ItemData m_item;
-    public Inventory m_inventory;
-    public int m_amount;
     public bool IsActive => gameObject.activeSelf;
 }
 
@@ -192,17 +189,7 @@ public class InventoryGui : MonoBehaviour
 
     private void ShowSplitDialog(ItemDrop.ItemData item, Inventory fromInventory)
     {
-        m_splitDialog.m_item = item;
-        m_splitDialog.m_inventory = fromInventory;
-        m_splitDialog.m_amount = Mathf.Max(1, item.m_stack / 2);
         m_splitDialog.gameObject.SetActive(true);
-    }
-
-    public void OnSplitOk()
-    {
-        IsSplitDropping = true;
-        SetupDragItem(m_splitDialog.m_item, m_splitDialog.m_inventory, m_splitDialog.m_amount);
-        m_splitDialog.gameObject.SetActive(false);
     }
 }
 

@@ -5,7 +5,7 @@ public class HitData
 {
     public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, Lightning }
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Lightning }
 
     public struct DamageTypes
     {
@@ -74,11 +74,10 @@ public class HitData
 
     public DamageTypes m_damage;
     public bool m_dodgeable = true, m_blockable = true, m_ranged;
-    public float m_pushForce, m_backstabBonus = 1f, m_staggerMultiplier = 1f;
+    public float m_pushForce, m_staggerMultiplier = 1f;
     public Vector3 m_point, m_dir;
     public HitType m_hitType;
     public Skills.SkillType m_skill;
-    public float m_skillLevel;
     public short m_weakSpot = -1;
     public Collider m_hitCollider;
     public ZDOID m_attacker = ZDOID.None;

@@ -19,7 +19,7 @@ public class Humanoid : Character
         public float m_chance = 0.5f;
     }
 
-    public float m_equipStaminaDrain = 10f, m_blockStaminaDrain = 10f, m_perfectBlockStaminaDrain = 0f;
+    public float m_blockStaminaDrain = 10f, m_perfectBlockStaminaDrain = 0f;
     public GameObject[] m_defaultItems = new GameObject[0], m_randomWeapon = new GameObject[0], m_randomArmor = new GameObject[0], m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
     public RandomItem[] m_randomItems = new RandomItem[0];
@@ -27,9 +27,8 @@ public class Humanoid : Character
     public string m_beardItem = "", m_hairItem = "";
     [NonSerialized] public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem;
-    public ItemDrop.ItemData m_hiddenLeftItem, m_hiddenRightItem;
     [NonSerialized] public Attack m_currentAttack;
-    public bool m_currentAttackIsSecondary, m_blocking;
+    public bool m_blocking;
     public float m_attackDrawTime, m_lastCombatTimer = 999f, m_blockTimer = 9999f;
     public VisEquipment m_visEquipment;
     [NonSerialized] public HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
@@ -137,7 +136,6 @@ public class Humanoid : Character
         Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
         if (!attack.Start(this, m_body, m_zanim, null, m_visEquipment, weapon, null, m_lastCombatTimer, 1f)) return false;
         m_currentAttack = attack;
-        m_currentAttackIsSecondary = secondaryAttack;
         m_lastCombatTimer = 0f;
         m_blocking = false;
         SetAnimState(attack.m_attackAnimation);

@@ -9,7 +9,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
 
         [Serializable]
         public class SharedData
@@ -19,15 +19,15 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1, m_maxQuality = 1, m_value;
             public float m_weight = 1f, m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen;
-            public float m_armor, m_armorPerLevel, m_blockPower, m_blockPowerPerLevel, m_timedBlockBonus = 1.5f, m_deflectionForce;
+            public float m_armor, m_armorPerLevel, m_blockPower, m_blockPowerPerLevel, m_timedBlockBonus = 1.5f;
             public float m_movementModifier, m_blockStaminaModifier, m_jumpStaminaModifier;
-            public bool m_useDurability, m_canBeReparied = true, m_questItem, m_teleportable = true, m_blockable = true;
+            public bool m_useDurability, m_questItem, m_teleportable = true, m_blockable = true;
             public float m_maxDurability = 100f, m_durabilityPerLevel = 50f, m_useDurabilityDrain = 1f;
             public Skills.SkillType m_skillType = Skills.SkillType.Unarmed;
             public HitData.DamageTypes m_damages, m_damagesPerLevel;
             public float m_attackForce = 30f;
             public Attack m_attack = new Attack(), m_secondaryAttack = new Attack();
-            public float m_aiAttackRange = 2f, m_aiAttackRangeMin, m_aiAttackInterval = 2f, m_aiAttackMaxAngle = 5f;
+            public float m_aiAttackRange = 2f, m_aiAttackInterval = 2f, m_aiAttackMaxAngle = 5f;
             public bool m_aiInvertAngleCheck, m_aiWhenFlying = true, m_aiWhenWalking = true, m_aiWhenSwiming = true;
             public StatusEffect m_consumeStatusEffect, m_equipStatusEffect;
             public Material m_armorMaterial;
@@ -75,16 +75,13 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     private ZNetView m_nview;
     private float m_spawnTime;
 
     private void Awake()
     {
-        s_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
         m_itemData = m_itemData.Clone();
@@ -97,10 +94,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Load();
         }
     }
-
-    private void OnDestroy() => s_instances.Remove(this);
-
-    public static List<ItemDrop> GetInstances() => s_instances;
 
     public void Load()
     {
@@ -176,17 +169,14 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
 public class Inventory
 {
-    private readonly string m_name;
-    private readonly Sprite m_bkg;
     private int m_width, m_height;
     private float m_totalWeight;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_width = w; m_height = h; }
     public Inventory(bool scratch) : this("Inventory", null, scratch ? 64 : 8, scratch ? 64 : 4) { }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public void SetHeight(int height) { m_height = height; Changed(); }

@@ -78,12 +78,6 @@ public class Player : Humanoid
         }
     }
 
-    public void SetPlayerID(long playerID, string name)
-    {
-        m_playerID = playerID;
-        if (m_nview && m_nview.IsValid()) { m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID); m_nview.GetZDO().Set("playerName", name); }
-    }
-
     public long GetPlayerID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, m_playerID) : m_playerID;
     public string GetPlayerName() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString("playerName", "Player") : "Player";
     public override bool IsPlayer() => true;
@@ -202,8 +196,6 @@ public class Player : Humanoid
     public override void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, GetMaxEitr());
     public override void UseStamina(float v) { if (v > 0f) { m_stamina = Mathf.Max(0f, m_stamina - v); m_staminaRegenTimer = 0f; } }
     public override void UseEitr(float v) { if (v > 0f) { m_eitr = Mathf.Max(0f, m_eitr - v); m_eitrRegenTimer = 0f; } }
-    public float GetStamina() => m_stamina;
-    public float GetEitr() => m_eitr;
 
     public float GetMaxCarryWeight()
     {
@@ -337,7 +329,6 @@ public class Player : Humanoid
 
     public bool IsMaterialKnown(string sharedName) => m_knownMaterial.Contains(sharedName);
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-    public void AddKnownRecipe(string name) => m_knownRecipes.Add(name);
     private void OnInventoryChanged()
     {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) m_knownMaterial.Add(item.m_shared.m_name);

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class StatusEffect : Object
 {
-    public string m_category = "", m_tooltip = "";
+    public string m_category = "";
     public Sprite m_icon;
     public float m_ttl;
     public float m_time;
@@ -14,7 +14,6 @@ public class StatusEffect : Object
     public int NameHash() => m_nameHash != 0 ? m_nameHash : m_nameHash = name.GetStableHashCode();
     public StatusEffect Clone() => Instantiate(this);
     public void SetDuration(float t) => m_time = t;
-    public float GetRemaningTime() => m_ttl - m_time;
     public virtual void Setup(Character character) => m_character = character;
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
@@ -33,7 +32,7 @@ public class SE_Stats : StatusEffect
     public float m_staminaOverTime, m_staminaOverTimeDuration;
     public bool m_staminaOverTimeIsFraction;
     public float m_healthUpFront, m_staminaUpFront, m_eitrUpFront, m_adrenalineUpFront;
-    public float m_healthRegenMultiplier = 1f, m_staminaRegenMultiplier = 1f, m_eitrRegenMultiplier = 1f;
+    public float m_healthRegenMultiplier = 1f, m_staminaRegenMultiplier = 1f;
     public float m_addMaxCarryWeight, m_staminaUsageModifier;
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
     private float m_tickTimer, m_healthOverTimeTimer, m_healthOverTimeTicks, m_healthOverTimeTickHP;
@@ -103,7 +102,6 @@ public class SEMan
     public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
     public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
     public static readonly int s_statusEffectEncumbered = "Encumbered".GetStableHashCode();
-    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
 
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
@@ -180,7 +178,7 @@ public class SEMan
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes, WoodCutting, Crossbows, Jump = 100, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride, All = 999 }
+    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes, Crossbows, Swim = 103 }
 
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
     private readonly Dictionary<SkillType, float> m_accumulator = new Dictionary<SkillType, float>();

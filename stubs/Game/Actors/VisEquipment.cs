@@ -5,11 +5,7 @@ using UnityEngine;
 public class VisEquipment : MonoBehaviour
 {
     [Serializable]
-    public class PlayerModel
-    {
-        public Mesh m_mesh;
-        public Material m_baseMaterial;
-    }
+    public class PlayerModel { }
 
     private static readonly int s_modelIndex = "ModelIndex".GetStableHashCode();
     private static readonly int s_skinColor = "SkinColor".GetStableHashCode();
@@ -18,16 +14,14 @@ public class VisEquipment : MonoBehaviour
     private static readonly int s_hairItem = "HairItem".GetStableHashCode();
 
     public SkinnedMeshRenderer m_bodyModel;
-    public Transform m_leftHand, m_rightHand, m_helmet, m_backShield, m_backMelee;
+    public Transform m_leftHand, m_rightHand;
     public PlayerModel[] m_models = new PlayerModel[0];
     public bool m_isPlayer, m_randomModelIndex;
     public Player m_playerComponent;
 
     public int m_leftItem, m_rightItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_beardItem, m_hairItem;
-    public int m_leftItemVariant, m_leftItemQuality, m_rightItemQuality, m_shoulderItemVariant, m_leftBackItem, m_leftBackItemVariant, m_leftBackItemQuality, m_rightBackItem, m_rightBackItemQuality;
-    public int m_modelIndex;
     public Vector3 m_skinColor = Vector3.one, m_hairColor = Vector3.one;
-    public int m_currentChestItemHash, m_currentModelIndex = -1;
+    public int m_currentChestItemHash;
     public Material m_chestMaterial;
     private ZNetView m_nview;
 
@@ -45,19 +39,18 @@ public class VisEquipment : MonoBehaviour
     private ZDO Zdo => m_nview && m_nview.IsValid() ? m_nview.GetZDO() : null;
     private void Write(int key, int value) { if (Zdo != null && m_nview.IsOwner()) Zdo.Set(key, value, false); }
 
-    public void SetModel(int index) { m_modelIndex = index; Write(s_modelIndex, index); }
+    public void SetModel(int index) { Write(s_modelIndex, index); }
     public void SetSkinColor(Vector3 color) { m_skinColor = color; if (Zdo != null && m_nview.IsOwner()) Zdo.Set(s_skinColor, color); }
     public void SetHairColor(Vector3 color) { m_hairColor = color; if (Zdo != null && m_nview.IsOwner()) Zdo.Set(s_hairColor, color); }
     public void SetBeardItem(int hash) { m_beardItem = hash; Write(s_beardItem, hash); }
     public void SetHairItem(int hash) { m_hairItem = hash; Write(s_hairItem, hash); }
-    public void SetLeftItem(int hash, int variant, int quality) { m_leftItem = hash; m_leftItemVariant = variant; m_leftItemQuality = quality; Write(ZDOVars.s_leftItem, hash); Write(ZDOVars.s_leftItemVariant, variant); Write(ZDOVars.s_leftItemQuality, quality); }
-    public void SetRightItem(int hash, int quality) { m_rightItem = hash; m_rightItemQuality = quality; Write(ZDOVars.s_rightItem, hash); Write(ZDOVars.s_rightItemQuality, quality); }
-    public void SetLeftBackItem(int hash, int variant, int quality) { m_leftBackItem = hash; m_leftBackItemVariant = variant; m_leftBackItemQuality = quality; Write(ZDOVars.s_leftBackItem, hash); Write(ZDOVars.s_leftBackItemVariant, variant); Write(ZDOVars.s_leftBackItemQuality, quality); }
-    public void SetRightBackItem(int hash, int quality) { m_rightBackItem = hash; m_rightBackItemQuality = quality; Write(ZDOVars.s_rightBackItem, hash); Write(ZDOVars.s_rightBackItemQuality, quality); }
-    public void SetChestItem(int hash) { m_chestItem = hash; Write(ZDOVars.s_chestItem, hash); }
+    public void SetLeftItem(int hash, int variant, int quality) { m_leftItem = hash; Write(ZDOVars.s_leftItem, hash); Write(ZDOVars.s_leftItemVariant, variant); Write(ZDOVars.s_leftItemQuality, quality); }
+    public void SetRightItem(int hash, int quality) { m_rightItem = hash; Write(ZDOVars.s_rightItem, hash); Write(ZDOVars.s_rightItemQuality, quality); }
+    public void SetLeftBackItem(int hash, int variant, int quality) { Write(ZDOVars.s_leftBackItem, hash); Write(ZDOVars.s_leftBackItemVariant, variant); Write(ZDOVars.s_leftBackItemQuality, quality); }
+    public void SetRightBackItem(int hash, int quality) { Write(ZDOVars.s_rightBackItem, hash); Write(ZDOVars.s_rightBackItemQuality, quality); }
     public void SetLegEquipped(int hash) { m_legItem = hash; Write(ZDOVars.s_legItem, hash); }
     public void SetHelmetEquipped(int hash) { m_helmetItem = hash; Write(ZDOVars.s_helmetItem, hash); }
-    public void SetShoulderEquipped(int hash, int variant) { m_shoulderItem = hash; m_shoulderItemVariant = variant; Write(ZDOVars.s_shoulderItem, hash); Write(ZDOVars.s_shoulderItemVariant, variant); }
+    public void SetShoulderEquipped(int hash, int variant) { m_shoulderItem = hash; Write(ZDOVars.s_shoulderItem, hash); Write(ZDOVars.s_shoulderItemVariant, variant); }
     public void SetUtilityEquipped(int hash) { m_utilityItem = hash; Write(ZDOVars.s_utilityItem, hash); }
 
     public void UpdateEquipmentVisuals()
@@ -72,16 +65,12 @@ public class VisEquipment : MonoBehaviour
             m_helmetItem = zdo.GetInt(ZDOVars.s_helmetItem, 0);
             m_shoulderItem = zdo.GetInt(ZDOVars.s_shoulderItem, 0);
             m_utilityItem = zdo.GetInt(ZDOVars.s_utilityItem, 0);
-            m_leftBackItem = zdo.GetInt(ZDOVars.s_leftBackItem, 0);
-            m_rightBackItem = zdo.GetInt(ZDOVars.s_rightBackItem, 0);
             m_beardItem = zdo.GetInt(s_beardItem, 0);
             m_hairItem = zdo.GetInt(s_hairItem, 0);
-            m_modelIndex = zdo.GetInt(s_modelIndex, 0);
             m_skinColor = zdo.GetVec3(s_skinColor, m_skinColor);
             m_hairColor = zdo.GetVec3(s_hairColor, m_hairColor);
         }
         SetChestEquipped(m_chestItem);
-        if (m_modelIndex >= 0 && m_modelIndex < m_models.Length) m_currentModelIndex = m_modelIndex;
     }
 
     public bool SetChestEquipped(int hash)

@@ -64,15 +64,15 @@ public struct SimulationDistance
 
 public static class ZDOVars
 {
-    public static readonly int s_health = "health".GetStableHashCode(), s_maxHealth = "max_health".GetStableHashCode(),
+    public static readonly int s_health = "health".GetStableHashCode(),
         s_aggravated = "aggravated".GetStableHashCode(), s_bodyVelHash = "body_vel".GetStableHashCode(), s_bodyAVelHash = "body_avel".GetStableHashCode(),
         s_velHash = "vel".GetStableHashCode(), s_haveTargetHash = "haveTarget".GetStableHashCode(), s_creator = "creator".GetStableHashCode(),
         s_dead = "dead".GetStableHashCode(), s_dodgeinv = "dodgeinv".GetStableHashCode(), s_emote = "emote".GetStableHashCode(),
         s_items = "items".GetStableHashCode(), s_location = "location".GetStableHashCode(), s_owner = "owner".GetStableHashCode(),
-        s_ownerName = "ownerName".GetStableHashCode(), s_playerID = "playerID".GetStableHashCode(), s_playerName = "playerName".GetStableHashCode(),
+        s_ownerName = "ownerName".GetStableHashCode(), s_playerID = "playerID".GetStableHashCode(),
         s_pvp = "pvp".GetStableHashCode(), s_spawnPoint = "spawnpoint".GetStableHashCode(), s_tamed = "tamed".GetStableHashCode(),
         s_tameLastFeeding = "TameLastFeeding".GetStableHashCode(), s_tameTimeLeft = "TameTimeLeft".GetStableHashCode(),
-        s_weaponLoaded = "weaponLoaded".GetStableHashCode(), s_level = "level".GetStableHashCode(),
+        s_weaponLoaded = "weaponLoaded".GetStableHashCode(),
         s_chestItem = "ChestItem".GetStableHashCode(), s_helmetItem = "HelmetItem".GetStableHashCode(), s_legItem = "LegItem".GetStableHashCode(),
         s_shoulderItem = "ShoulderItem".GetStableHashCode(), s_shoulderItemQuality = "ShoulderItemQuality".GetStableHashCode(),
         s_shoulderItemVariant = "ShoulderItemVariant".GetStableHashCode(), s_utilityItem = "UtilityItem".GetStableHashCode(),
@@ -85,13 +85,13 @@ public static class ZDOVars
         s_beardItem = "BeardItem".GetStableHashCode(), s_modelIndex = "ModelIndex".GetStableHashCode(),
         s_skinColor = "SkinColor".GetStableHashCode(), s_hairColor = "HairColor".GetStableHashCode(),
         s_tag = "tag".GetStableHashCode(), s_fuel = "fuel".GetStableHashCode(), s_inUse = "InUse".GetStableHashCode(),
-        s_enabled = "enabled".GetStableHashCode(), s_permitted = "permitted".GetStableHashCode(), s_state = "state".GetStableHashCode();
+        s_enabled = "enabled".GetStableHashCode(), s_permitted = "permitted".GetStableHashCode();
 }
 
 public static class ZDOExtraData
 {
-    public enum Type { Float, Vec3, Quat, Int, Long, String, ByteArray }
-    public enum ConnectionType { None, Portal, SyncTransform, Target, Spawned }
+    public enum Type { Float, Vec3, Quat, Int, Long, String }
+    public enum ConnectionType { None, Portal, SyncTransform }
 
     public static List<ZDOID> GetAllZDOIDsWithHash(Type type, int hash)
     {
@@ -105,7 +105,7 @@ public static class ZDOExtraData
 
 public class ZDO
 {
-    public enum ObjectType : sbyte { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType : sbyte { Default }
 
     public ZDOID m_uid;
     public bool Persistent { get; set; }
@@ -268,10 +268,8 @@ public class ZPackage
     public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
     public byte[] ReadByteArray() => m_reader.ReadBytes(ReadInt());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }

@@ -16,7 +16,7 @@ namespace Splatform
     }
 }
 
-public enum UGCType { Text, ChatMessage, CharacterName }
+public enum UGCType { CharacterName = 2 }
 
 public static class CensorShittyWords
 {
@@ -85,7 +85,6 @@ public static class ZInput
     }
 
     public static bool GetButtonDown(string name) => GetButton(name) && Input.GetKeyDown(s_buttons[name]);
-    public static bool GetButtonUp(string name) => Bound(name, out KeyCode key) && Input.GetKeyUp(key);
     public static void ResetButtonStatus(string name) { if (Bound(name, out _)) s_reset.Add(name); }
     public static string GetBoundKeyString(string name) => Bound(name, out KeyCode key) ? key.ToString() : name;
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
@@ -148,7 +147,7 @@ public class Localization
 public class Minimap : MonoBehaviour
 {
     public enum MapMode { None, Small, Large }
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+    public enum PinType { Icon3, None }
 
     public class PinData
     {
@@ -156,9 +155,6 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Sprite m_icon;
         public Vector3 m_pos;
-        public bool m_save, m_checked;
-        public long m_ownerID;
-        public Splatform.PlatformUserID m_author;
         public RectTransform m_uiElement;
         public Image m_iconElement;
     }
@@ -212,7 +208,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)
     {
-        var pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        var pin = new PinData { m_name = name, m_type = type, m_pos = pos };
         m_pins.Add(pin);
         m_pinUpdateRequired = true;
         return pin;

@@ -27,7 +27,6 @@ public class World
     }
 
     public string m_name = "World";
-    public string m_seedName = "";
     public long m_uid;
     public BiomeData m_biomeData = new BiomeData();
 }
@@ -134,7 +133,6 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     ZDO m_zdo;
     readonly Dictionary<int, Action<long, object[]>> m_functions = new();
 
@@ -173,7 +171,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, (s, a) => f(s, ZRoutedRpc.Arg<T>(a[0]), ZRoutedRpc.Arg<U>(a[1])));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, (s, a) => f(s, ZRoutedRpc.Arg<T>(a[0]), ZRoutedRpc.Arg<U>(a[1]), ZRoutedRpc.Arg<V>(a[2])));
     public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => Add(name, (s, a) => f(s, ZRoutedRpc.Arg<T>(a[0]), ZRoutedRpc.Arg<U>(a[1]), ZRoutedRpc.Arg<V>(a[2]), ZRoutedRpc.Arg<W>(a[3])));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? 0L, method, parameters);
 

@@ -255,7 +255,7 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
 
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
-    public enum PrivacySetting { Private, Group, Public }
+    public enum PrivacySetting { Public }
 
     public string m_name = "$piece_chest";
     public int m_width = 3, m_height = 2;
@@ -282,7 +282,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public Inventory GetInventory() => m_inventory;
     public bool IsOwner() => m_nview && m_nview.IsOwner();
     public bool IsInUse() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 1;
-    public void SetInUse(bool inUse) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0); }
 
     public bool CheckAccess(long playerID)
     {
@@ -384,7 +383,6 @@ public class PrivateArea : MonoBehaviour
     void OnDestroy() => m_allAreas.Remove(this);
 
     bool IsEnabled() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
-    public void SetEnabled(bool enabled) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled); }
     bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
 
     bool IsPermitted(long playerID)
@@ -398,7 +396,7 @@ public class PrivateArea : MonoBehaviour
 
 public class Fireplace : MonoBehaviour
 {
-    public float m_startFuel = 3f, m_maxFuel = 10f, m_secPerFuel = 3000f;
+    public float m_startFuel = 3f, m_secPerFuel = 3000f;
     ZNetView m_nview;
 
     void Awake()
@@ -425,7 +423,6 @@ public class Barber : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_attachPoint;
     public float m_useDistance = 2f;
-    public Humanoid m_customer;
 
     public string GetHoverName() => "$piece_barber";
 
@@ -440,7 +437,6 @@ public class Barber : MonoBehaviour, Hoverable, Interactable
     {
         // A customer sits at the station; leaving it ends the visit.
         if (hold || human is not Player player || !m_attachPoint) return false;
-        m_customer = human;
         player.AttachStart(m_attachPoint, null, false, false, false, "attach_chair", new Vector3(0f, 0.5f, 0.5f));
         return true;
     }

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 
-public enum GlobalKeys { NoPortals, NoBossPortals, PlayerDamage, EnemyDamage, WorldLevel }
+public enum GlobalKeys { NoPortals }
 
 public class ZNetScene : MonoBehaviour
 {

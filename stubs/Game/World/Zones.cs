@@ -15,7 +15,7 @@ namespace SoftReferenceableAssets
     }
 }
 
-public enum LiquidType { Water, Tar, All }
+public enum LiquidType { Water, Tar }
 
 public class WorldGenerator
 {
@@ -356,7 +356,6 @@ public class EnvMan : MonoBehaviour
     void Update() => m_skipTime = false;
 
     public float GetDayFraction() => ZNet.instance ? (float)(ZNet.instance.GetTimeSeconds() % m_dayLengthSec / m_dayLengthSec) : 0.5f;
-    public static bool IsDay() => instance && !IsNight();
     public static bool IsNight() => instance && (instance.GetDayFraction() < 0.25f || instance.GetDayFraction() > 0.75f);
     public bool IsTimeSkipping() => m_skipTime;
     public bool CanSleep() => IsNight();
@@ -394,7 +393,7 @@ public class SpawnSystem : MonoBehaviour
         public float m_groupRadius = 3f;
         public float m_groundOffset = 0.5f;
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
-        public float m_minTilt, m_maxTilt = 35f;
+        public float m_maxTilt = 35f;
     }
 
     public const float m_spawnDistanceMin = 40f, m_spawnDistanceMax = 80f;
@@ -523,7 +522,7 @@ public class ParticleMist : MonoBehaviour
 
 public class Pathfinding : MonoBehaviour
 {
-    public enum AgentType { Humanoid = 1, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, HumanoidAvoidWater, Fish, HumanoidBig, BigFish, GoblinBruteSize }
+    public enum AgentType { HumanoidNoSwim = 5, HumanoidAvoidWater }
 
     public static Pathfinding instance;
 

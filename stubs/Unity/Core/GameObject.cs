@@ -13,7 +13,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Array.Empty<Type>()) { }
         public GameObject(string name, params Type[] components)
         {
@@ -26,7 +25,6 @@ namespace UnityEngine
         }
 
         public Transform transform => u_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => u_activeSelf;
         public bool activeInHierarchy => !u_destroyed && u_activeSelf && !u_suspended && (u_transform.u_parent == null || u_transform.u_parent.u_go.activeInHierarchy);
         public bool CompareTag(string tag) => this.tag == tag;
@@ -100,7 +98,6 @@ namespace UnityEngine
         [NonSerialized] internal List<Scene.Invocation> u_invokes;
         [NonSerialized] internal List<Coroutine> u_coroutines;
 
-        public void Invoke(string methodName, float time) => AddInvoke(methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => AddInvoke(methodName, time, repeatRate);
         void AddInvoke(string methodName, float time, float repeat) => (u_invokes ??= new List<Scene.Invocation>()).Add(new Scene.Invocation { method = methodName, due = Time.time + time, repeat = repeat });
         public void CancelInvoke(string methodName) => u_invokes?.RemoveAll(i => i.method == methodName);

@@ -5,19 +5,13 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Quote = 39, Comma = 44, Minus = 45, Period = 46, Slash = 47,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Semicolon = 59, Equals = 61, LeftBracket = 91, Backslash = 92, RightBracket = 93, BackQuote = 96,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadPeriod, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-        Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        RightCommand = 309, LeftCommand = 310,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        None = 0, Backspace, Tab, Return = 13, Escape = 27, Space,
+        A = 97, D = 100, E, M = 109, Q = 113, R, S, W = 119, X,
+        KeypadEnter = 271,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow,
+        F5 = 286, F8 = 289,
+        RightShift = 303, LeftShift, LeftControl = 306, RightAlt, LeftAlt,
+        Mouse0 = 323, Mouse1, Mouse2,
     }
 
     public static class Input
@@ -30,8 +24,6 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta => new Vector2(0f, GetAxisRaw("Mouse ScrollWheel"));
         public static string inputString => s_typedNow;
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
@@ -48,7 +40,6 @@ namespace UnityEngine
                 _ => 0f,
             };
         }
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
 
         // Host side: what the player does. Keys and clicks pressed between frames count in the next frame.
         internal static IEnumerable<KeyCode> KeysDownThisFrame => s_down;
@@ -60,7 +51,6 @@ namespace UnityEngine
         public static void MoveMouse(Vector2 screenPos) => mousePosition = new Vector3(screenPos.x, screenPos.y, 0f);
         public static void ClickMouse(int button) => Tap(KeyCode.Mouse0 + button);
         public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
-        public static void ReleaseAll() { foreach (var k in new List<KeyCode>(s_held)) Release(k); s_axes.Clear(); }
 
         internal static void BeginFrame() { s_typedNow = s_typed; s_typed = ""; }
         internal static void EndFrame()

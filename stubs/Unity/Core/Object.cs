@@ -32,12 +32,8 @@ namespace UnityEngine
         public override int GetHashCode() => u_id;
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, true, (position, rotation));
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, false, (position, rotation));
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (obj) Scene.s_pendingDestroy.Add((obj, Time.time + t)); }
@@ -60,19 +56,15 @@ namespace UnityEngine
         [NonSerialized] internal GameObject u_go;
         public GameObject gameObject => u_go;
         public Transform transform => u_go?.transform;
-        public string tag { get => u_go.tag; set => u_go.tag = value; }
         public bool CompareTag(string tag) => u_go.CompareTag(tag);
         public T GetComponent<T>() => u_go.GetComponent<T>();
-        public Component GetComponent(Type type) => u_go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => u_go.TryGetComponent(out component);
         public T[] GetComponents<T>() => u_go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => u_go.GetComponents(results);
         public T GetComponentInChildren<T>() => u_go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => u_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => u_go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => u_go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => u_go.GetComponentsInChildren(includeInactive, result);
-        public void GetComponentsInChildren<T>(List<T> results) => u_go.GetComponentsInChildren(false, results);
         public T GetComponentInParent<T>() => u_go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => u_go.GetComponentInParent<T>(includeInactive);
     }

@@ -11,8 +11,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
@@ -68,28 +66,6 @@ namespace UnityEngine
             Vector3 ab = b - a; float l = ab.sqrMagnitude;
             return l < 1e-12f ? a : a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / l);
         }
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        Vector3 WorldCenter => transform.TransformPoint(center);
-        internal override float Reach => (center.magnitude + radius) * Scale;
-        protected internal override bool Cast(Vector3 o, Vector3 d, float r, float max, out float t, out Vector3 n)
-        {
-            Vector3 c = WorldCenter;
-            n = Vector3.up;
-            if (!RaySphere(o, d, c, radius * Scale + r, out t) || t > max) return false;
-            n = (o + d * t - c).normalized;
-            return true;
-        }
-        protected internal override Vector3 Closest(Vector3 p)
-        {
-            Vector3 c = WorldCenter, v = p - c; float rr = radius * Scale;
-            return v.sqrMagnitude <= rr * rr ? p : c + v.normalized * rr;
-        }
-        protected internal override Bounds WorldBounds() => new Bounds(WorldCenter, Vector3.one * (2f * radius * Scale));
     }
 
     public class CapsuleCollider : Collider
@@ -255,8 +231,6 @@ namespace UnityEngine
             => Sweep(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(Sweep(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Sweep(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -303,8 +277,6 @@ namespace UnityEngine
             Array.Copy(all, results, n);
             return n;
         }
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             Vector3 axis = end - start; float len = axis.magnitude;

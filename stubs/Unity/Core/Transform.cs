@@ -35,7 +35,6 @@ namespace UnityEngine
             get => u_parent == null ? u_localRotation : u_parent.rotation * u_localRotation;
             set => u_localRotation = Quaternion.Normalize(u_parent == null ? value : Quaternion.Inverse(u_parent.rotation) * value);
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => u_parent == null ? u_localScale : Vector3.Scale(u_parent.lossyScale, u_localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
@@ -59,28 +58,12 @@ namespace UnityEngine
             Vector3 r = u_localRotation * Vector3.Scale(u_localScale, v);
             return u_parent == null ? r : u_parent.TransformVector(r);
         }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            if (u_parent != null) v = u_parent.InverseTransformVector(v);
-            return Vector3.Scale(Inv(u_localScale), Quaternion.Inverse(u_localRotation) * v);
-        }
         static Vector3 Inv(Vector3 s) => new Vector3(s.x != 0 ? 1 / s.x : 0, s.y != 0 ? 1 / s.y : 0, s.z != 0 ? 1 / s.z : 0);
 
 
         public Transform parent { get => u_parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.u_parent != null) t = t.u_parent; return t; } }
         public int childCount => u_children.Count;
-        public Transform GetChild(int index) => u_children[index];
-        public int GetSiblingIndex() => u_parent == null ? 0 : u_parent.u_children.IndexOf(this);
-        public void SetSiblingIndex(int index)
-        {
-            if (u_parent == null) return;
-            var l = u_parent.u_children; l.Remove(this); l.Insert(Math.Clamp(index, 0, l.Count), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.u_parent) if (t == parent) return true; return false; }
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == u_parent) return;

@@ -26,7 +26,6 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        public int fullPathHash;
         public float normalizedTime, length, speed, speedMultiplier;
     }
 
@@ -61,10 +60,6 @@ namespace UnityEngine
         void Set(string name, object value) => (parameters ??= new())[StringToHash(name)] = value;
         public void SetBool(string name, bool value) => Set(name, value);
         public bool GetBool(string name) => Get(name) is true;
-        public void SetFloat(string name, float value) => Set(name, value);
-        public float GetFloat(string name) => Get(name) is float f ? f : 0f;
-        public void SetInteger(string name, int value) => Set(name, value);
-        public int GetInteger(string name) => Get(name) is int i ? i : 0;
         public void SetTrigger(string name) => Set(name, true);
         public void ResetTrigger(string name) => Set(name, false);
 
@@ -90,7 +85,7 @@ namespace UnityEngine
         AnimatorStateInfo Info(int hash, float since)
         {
             float length = states.TryGetValue(hash, out AnimationClip clip) && clip ? clip.length : 1f;
-            return new AnimatorStateInfo { fullPathHash = hash, length = length, speed = 1f, speedMultiplier = 1f,
+            return new AnimatorStateInfo { length = length, speed = 1f, speedMultiplier = 1f,
                 normalizedTime = length > 0f ? (Time.time - since) * speed / length : 0f };
         }
 

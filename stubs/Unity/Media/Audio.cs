@@ -34,14 +34,6 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, start, count);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels, count = Math.Min(data.Length, this.data.Length - start);
-            if (start < 0 || count < 0) return false;
-            Array.Copy(this.data, start, data, 0, count);
-            return true;
-        }
     }
 
     public sealed class AudioListener : Behaviour { }
@@ -70,7 +62,6 @@ namespace UnityEngine
         public float volume { get => _volume; set => _volume = Mathf.Clamp01(value); }
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => rolloff = curve;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => rolloff;
 
         public void Play() => PlayScheduled(AudioSettings.dspTime);
 

@@ -164,10 +164,6 @@ namespace UnityEngine
         float systemTime, pending, synced;
         System.Random random = new();
 
-        public float time { get { Sync(); return systemTime; } }
-        public int particleCount { get { Sync(); return live.Count; } }
-        public bool isPlaying { get { Sync(); return playing && !paused; } }
-        public bool isEmitting { get { Sync(); return emitting && !paused; } }
 
         void Each(bool withChildren, Action<ParticleSystem> act)
         {
@@ -198,8 +194,6 @@ namespace UnityEngine
             else if (!p.playing) p.Restart();
         });
 
-        public void Stop(bool withChildren = true) => Each(withChildren, p => { p.Sync(); p.playing = p.emitting = p.paused = false; });
-
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep) => Each(withChildren, p =>
         {
             p.Sync();
@@ -215,19 +209,10 @@ namespace UnityEngine
             return alive;
         }
 
-        public void Emit(int count) { Sync(); live = new List<Particle>(live); Spawn(count); }
-
         public void SetParticles(Particle[] particles, int size)
         {
             Sync();
             live = new List<Particle>(particles.AsSpan(0, Math.Min(Math.Min(size, particles.Length), d.maxParticles)).ToArray());
-        }
-
-        public int GetParticles(Particle[] particles)
-        {
-            int n = Math.Min(particleCount, particles.Length);
-            live.CopyTo(0, particles, 0, n);
-            return n;
         }
 
         void Spawn(int count)

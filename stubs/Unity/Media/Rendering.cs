@@ -39,7 +39,6 @@ namespace UnityEngine
         internal Dictionary<int, object> values = new();
 
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-        public Color GetColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out object v) && v is Color c ? c : default;
     }
 
     public class Material : Object
@@ -56,13 +55,10 @@ namespace UnityEngine
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         T Get<T>(int id) => values.TryGetValue(id, out object v) && v is T t ? t : default;
         public Color GetColor(int nameID) => values.TryGetValue(nameID, out object v) && v is Color c ? c : Color.white;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => Get<float>(nameID);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => Get<Texture>(nameID);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
@@ -76,7 +72,6 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public Color32[] colors32 { get; set; } = Array.Empty<Color32>();
         public Bounds bounds { get; set; }
-        public bool dynamic { get; private set; }
 
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
 
@@ -93,7 +88,7 @@ namespace UnityEngine
             }
         }
 
-        public void MarkDynamic() => dynamic = true;
+        public void MarkDynamic() { }
 
         public void RecalculateBounds()
         {
@@ -113,7 +108,6 @@ namespace UnityEngine
     {
         Material[] shared = Array.Empty<Material>();
         MaterialPropertyBlock block;
-        Material own;
         public bool enabled { get; set; } = true;
         public bool receiveShadows { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
@@ -126,42 +120,15 @@ namespace UnityEngine
             set { Material[] m = shared.Length > 0 ? (Material[])shared.Clone() : new Material[1]; m[0] = value; shared = m; }
         }
 
-        // Reading material gives this renderer its own copy of the shared one, as the engine does.
-        public Material material
-        {
-            get { Material m = sharedMaterial; if (m && m != own) sharedMaterial = m = own = new Material(m) { name = m.name + " (Instance)" }; return m; }
-            set => sharedMaterial = value;
-        }
-
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(shared); }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) =>
             block = properties == null ? null : new MaterialPropertyBlock { values = new(properties.values) };
-
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.values = block == null ? new() : new(block.values);
-
-        // The world box of the drawn mesh, or a point at the renderer's position.
-        public Bounds bounds
-        {
-            get
-            {
-                Mesh mesh = this is SkinnedMeshRenderer skin ? skin.sharedMesh : GetComponent<MeshFilter>()?.sharedMesh;
-                if (!mesh) return new Bounds(transform.position, Vector3.zero);
-                Bounds local = mesh.bounds, world = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    world.Encapsulate(transform.TransformPoint(local.center + Vector3.Scale(local.extents,
-                        new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return world;
-            }
-        }
     }
 
     public sealed class MeshRenderer : Renderer { }
 
-    public sealed class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-    }
+    public sealed class SkinnedMeshRenderer : Renderer { }
 
     public sealed class ParticleSystemRenderer : Renderer
     {
@@ -192,8 +159,6 @@ namespace UnityEngine
             Array.Copy(positions, p, Math.Min(p.Length, positions.Length));
             this.positions = p;
         }
-
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public sealed class Light : Behaviour

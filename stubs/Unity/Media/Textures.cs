@@ -21,7 +21,6 @@ namespace UnityEngine
         static Texture2D white;
         Color[] pixels;
         public TextureFormat format { get; }
-        public bool isReadable { get; private set; } = true;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -50,10 +49,7 @@ namespace UnityEngine
         // Coordinates outside the texture clamp to its edge (the only wrap mode here).
         int Index(int x, int y) => Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1);
 
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
         public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color32[] GetPixels32() => Array.ConvertAll(pixels, c => (Color32)c);
 
         public void SetPixels(Color[] colors)
         {
@@ -63,11 +59,8 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors) => SetPixels(Array.ConvertAll(colors, c => (Color)c));
 
-        // Nothing is uploaded; the pixels stay readable by the host even when the caller drops the CPU copy.
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
-        {
-            if (makeNoLongerReadable) isReadable = false;
-        }
+        // Nothing is uploaded.
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     public static class ImageConversion

@@ -18,12 +18,11 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0, Right = 1 }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
-        public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public bool dragging { get; set; }
@@ -51,7 +50,6 @@ namespace UnityEngine.EventSystems
             var chain = new List<GameObject>();
             for (var t = top ? top.transform : null; t != null; t = t.parent) chain.Add(t.gameObject);
             foreach (var g in s_hover) if (g && !chain.Contains(g)) Execute<IPointerExitHandler>(g, h => h.OnPointerExit(d));
-            d.pointerEnter = top;
             foreach (var g in chain) if (!s_hover.Contains(g)) Execute<IPointerEnterHandler>(g, h => h.OnPointerEnter(d));
             s_hover = chain;
 
@@ -156,9 +154,6 @@ namespace UnityEngine.EventSystems
             target.GetWorldCorners(corners);
             return Rect.MinMaxRect(corners.Min(c => c.x), corners.Min(c => c.y), corners.Max(c => c.x), corners.Max(c => c.y));
         }
-        public static IReadOnlyList<GameObject> RaycastAll(Vector2 screenPoint) => UIInput.Raycast(screenPoint);
-        // Moves the pointer over the target; enter/exit handlers run in the next frame.
-        public static void Hover(RectTransform target) => Input.MoveMouse(Center(target));
         // Moves the pointer to the target's centre and clicks: press in the next frame, release and click in the one after.
         public static void Click(RectTransform target, int button = 0) { Input.MoveMouse(Center(target)); Input.ClickMouse(button); }
         // Presses at one point, moves 12 px toward the other (the drag begins), then to it, and releases there: four frames.

@@ -8,10 +8,8 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        internal string[] u_fontNames;
-        internal int u_size;
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
-            new Font { u_fontNames = fontnames, u_size = size, name = fontnames != null && fontnames.Length > 0 ? fontnames[0] : "" };
+            new Font { name = fontnames != null && fontnames.Length > 0 ? fontnames[0] : "" };
     }
 
     public sealed class RectOffset
@@ -33,7 +31,6 @@ namespace UnityEngine
         public string text { get; set; } = "";
         public Texture image { get; set; }
         internal string tooltip = "";
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
         public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
         public GUIContent(string text, Texture image) { this.text = text; this.image = image; }

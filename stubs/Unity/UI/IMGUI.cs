@@ -60,7 +60,6 @@ namespace UnityEngine
     public static class DrawnControls
     {
         internal static readonly List<Drawn> s_frame = new List<Drawn>();
-        public static IReadOnlyList<Drawn> Frame => s_frame;
         public static Drawn Find(string text, string kind = null)
         {
             var list = s_frame.Where(d => kind == null || d.Kind == kind).ToList();

@@ -4,8 +4,8 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
+    public enum HorizontalWrapMode { Wrap = 0 }
+    public enum VerticalWrapMode { Truncate = 0 }
 
     [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : MonoBehaviour
@@ -20,7 +20,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple = 0, Sliced = 1 }
+        public enum Type { Sliced = 1 }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
