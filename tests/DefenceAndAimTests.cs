@@ -43,16 +43,7 @@ public sealed class DefenceAndAimTests
         return foe;
     }
 
-    private static void RunUntil(System.Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds && !done(); t += 1f / 30f) Engine.Frame();
-    }
 
-    private static void Clean(params Component[] all)
-    {
-        foreach (Component c in all) if (c) ZNetScene.instance.Destroy(c.gameObject);
-        Engine.Frame();
-    }
 
     // The creature roars and its first blow lands on the leader (a stone thrown from afar): the followers take it on.
     private static void Provoke(Humanoid foe, Player p)
@@ -70,14 +61,14 @@ public sealed class DefenceAndAimTests
     // The creature swings its club at the companion once; what the companion did and the health it lost.
     private static (bool braced, bool rolled, float lost) Swing(Humanoid foe, Companion c)
     {
-        RunUntil(() => !c.InAttack(), 3f);
+        Vikings.RunUntil(() => !c.InAttack(), 3f);
         foe.transform.position = c.transform.position + new Vector3(1.6f, 0f, 0f);
         foe.transform.rotation = Quaternion.LookRotation(Vector3.left);
         foe.SetLookDir(Vector3.left);
         float health = c.GetHealth();
         Assert.True(foe.StartAttack(c, false));
         bool braced = false, rolled = false;
-        RunUntil(() => { braced |= c.IsBlocking(); rolled |= c.IsDodgeInvincible(); return !foe.InAttack(); }, 2f);
+        Vikings.RunUntil(() => { braced |= c.IsBlocking(); rolled |= c.IsDodgeInvincible(); return !foe.InAttack(); }, 2f);
         return (braced, rolled, health - c.GetHealth());
     }
 
@@ -116,7 +107,7 @@ public sealed class DefenceAndAimTests
         Assert.Equal(0.3f, timing.y, 0.05f);
         Assert.True(c.KnownDefence(DefenceLessons.Topic(swing, DefenceLessons.Band(20f, shield, 0f))).y > 0f);
         Assert.True(c.KnownDefence(DefenceLessons.Topic(swing, DefenceLessons.Band(20f, c.GuardStrength, 0f))).z > 0f);
-        Clean(c, foe);
+        Vikings.Clean(c, foe);
     }
 
     // An arrow loosed by the given owner from above its head at a point, aimed over it by its fall.
@@ -149,7 +140,7 @@ public sealed class DefenceAndAimTests
         float health = c.GetHealth();
         bool stepped = false;
         Loose(foe, c.GetCenterPoint());
-        RunUntil(() => { stepped |= c.Brain.MissileAction == MissileResponse.Step; return false; }, 1.2f);
+        Vikings.RunUntil(() => { stepped |= c.Brain.MissileAction == MissileResponse.Step; return false; }, 1.2f);
         Assert.True(stepped);
         Assert.InRange(Utils.DistanceXZ(stand, c.transform.position), 0.6f, 4.5f);
         Assert.Equal(health, c.GetHealth());
@@ -160,7 +151,7 @@ public sealed class DefenceAndAimTests
         Assert.Equal(1f, lesson.x);
         Assert.True(lesson.y > 0f);
         Assert.Equal(1, c.Data.GetInt(ProjectileLesson.Practice));
-        Clean(c, foe);
+        Vikings.Clean(c, foe);
     }
 
     [Fact]
@@ -187,15 +178,15 @@ public sealed class DefenceAndAimTests
                     health = foe.GetHealth();
                     return !wait && quiver - c.GetInventory().CountItems("$item_arrowwood") >= 2;
                 }
-                RunUntil(() => Count(false), 12f);
-                RunUntil(() => Count(true), 1f);
+                Vikings.RunUntil(() => Count(false), 12f);
+                Vikings.RunUntil(() => Count(true), 1f);
                 int shots = quiver - c.GetInventory().CountItems("$item_arrowwood");
                 Assert.Equal(2, shots);
                 Assert.Equal(accuracy == 0f ? 0 : shots, hits);
             }
         }
         finally { Plugin.GroundAccuracy.Value = saved; Engine.Frame(); }
-        Clean(c, foe);
+        Vikings.Clean(c, foe);
     }
 
     private static List<string> Heard(Companion c, int from) => AudioSource.Played.Skip(from)
@@ -219,13 +210,13 @@ public sealed class DefenceAndAimTests
             Provoke(foe, p);
             // The fight's opening against a two-star foe: a rallying cry, and the axe raised to the shoulder.
             BattleSalute salute = null;
-            RunUntil(() => (salute = c.GetComponent<BattleSalute>()) != null, 6f);
+            Vikings.RunUntil(() => (salute = c.GetComponent<BattleSalute>()) != null, 6f);
             Assert.NotNull(salute);
             Assert.True(salute.enabled);
             Assert.NotEqual(0L, c.Data.GetLong("zvc_warSaid".GetStableHashCode()));
             Assert.Contains(Heard(c, from), clip => clip.Split('_')[1] is "Rally" or "Engage");
             Transform arm = c.GetComponentInChildren<Animator>().GetBoneTransform(HumanBodyBones.RightUpperArm);
-            RunUntil(() => Quaternion.Angle(arm.localRotation, Quaternion.identity) > 10f, 0.5f);
+            Vikings.RunUntil(() => Quaternion.Angle(arm.localRotation, Quaternion.identity) > 10f, 0.5f);
             Assert.True(Quaternion.Angle(arm.localRotation, Quaternion.identity) > 10f);
 
             // A foe closing on the leader's back is called out to him from behind (take 0).
@@ -233,11 +224,11 @@ public sealed class DefenceAndAimTests
             from = AudioSource.Played.Count;
             Humanoid behind = Foe("Greydwarf", p.transform.position + new Vector3(0f, 0f, -3f), p.transform.position);
             ((MonsterAI)behind.GetBaseAI()).SetTarget(p);
-            RunUntil(() => Heard(c, from).Count > 0, 6f);
+            Vikings.RunUntil(() => Heard(c, from).Count > 0, 6f);
             Assert.Equal("AllyThreat_0", string.Join("_", Heard(c, from).Single().Split('_').Skip(1)));
-            Clean(foe, behind);
+            Vikings.Clean(foe, behind);
         }
         finally { Plugin.BattleCryChance.Value = saved; Engine.Frame(); }
-        Clean(c);
+        Vikings.Clean(c);
     }
 }

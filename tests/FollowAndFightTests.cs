@@ -26,16 +26,7 @@ public sealed class FollowAndFightTests
     private static Humanoid Foe(string prefab, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at,
         Quaternion.LookRotation(Vector3.ProjectOnPlane(World.Player.transform.position - at, Vector3.up))).GetComponent<Humanoid>();
 
-    private static void RunUntil(System.Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds && !done(); t += 0.1f) Engine.Run(0.1f);
-    }
 
-    private static void Clean(params Component[] all)
-    {
-        foreach (Component c in all) if (c) ZNetScene.instance.Destroy(c.gameObject);
-        Engine.Frame();
-    }
 
     [Fact]
     public void FollowerWalksBehindTheLeaderSneaksWithHimAndAnswersARecall()
@@ -62,15 +53,15 @@ public sealed class FollowAndFightTests
 
         // A double tap of Use (the default recall binding) drops its fight and brings it back.
         Humanoid foe = Foe("Greydwarf", p.transform.position + new Vector3(9f, 0f, 0f));
-        RunUntil(() => c.Brain.GetTargetCreature() == foe, 5f);
+        Vikings.RunUntil(() => c.Brain.GetTargetCreature() == foe, 5f);
         Assert.Equal(foe, c.Brain.GetTargetCreature());
         Input.Tap(KeyCode.E); Engine.Frame(); Engine.Frame();
         Input.Tap(KeyCode.E); Engine.Frame(); Engine.Frame();
         Assert.True(c.Brain.CalledBack);
         Assert.Null(c.Brain.GetTargetCreature());
-        RunUntil(() => Utils.DistanceXZ(c.transform.position, p.transform.position) < 4f, 5f);
+        Vikings.RunUntil(() => Utils.DistanceXZ(c.transform.position, p.transform.position) < 4f, 5f);
         Assert.True(Utils.DistanceXZ(c.transform.position, p.transform.position) < 4f);
-        Clean(c, foe);
+        Vikings.Clean(c, foe);
     }
 
     [Fact]
@@ -87,11 +78,11 @@ public sealed class FollowAndFightTests
         blow.m_damage.m_blunt = 1f;
         blow.SetAttacker(foe);
         p.Damage(blow);
-        RunUntil(() => c.Brain.GetTargetCreature() == foe, 3f);
+        Vikings.RunUntil(() => c.Brain.GetTargetCreature() == foe, 3f);
         Assert.Equal(foe, c.Brain.GetTargetCreature());
         // It shoots while the foe is beyond the ranged distance and draws its axe within the melee one.
         bool bowAfar = false, axeClose = false;
-        RunUntil(() =>
+        Vikings.RunUntil(() =>
         {
             float gap = Utils.DistanceXZ(c.transform.position, foe.transform.position);
             string held = c.GetCurrentWeapon()?.m_shared.m_name;
@@ -105,10 +96,10 @@ public sealed class FollowAndFightTests
         Assert.True(axeClose);
         // Its axe hits are recorded as weapon experience on the foe's species.
         int species = "Greydwarf".GetStableHashCode();
-        RunUntil(() => c.Data.GetVec3(Experience.Key(species, Skills.SkillType.Axes), Vector3.zero).x >= 1f, 10f);
+        Vikings.RunUntil(() => c.Data.GetVec3(Experience.Key(species, Skills.SkillType.Axes), Vector3.zero).x >= 1f, 10f);
         Assert.True(c.Data.GetVec3(Experience.Key(species, Skills.SkillType.Axes), Vector3.zero).x >= 1f);
         Assert.True(foe.GetHealth() < 400f);
-        Clean(c, foe);
+        Vikings.Clean(c, foe);
     }
 
     [Fact]
@@ -121,11 +112,11 @@ public sealed class FollowAndFightTests
         foe.SetMaxHealth(5000f); foe.SetHealth(5000f);
         Strike(c, foe, "Club", 3);
         Strike(c, foe, "SwordBlackmetal", 1);
-        RunUntil(() => c.Brain.GetTargetCreature() == foe && c.GetCurrentWeapon()?.m_shared.m_name == "$item_club", 3f);
+        Vikings.RunUntil(() => c.Brain.GetTargetCreature() == foe && c.GetCurrentWeapon()?.m_shared.m_name == "$item_club", 3f);
         Assert.Equal(foe, c.Brain.GetTargetCreature());
         Engine.Run(1f);
         Assert.Equal("$item_club", c.GetCurrentWeapon().m_shared.m_name);
-        Clean(c, foe);
+        Vikings.Clean(c, foe);
     }
 
     [Fact]
@@ -140,7 +131,7 @@ public sealed class FollowAndFightTests
         float health = c.GetHealth();
         Vector3 stance = p.transform.position;
         Input.ClickMouse(0);
-        RunUntil(() => c.HoldingPatronKick, 1.5f);
+        Vikings.RunUntil(() => c.HoldingPatronKick, 1.5f);
         Assert.True(c.HoldingPatronKick);
         Assert.True(c.GetHealth() < health);
         Engine.Run(1.5f);
@@ -166,7 +157,7 @@ public sealed class FollowAndFightTests
         Engine.Run(3f);
         Assert.NotEqual<Character>(wolf, c.Brain.GetTargetCreature());
         Assert.Equal(wolf.GetMaxHealth(), wolf.GetHealth());
-        Clean(c, wolf);
+        Vikings.Clean(c, wolf);
     }
 
     [Fact]
@@ -181,17 +172,17 @@ public sealed class FollowAndFightTests
 
         // Put beyond the radius, it walks back inside it.
         c.transform.position = post + new Vector3(WorldRules.Radius + 4f, 0f, 0f);
-        RunUntil(() => Utils.DistanceXZ(c.transform.position, post) < WorldRules.Radius - 1f, 6f);
+        Vikings.RunUntil(() => Utils.DistanceXZ(c.transform.position, post) < WorldRules.Radius - 1f, 6f);
         Engine.Run(2f);
         Assert.True(Utils.DistanceXZ(c.transform.position, post) < WorldRules.Radius);
         c.transform.position = post;
 
         // Idle at its post, it takes a camp chair standing inside the guard area.
         GameObject chair = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chair"), post + new Vector3(-4f, 0f, 2f), Quaternion.identity);
-        RunUntil(() => c.Pose == RestPose.CampChair, 30f);
+        Vikings.RunUntil(() => c.Pose == RestPose.CampChair, 30f);
         Assert.Equal(RestPose.CampChair, c.Pose);
         Assert.True(Utils.DistanceXZ(c.transform.position, chair.transform.position) < 1.5f);
-        Clean(c, chair.transform);
+        Vikings.Clean(c, chair.transform);
     }
 
     [Fact]
@@ -204,7 +195,7 @@ public sealed class FollowAndFightTests
         Humanoid foe = Foe("Greydwarf", c.transform.position + new Vector3(4f, 0f, 0f));
         foe.GetBaseAI().enabled = false;
         foe.SetMaxHealth(5000f); foe.SetHealth(5000f);
-        RunUntil(() => c.Brain.GetTargetCreature() == foe, 3f);
+        Vikings.RunUntil(() => c.Brain.GetTargetCreature() == foe, 3f);
         Assert.Equal(foe, c.Brain.GetTargetCreature());
         float max = c.GetMaxHealth();
         c.SetHealth(max * 0.3f); Engine.Run(0.5f);
@@ -215,7 +206,7 @@ public sealed class FollowAndFightTests
         Assert.True(c.Data.GetBool("zsf_retreat", false));
         c.SetHealth(max * (WorldRules.Recover + 0.02f)); Engine.Run(0.5f);
         Assert.False(c.Data.GetBool("zsf_retreat", false));
-        Clean(c, foe);
+        Vikings.Clean(c, foe);
     }
 
     // Hits as the game lands them: the companion's weapon damage through Character.Damage.

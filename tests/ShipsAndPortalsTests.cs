@@ -45,13 +45,6 @@ public sealed class ShipsAndPortalsTests
 
     static bool Near(Vector3 a, Vector3 b, float d) => (a - b).sqrMagnitude < d * d;
 
-    // Runs frames until the condition holds (or the time is up); the world may hold other tests' followers too.
-    static bool RunUntil(Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds && !done(); t += Time.deltaTime) Engine.Frame();
-        return done();
-    }
-
     static int LandedNear(Vector3 p) => Companion.All.Count(c => c && c.Following && c.LeaderId == World.Player.GetPlayerID() && Utils.DistanceXZ(c.transform.position, p) < 5f);
     static string LastMessage => MessageHud.instance.m_messages.LastOrDefault().text ?? "";
 
@@ -158,13 +151,13 @@ public sealed class ShipsAndPortalsTests
         {
             entrance.Teleport(World.Player);
             Assert.True(World.Player.IsTeleporting());
-            Assert.True(RunUntil(() => !World.Player.IsTeleporting(), 5f));
+            Assert.True(Vikings.RunUntil(() => !World.Player.IsTeleporting(), 5f));
             Vector3 arrival = World.Player.transform.position;
             Assert.True(Utils.DistanceXZ(arrival, exit.transform.position) < 3f);
             // Followers land one at a time, every 0.4 s.
-            Assert.True(RunUntil(() => LandedNear(arrival) > 0, 2f));
+            Assert.True(Vikings.RunUntil(() => LandedNear(arrival) > 0, 2f));
             Assert.Equal(1, LandedNear(arrival));
-            Assert.True(RunUntil(() => party.All(c => Utils.DistanceXZ(c.transform.position, arrival) < 5f), 10f));
+            Assert.True(Vikings.RunUntil(() => party.All(c => Utils.DistanceXZ(c.transform.position, arrival) < 5f), 10f));
             foreach (Companion c in party)
             {
                 Assert.True(Utils.DistanceXZ(c.transform.position, arrival) < 5f);
@@ -196,7 +189,7 @@ public sealed class ShipsAndPortalsTests
             Plugin.FreePortalCargo.Value = true;
             Engine.Run(0.1f);
             entrance.Teleport(World.Player);
-            Assert.True(RunUntil(() => party.All(c => Utils.DistanceXZ(c.transform.position, exit.transform.position) < 7f), 12f));
+            Assert.True(Vikings.RunUntil(() => party.All(c => Utils.DistanceXZ(c.transform.position, exit.transform.position) < 7f), 12f));
             Assert.True(party[1].GetInventory().ContainsItem(egg));
             Plugin.FreePortalCargo.Value = false;
 
@@ -206,7 +199,7 @@ public sealed class ShipsAndPortalsTests
             foreach (Companion c in party) { c.transform.position = start + Vector3.back * 2f; c.GetComponent<Rigidbody>().position = c.transform.position; }
             Engine.Run(0.2f);
             entrance.Teleport(World.Player);
-            Assert.True(RunUntil(() => !World.Player.IsTeleporting(), 5f));
+            Assert.True(Vikings.RunUntil(() => !World.Player.IsTeleporting(), 5f));
             Engine.Run(1f);
             Assert.True(Utils.DistanceXZ(World.Player.transform.position, exit.transform.position) < 3f);
             Assert.All(party, c => Assert.True(Utils.DistanceXZ(c.transform.position, start) < 10f));

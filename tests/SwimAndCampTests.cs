@@ -36,18 +36,7 @@ public sealed class SwimAndCampTests
         return go;
     }
 
-    private static bool RunUntil(System.Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds && !done(); t += 0.1f) Engine.Run(0.1f);
-        return done();
-    }
 
-    // Removes the objects with their ZDOs, so the world does not bring them back.
-    private static void Clean(params Object[] all)
-    {
-        foreach (Object o in all) if (o) ZNetScene.instance.Destroy(o is Component c ? c.gameObject : (GameObject)o);
-        Engine.Frame();
-    }
 
     private static ItemDrop.ItemData Item(string name, int stack)
     {
@@ -82,7 +71,7 @@ public sealed class SwimAndCampTests
         Companion c = Hire(new Vector3(448f, 32f, 726f));
         c.transform.position = p.transform.position + new Vector3(0f, 0f, -3f);
         Input.Press(KeyCode.W);
-        RunUntil(() => p.transform.position.z > 756f, 20f);
+        Vikings.RunUntil(() => p.transform.position.z > 756f, 20f);
         Input.Release(KeyCode.W);
         Engine.Run(4f);
         Assert.True(p.IsSwimming());
@@ -93,12 +82,12 @@ public sealed class SwimAndCampTests
 
         // On the far shore it climbs out after him.
         Input.Press(KeyCode.W);
-        RunUntil(() => p.transform.position.z > 812f, 40f);
+        Vikings.RunUntil(() => p.transform.position.z > 812f, 40f);
         Input.Release(KeyCode.W);
-        Assert.True(RunUntil(() => c.transform.position.z > 802f && c.IsOnGround(), 15f));
+        Assert.True(Vikings.RunUntil(() => c.transform.position.z > 802f && c.IsOnGround(), 15f));
         Assert.False(c.IsSwimming());
         Assert.InRange(Utils.DistanceXZ(c.transform.position, p.transform.position), 1f, 8f);
-        Clean(c);
+        Vikings.Clean(c);
     }
 
     [Fact]
@@ -125,17 +114,17 @@ public sealed class SwimAndCampTests
         // It walks to the chest and takes food and arrows for its bow, not the hide.
         GameObject chair = Build("piece_chair", post + new Vector3(0f, 0f, 3f));
         GameObject fire = Build("fire_pit", post + new Vector3(0f, 0f, 5.5f));
-        Assert.True(RunUntil(() => box.NrOfItems() == 1, 20f));
+        Assert.True(Vikings.RunUntil(() => box.NrOfItems() == 1, 20f));
         Assert.Equal(10, c.GetInventory().CountItems("$item_cookedmeat"));
         Assert.Equal(90, c.GetInventory().CountItems("$item_arrowwood"));
         Assert.Equal(5, box.CountItems("$item_deerhide"));
 
         // Then it takes the chair facing the fire and starts a camp song for the player close by.
-        Assert.True(RunUntil(() => c.Pose == RestPose.CampChair && c.Singing, 20f));
+        Assert.True(Vikings.RunUntil(() => c.Pose == RestPose.CampChair && c.Singing, 20f));
         Assert.True(Utils.DistanceXZ(c.transform.position, chair.transform.position) < 1f);
         Assert.True(c.Data.GetLong("zvc_campSingingUntil", 0L) > ZNet.instance.GetTime().Ticks);
         supplies.Value = false;
-        Clean(c, bench, chest, chair, fire);
+        Vikings.Clean(c, bench, chest, chair, fire);
     }
 
     [Fact]
@@ -157,14 +146,14 @@ public sealed class SwimAndCampTests
 
         // By day it rests in the chair; the bed is for the night.
         GameObject chair = Build("piece_chair", post + new Vector3(2f, 0f, 3f));
-        Assert.True(RunUntil(() => c.Pose == RestPose.CampChair, 20f));
+        Assert.True(Vikings.RunUntil(() => c.Pose == RestPose.CampChair, 20f));
         SetNight();
-        Assert.True(RunUntil(() => c.Pose == RestPose.CampBed, 30f));
+        Assert.True(Vikings.RunUntil(() => c.Pose == RestPose.CampBed, 30f));
         Assert.True(Vector3.Distance(c.transform.position, bed.GetSpawnPoint()) < 1.5f);
         EnvMan.instance.SkipToMorning();
-        Assert.True(RunUntil(() => c.Pose != RestPose.CampBed, 5f));
+        Assert.True(Vikings.RunUntil(() => c.Pose != RestPose.CampBed, 5f));
         Plugin.BedRespawn.Value = false;
-        Clean(c, bench, bed, chair);
+        Vikings.Clean(c, bench, bed, chair);
     }
 
     [Fact]
@@ -193,11 +182,11 @@ public sealed class SwimAndCampTests
         World.Player.transform.position = c.transform.position + new Vector3(2f, 0f, 2f);
         Engine.Run(0.2f);
         World.Player.Emote("dance");
-        Assert.True(RunUntil(() => c.Dancing, 5f));
+        Assert.True(Vikings.RunUntil(() => c.Dancing, 5f));
         // It stops when the player walks off.
         Input.Tap(KeyCode.W);
-        Assert.True(RunUntil(() => !c.Dancing, 3f));
+        Assert.True(Vikings.RunUntil(() => !c.Dancing, 3f));
         Plugin.CampRestMinimum.Value = rest;
-        Clean(c);
+        Vikings.Clean(c);
     }
 }
