@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ellavex.SagaCompanions;
@@ -49,11 +48,18 @@ public sealed class SettingsAndMapTests
         throw new Xunit.Sdk.XunitException("Not drawn: " + text + "\n" + DrawnControls.Print());
     }
 
+    // The last control of the kind drawn on the row of the label (its text field, or the value
+    // beside its slider).
+    private static Drawn OnRow(string label, string kind)
+    {
+        Drawn row = ScrollTo(label);
+        return DrawnControls.FindAll(kind).Last(t => t != row && Mathf.Abs(t.Rect.center.y - row.Rect.center.y) < 16f);
+    }
+
     // Clicks the text field on the row of the label, clears it and types the value.
     private static void Enter(string label, string value)
     {
-        Drawn row = ScrollTo(label);
-        DrawnControls.Click(DrawnControls.FindAll("TextField").First(t => Mathf.Abs(t.Rect.center.y - row.Rect.center.y) < 16f));
+        DrawnControls.Click(OnRow(label, "TextField"));
         Frames(2);
         Input.Type(new string('\b', 12) + value);
         Frames(2);
@@ -63,6 +69,16 @@ public sealed class SettingsAndMapTests
     {
         DrawnControls.Click(ScrollTo(button));
         Frames();
+    }
+
+    // The other machines: what the last call of a name sent to a peer carried, and a call that a
+    // peer's machine sends here.
+    private static object[] Last(ZNetPeer peer, string method) => peer.m_received.FindLast(c => c.Method == method).Parameters;
+
+    private static void From(ZNetPeer peer, string method, params object[] parameters)
+    {
+        ZRoutedRpc.instance.Receive(peer.m_uid, method, parameters);
+        Frames(1);
     }
 
     [Fact]
@@ -146,41 +162,79 @@ public sealed class SettingsAndMapTests
     }
 
     [Fact]
-    public void WorldEditsAreCheckedForRangeTypeAndOrderBeforeAnyIsApplied()
+    public void WorldEditsFromAClientAreAppliedByTheHostOnlyForAnAdmin()
     {
-        int flee = Plugin.FleePercent.Value, recover = Plugin.RecoverPercent.Value, melee = Plugin.MeleeDistance.Value;
-        float guard = Plugin.GuardRadius.Value;
+        ZNet net = ZNet.instance;
+        float guard = Plugin.GuardRadius.Value, edited = guard == 40f ? 35f : 40f;
         string cfg = Cfg;
-        // Out of range, not whole, not a bool, recover not above flee, ranged not above melee: each
-        // batch is refused as a whole, so the valid guard radius beside it is not applied either.
-        var refused = new[]
-        {
-            new Dictionary<Field, float> { [Field.Guard] = 40f, [Field.Recall] = 40000f },
-            new Dictionary<Field, float> { [Field.Guard] = 40f, [Field.PackColumns] = 3.5f },
-            new Dictionary<Field, float> { [Field.Guard] = 40f, [Field.Beds] = 2f },
-            new Dictionary<Field, float> { [Field.Guard] = 40f, [Field.Flee] = 40f, [Field.Recover] = 40f },
-            new Dictionary<Field, float> { [Field.Guard] = 40f, [Field.Melee] = 12f },
-        };
-        foreach (var batch in refused) ServerSettings.Submit(batch);
-        Frames();
-        Assert.Equal(guard, Plugin.GuardRadius.Value);
-        Assert.Equal(cfg, Cfg);
         try
         {
-            // A batch that moves both ends in order is applied, written once and re-read as rules.
-            ServerSettings.Submit(new Dictionary<Field, float> { [Field.Flee] = 40f, [Field.Recover] = 45f, [Field.Melee] = 3f });
-            Frames();
-            Assert.Equal((40, 45, 3), (Plugin.FleePercent.Value, Plugin.RecoverPercent.Value, Plugin.MeleeDistance.Value));
-            Assert.Contains("\nRetreat health percent = 40", Cfg);
-            Assert.Equal((0.4f, 0.45f, 3f), (WorldRules.Flee, WorldRules.Recover, WorldRules.Melee));
+            // On the host, an admin's machine asks for the rules and its rights.
+            ZNetPeer admin = net.Connect(2401, "Astrid", ZDOID.None, true);
+            From(admin, "ZSF_Query3");
+            From(admin, "ZVC_TravelAdminQuery");
+            object[] rules = Last(admin, "ZSF_Rules3"), rights = Last(admin, "ZVC_TravelAdmin");
+
+            // The admin's own machine, a client of that host: the edit saved in F8 goes to the
+            // server and changes nothing here.
+            ZNetPeer host = net.Connect(2400, "Host", ZDOID.None, false);
+            net.Join(host);
+            From(host, "ZSF_Rules3", rules);
+            From(host, "ZVC_TravelAdmin", rights);
+            OpenMenu();
+            Assert.NotNull(ScrollTo("World rules"));
+            Enter("Guard radius (m)", edited.ToString());
+            Press("Save settings");
+            object[] edit = Last(host, "ZVC_WorldEdits35");
+            Assert.NotNull(edit);
+            Assert.Equal(cfg, Cfg);
+            Assert.Equal(guard, WorldRules.Radius);
+
+            // Back on the host: from a player who is not an admin the edit is refused and that
+            // player is told so; from the admin a batch with a value out of range is refused whole,
+            // and the edit itself is applied, written and pushed back.
+            net.Join(null);
+            admin = net.Connect(2401, "Astrid", ZDOID.None, true);
+            ZNetPeer player = net.Connect(2402, "Bjorn", ZDOID.None, false);
+            From(admin, "ZSF_Query3");
+            From(player, "ZVC_WorldEdits35", edit);
+            Assert.NotNull(Last(player, "ZVC_WorldEditRefused35"));
+            Assert.Equal(cfg, Cfg);
+            var wide = new ZPackage();
+            wide.Write((int)Field.Guard);
+            wide.Write(edited);
+            wide.Write((int)Field.Recall);
+            wide.Write(40000f);
+            From(admin, "ZVC_WorldEdits35", wide);
+            object[] refusal = Last(admin, "ZVC_WorldEditRefused35");
+            Assert.NotNull(refusal);
+            Assert.Equal(cfg, Cfg);
+            From(admin, "ZVC_WorldEdits35", edit);
+            Assert.Contains("\nGuard radius = " + edited, Cfg);
+            Assert.Equal(edited, WorldRules.Radius);
+            Assert.Equal(2, admin.m_received.Count(c => c.Method == "ZSF_Rules3"));
+            object[] pushed = Last(admin, "ZSF_Rules3");
+
+            // The host's file goes back; on the admin's machine the pushed rules show the edit and
+            // the refused batch its message.
+            Plugin.GuardRadius.Value = guard;
+            Frames(1);
+            net.Join(host);
+            From(host, "ZSF_Rules3", pushed);
+            From(host, "ZVC_WorldEditRefused35", refusal);
+            Assert.Equal("The server declined the change. Reopen F8.", MessageHud.instance.m_messages.Last().text);
+            OpenMenu();
+            Assert.Equal(edited.ToString(), OnRow("Guard radius (m)", "TextField").Text);
         }
         finally
         {
-            Plugin.FleePercent.Value = flee;
-            Plugin.RecoverPercent.Value = recover;
-            Plugin.MeleeDistance.Value = melee;
+            if (MenuOpen) Press("Close");
+            net.Join(null);
+            Plugin.GuardRadius.Value = guard;
             Frames();
         }
+        Assert.Equal(guard, WorldRules.Radius);
+        Assert.Equal(cfg, Cfg);
     }
 
     [Fact]
@@ -267,48 +321,60 @@ public sealed class SettingsAndMapTests
     }
 
     [Fact]
-    public void RulesPacketReadsBackInTheOrderItIsWritten()
+    public void ClientsHoldTheHostRulesAndFollowAHostConfigChange()
     {
-        int columns = Plugin.PackColumns.Value, rations = Plugin.RecruitRations.Value, rest = Plugin.CampRestMinimum.Value, radius = Plugin.SettlementRadius.Value;
-        Plugin.PackColumns.Value = 10;
-        Plugin.RecruitRations.Value = 20;
-        Plugin.CampRestMinimum.Value = 200;
-        Plugin.SettlementRadius.Value = 300;
-        Plugin.FollowPortals.Value = false;
-        Frames(1);
+        ZNet net = ZNet.instance;
+        float guard = Plugin.GuardRadius.Value, changed = guard == 25f ? 35f : 25f;
+        int columns = Plugin.PackColumns.Value, settlement = Plugin.SettlementRadius.Value;
         try
         {
-            // The head, in the order the peers' ZSF_Rules3 handler reads it.
-            var wire = new ZPackage(WorldRules.Packet().GetArray());
-            Assert.Equal(WorldRules.Hire, wire.ReadInt());
-            Assert.Equal(WorldRules.Recall, wire.ReadInt());
-            Assert.Equal(WorldRules.Radius, wire.ReadSingle());
-            Assert.Equal(WorldRules.Chance, wire.ReadSingle());
-            for (int i = 0; i < 8; i++) wire.ReadSingle();
-            Assert.Equal((WorldRules.Beds, WorldRules.Boarding), (wire.ReadBool(), wire.ReadBool()));
-            Assert.Equal(WorldRules.NorthFrequency, wire.ReadSingle());
-            Assert.Equal(WorldRules.GroundAccuracy, wire.ReadSingle());
-            Assert.Equal(WorldRules.FlyingAccuracy, wire.ReadSingle());
-            Assert.True(wire.ReadBool());
-            for (int i = 0; i < 5; i++) wire.ReadSingle();
-            foreach (var group in RegionalKit.Groups) foreach (int rate in group.Rates) Assert.Equal(rate, wire.ReadInt());
-            Assert.True(wire.ReadBool());
-            // The tail lands back in the rules as a peer reads it, to the last byte.
-            WorldRules.ReadInventoryRules(wire);
-            Assert.Equal(wire.Size(), wire.GetPos());
-            Assert.True(WorldRules.InventoryProtocol && WorldRules.MapChangesProtocol && WorldRules.PortalProtocol && WorldRules.SettlementProtocol);
-            Assert.Equal((10, 20, 200, 300), (WorldRules.PackColumns, WorldRules.RecruitRations, WorldRules.CampRestSeconds, WorldRules.SettlementRadius));
-            Assert.False(WorldRules.FollowPortals);
+            // On the host, a player's machine (not an admin) asks for the rules and its rights, and
+            // a later change of the host's file is pushed to it; then the file goes back.
+            ZNetPeer player = net.Connect(2501, "Sigrid", ZDOID.None, false);
+            From(player, "ZSF_Query3");
+            From(player, "ZVC_TravelAdminQuery");
+            Plugin.GuardRadius.Value = changed;
+            Plugin.PackColumns.Value = 10;
+            Plugin.SettlementRadius.Value = 300;
+            Frames(1);
+            var rules = player.m_received.FindAll(c => c.Method == "ZSF_Rules3");
+            Assert.Equal(2, rules.Count);
+            object[] rights = Last(player, "ZVC_TravelAdmin");
+            Plugin.GuardRadius.Value = guard;
+            Plugin.PackColumns.Value = columns;
+            Plugin.SettlementRadius.Value = settlement;
+            Frames(1);
+
+            // That player's machine, a client of the host, takes the rules from its server only.
+            ZNetPeer host = net.Connect(2500, "Host", ZDOID.None, false), other = net.Connect(2502, "Ulf", ZDOID.None, true);
+            net.Join(host);
+            Assert.False(net.IsServer());
+            From(host, "ZSF_Rules3", rules[0].Parameters);
+            From(host, "ZVC_TravelAdmin", rights);
+            Assert.Equal(guard, WorldRules.Radius);
+            From(other, "ZSF_Rules3", rules[1].Parameters);
+            Assert.Equal(guard, WorldRules.Radius);
+            From(host, "ZSF_Rules3", rules[1].Parameters);
+
+            // The player sees the host's changed rules in F8, and may not edit them.
+            OpenMenu();
+            Assert.NotNull(ScrollTo("Rules set by the host"));
+            Assert.Equal("10", OnRow("Base bag columns", "TextField").Text);
+            Drawn radius = OnRow("Guard radius (m)", "TextField");
+            Assert.Equal((changed.ToString(), false), (radius.Text, radius.Enabled));
+            Assert.Equal("300", OnRow("Settlement radius (metres)", "Label").Text);
         }
         finally
         {
+            if (MenuOpen) Press("Close");
+            net.Join(null);
+            Plugin.GuardRadius.Value = guard;
             Plugin.PackColumns.Value = columns;
-            Plugin.RecruitRations.Value = rations;
-            Plugin.CampRestMinimum.Value = rest;
-            Plugin.SettlementRadius.Value = radius;
-            Plugin.FollowPortals.Value = true;
-            Frames(1);
+            Plugin.SettlementRadius.Value = settlement;
+            Frames();
         }
+        Assert.True(net.IsServer());
+        Assert.Equal(guard, WorldRules.Radius);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
-// Plain stand-in for the game, written from this project's callers: one process is the server and the local client.
+// Plain stand-in for the game, written from this project's callers: one process is the server and the local client,
+// or the client of a peer; the other peers are machines the host connects, reads and speaks for.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,7 +17,16 @@ public class ZNetPeer
     public ISocket m_socket;
     public string m_playerName = "";
     public Vector3 m_refPos;
+    // The routed calls sent to this peer, in order: its machine is the host's to read.
+    public readonly List<(string Method, object[] Parameters)> m_received = new();
     public bool IsReady() => m_uid != 0 && m_socket != null;
+}
+
+class PeerSocket : ISocket
+{
+    readonly string m_hostName;
+    public PeerSocket(string hostName) => m_hostName = hostName;
+    public string GetHostName() => m_hostName;
 }
 
 public class World
@@ -47,6 +57,7 @@ public class ZNet : MonoBehaviour
     readonly List<ZNetPeer> m_peers = new();
     World m_world;
     double m_netTime = 2040.0;
+    bool m_client;
 
     void Awake()
     {
@@ -67,7 +78,7 @@ public class ZNet : MonoBehaviour
     internal void SetTimeSeconds(double time) => m_netTime = time;
     public static long GetUID() => s_uid;
     public static bool IsOpenServer() => m_openServer;
-    public bool IsServer() => true;
+    public bool IsServer() => !m_client;
     public bool IsDedicated() => false;
     public World GetWorld() => m_world;
     public long GetWorldUID() => m_world?.m_uid ?? 0L;
@@ -77,6 +88,26 @@ public class ZNet : MonoBehaviour
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => IsServer() ? null : m_peers.Find(p => p.m_uid != 0);
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
+
+    // Another machine joins: its uid, player name, character and whether the admin list holds it.
+    public ZNetPeer Connect(long uid, string playerName, ZDOID character, bool admin)
+    {
+        var peer = new ZNetPeer { m_uid = uid, m_playerName = playerName, m_characterID = character, m_socket = new PeerSocket(uid.ToString()) };
+        if (admin) m_adminList.Add(peer.m_socket.GetHostName());
+        m_peers.Add(peer);
+        return peer;
+    }
+
+    // The world starts again as the client of the given peer, or as its own server when it is null:
+    // the other peers are dropped and the scene starts anew, as on joining.
+    public void Join(ZNetPeer server)
+    {
+        foreach (ZNetPeer peer in m_peers) m_adminList.Remove(peer.m_socket.GetHostName());
+        m_peers.Clear();
+        m_client = server != null;
+        if (m_client) m_peers.Add(server);
+        ZNetScene.instance.Awake();
+    }
 
     public List<PlayerInfo> GetPlayerList()
     {
@@ -109,12 +140,16 @@ public class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, (s, a) => f(s, Arg<T>(a[0]), Arg<U>(a[1]), Arg<V>(a[2])));
     public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => Add(name, (s, a) => f(s, Arg<T>(a[0]), Arg<U>(a[1]), Arg<V>(a[2]), Arg<W>(a[3])));
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZNet.GetUID(), methodName, parameters);
+    // A call without a target goes to the server: this process when it hosts, else its server peer.
+    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZNet.instance && ZNet.instance.GetServerPeer() is ZNetPeer server ? server.m_uid : ZNet.GetUID(), methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
-        // Every peer of this process is the local one, so a call to it or to everybody runs here.
+        // A call reaches each other peer it is for, and runs here when it is for this peer or everybody.
+        if (ZNet.instance)
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+                if (targetPeerID == Everybody || targetPeerID == peer.m_uid) peer.m_received.Add((methodName, parameters));
         if (targetPeerID != Everybody && targetPeerID != ZNet.GetUID()) return;
         if (!targetZDO.IsNone())
         {
@@ -122,7 +157,13 @@ public class ZRoutedRpc
             ZNetView view = zdo == null || !ZNetScene.instance ? null : ZNetScene.instance.FindInstance(zdo);
             if (view) view.HandleRPC(ZNet.GetUID(), methodName, parameters);
         }
-        else if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) f(ZNet.GetUID(), parameters);
+        else Receive(ZNet.GetUID(), methodName, parameters);
+    }
+
+    // A call that the sender's machine routed here runs the handler registered under its name.
+    public void Receive(long sender, string methodName, params object[] parameters)
+    {
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) f(sender, parameters);
     }
 }
 
