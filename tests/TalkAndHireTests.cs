@@ -10,16 +10,17 @@ public sealed class TalkAndHireTests
 {
     private static readonly Vector3 Spot = new Vector3(-620f, 32f, 380f);
     // A Viking spawned through the settings-menu path 3 m ahead of the player, at this class's own
-    // spot, with the given offer (a coin contract by default) and birth biome.
-    private static Companion Wild(string offer = "coins", Heightmap.Biome origin = Heightmap.Biome.Meadows) => Viking(false, offer, origin);
+    // spot or the one given, with the given offer (a coin contract by default) and birth biome.
+    private static Companion Wild(string offer = "coins", Heightmap.Biome origin = Heightmap.Biome.Meadows, Vector3? at = null) => Viking(false, offer, origin, at);
 
-    private static Companion Viking(bool recruited, string offer = "coins", Heightmap.Biome origin = Heightmap.Biome.Meadows)
+    private static Companion Viking(bool recruited, string offer = "coins", Heightmap.Biome origin = Heightmap.Biome.Meadows, Vector3? at = null)
     {
         Player p = World.Player;
-        p.transform.position = Spot;
+        Vector3 spot = at ?? Spot;
+        p.transform.position = spot;
         p.transform.rotation = Quaternion.identity;
         p.SetLookDir(Vector3.forward);
-        foreach (Companion old in Companion.All.Where(o => o && Vector3.Distance(o.transform.position, Spot) < 150f).ToList())
+        foreach (Companion old in Companion.All.Where(o => o && Vector3.Distance(o.transform.position, spot) < 150f).ToList())
             ZNetScene.instance.Destroy(old.gameObject);
         Engine.Run(0.7f);
         Companion c = Vikings.Spawn(recruited);
@@ -303,60 +304,95 @@ public sealed class TalkAndHireTests
         ZNetScene.instance.Destroy(station);
     }
 
+    // Waits by a cave of the started world until the plug-in has marked its guardian, which it returns.
+    private static Character Guardian(string cave, string creature, Vector3 wait)
+    {
+        Assert.True(ZoneSystem.instance.GetLocationIcon(cave, out Vector3 site));
+        World.Player.transform.position = site + wait;
+        Character guard = null;
+        Vikings.RunUntil(() => (guard = Character.GetAllCharacters().FirstOrDefault(g => g && !g.IsDead() && g.name.StartsWith(creature)
+            && g.GetComponent<ZNetView>().GetZDO().GetString(QuestGuardian.Identity) != "")) != null, 12f);
+        Assert.NotNull(guard);
+        return guard;
+    }
+
+    private static int Weapons(Companion c) => c.BoundKit.GetAllItems().Count(i => i.IsWeapon());
+
     [Fact]
     public void TheGuardianQuestRunsFromAcceptingToTheSealedPackHandedOver()
     {
         ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
-        Companion c = Wild("search", Heightmap.Biome.BlackForest);
-        // A troll that guards a cave 120 m away (as QuestGuardian marks one next to a troll cave).
-        Vector3 cave = Spot + new Vector3(120f, 0f, 0f);
-        Character troll = Object.Instantiate(ZNetScene.instance.GetPrefab("Troll"), cave, Quaternion.identity).GetComponent<Character>();
-        Assert.NotNull(troll.GetComponent<QuestGuardian>());
-        ZDO guard = troll.GetComponent<ZNetView>().GetZDO();
-        guard.Set(QuestGuardian.Identity, System.Guid.NewGuid().ToString("N"));
-        guard.Set(QuestGuardian.Landmark, cave);
-        guard.Set(QuestGuardian.Home, cave);
+        ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
+        Companion c = null;
         try
         {
+            // The troll living in the hall of the Black Forest cave, marked by the plug-in.
+            Character troll = Guardian("TrollCave", "Troll", new Vector3(-30f, 0f, -30f));
+            ZoneSystem.instance.GetLocationIcon("TrollCave", out Vector3 cave);
+            Assert.True(troll.transform.position.y > cave.y + 80f);
+            // The Viking checks the trail (every 8 s) and then offers the hunt.
+            c = Wild("search", Heightmap.Biome.BlackForest, cave + new Vector3(-30f, 0f, -30f));
+            Assert.True(Vikings.RunUntil(() => c.GuardianCommission, 10f));
             Talk(c);
-            Assert.True(c.GuardianCommission);
             Assert.True(Shown("Kill the troll guarding them"));
-            int weapons = c.BoundKit.GetAllItems().Count(i => i.IsWeapon());
+            int weapons = Weapons(c);
             Reply("Accept the quest");
             Assert.True(c.QuestAccepted(World.Player));
             Assert.True(weapons > 0);
-            Assert.Equal(0, c.BoundKit.GetAllItems().Count(i => i.IsWeapon()));
-            Assert.True(Shown("I cannot recover the pack"));
+            Assert.Equal(0, Weapons(c));
             Reply("Hand over the delivery");
             Assert.True(Shown("Bring me my sealed pack."));
             Engine.Run(3.5f);
             Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name == c.SavedName + " · Lost pack" && pin.m_pos == cave);
-            // The player kills the guardian: the sealed pack drops, and only the claimant may take it.
+            // Into the hall: the player stands on its floor and kills the troll. The sealed pack
+            // drops, and only the claimant may take it.
+            Player p = World.Player;
+            p.transform.position = troll.transform.position + Vector3.back * 4f;
             HitData hit = new HitData();
             hit.m_damage.m_blunt = 100000f;
-            hit.SetAttacker(World.Player);
+            hit.SetAttacker(p);
             troll.Damage(hit);
             Engine.Run(0.5f);
+            Assert.False(troll);
             ItemDrop pack = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.name.StartsWith(QuestParcel.Name));
             Assert.False(c.Pickup(pack.gameObject, false, false));
-            World.Player.transform.position = pack.transform.position + Vector3.back;
-            World.Player.SetLookDir(pack.transform.position - World.Player.GetEyePoint());
+            p.transform.position = pack.transform.position + Vector3.back;
+            Engine.Frame();
+            Assert.True(p.transform.position.y > cave.y + 80f);
+            p.SetLookDir(pack.transform.position - p.GetEyePoint());
             Engine.Frame();
             Input.Tap(KeyCode.E);
             Engine.Run(0.3f);
-            Assert.Equal(1, World.Player.GetInventory().GetAllItems().Count(i => i.m_dropPrefab && i.m_dropPrefab.name == QuestParcel.Name));
+            Assert.Equal(1, p.GetInventory().GetAllItems().Count(i => i.m_dropPrefab && i.m_dropPrefab.name == QuestParcel.Name));
             Talk(c);
             Reply("Hand over the delivery");
-            Assert.Equal(World.Player.GetPlayerID(), c.Patron);
-            Assert.Equal(weapons, c.BoundKit.GetAllItems().Count(i => i.IsWeapon()));
-            Assert.Equal(0, World.Player.GetInventory().GetAllItems().Count(i => i.m_dropPrefab && i.m_dropPrefab.name == QuestParcel.Name));
+            Assert.Equal(p.GetPlayerID(), c.Patron);
+            Assert.Equal(weapons, Weapons(c));
+            Assert.Equal(0, p.GetInventory().GetAllItems().Count(i => i.m_dropPrefab && i.m_dropPrefab.name == QuestParcel.Name));
             Engine.Run(3.5f);
             Assert.DoesNotContain(Minimap.instance.m_pins, pin => pin.m_name.EndsWith("Lost pack"));
+            Done(c);
+            // A golem quest by the mountain cave, given up: the weapons come back and a delivery is asked instead.
+            Guardian("MountainCave", "StoneGolem", new Vector3(-80f, 0f, 0f));
+            ZoneSystem.instance.GetLocationIcon("MountainCave", out cave);
+            c = Wild("search", Heightmap.Biome.Mountain, cave + new Vector3(-80f, 0f, 0f));
+            Assert.True(Vikings.RunUntil(() => c.GuardianCommission, 10f));
+            Talk(c);
+            Assert.True(Shown("Kill the golem guarding it"));
+            weapons = Weapons(c);
+            Reply("Accept the quest");
+            Assert.True(c.QuestAccepted(World.Player));
+            Assert.Equal(0, Weapons(c));
+            Reply("I cannot recover the pack");
+            Assert.Equal(weapons, Weapons(c));
+            Assert.False(c.GuardianCommission);
+            Assert.False(c.QuestAccepted(World.Player));
+            Assert.True(Shown("Bring me"));
         }
         finally
         {
             ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
-            if (troll) ZNetScene.instance.Destroy(troll.gameObject);
+            ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass");
         }
         Done(c);
     }

@@ -113,6 +113,8 @@ public class Character : MonoBehaviour, Hoverable
         if (m_jumpTimer > 0f) p.y += m_jumpForce * 0.5f * dt;
         else if (ZoneSystem.instance && ZoneSystem.instance.GetGroundHeight(p, out float ground))
         {
+            // It rests on the collider below its knees, a floor or the terrain, and never below the terrain.
+            if (ZoneSystem.instance.GetSolidHeight(p, out float floor, 1)) ground = Mathf.Max(ground, floor);
             // The water holds a swimmer up at its swim depth: its body does not keep falling.
             if (m_swimming) { p.y = Mathf.Max(ground, liquid - m_swimDepth); if (m_body) m_body.linearVelocity = Vector3.zero; }
             else p.y = Ship.Deck(p, ground);

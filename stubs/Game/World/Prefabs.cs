@@ -8,6 +8,12 @@ internal class TimedDestruction : MonoBehaviour
     void Start() => Destroy(gameObject, m_timeout);
 }
 
+// A creature that lives in a location: the zone system places it with the location, once.
+internal class CreatureSpawner : MonoBehaviour
+{
+    public GameObject m_creaturePrefab;
+}
+
 internal static class WorldPrefabs
 {
     internal static List<ZoneSystem.ZoneLocation> Locations { get; } = new();
@@ -115,6 +121,8 @@ internal static class WorldPrefabs
         Locations.Clear();
         AddLocation(root, StartTemple(root), 20f);
         AddLocation(root, House(root), 12f);
+        AddLocation(root, TrollCave(root), 12f);
+        AddLocation(root, MountainCave(root), 12f);
         return list;
     }
 
@@ -151,6 +159,34 @@ internal static class WorldPrefabs
         Child(go, "wood_wall_front", new Vector3(-1f, 1.6f, -4f), new Vector3(6f, 3f, 0.2f));
         Child(go, "wood_wall_front_end", new Vector3(3.6f, 1.6f, -4f), new Vector3(0.8f, 3f, 0.2f));
         Child(go, "wood_roof", new Vector3(0f, 3.2f, 0f), new Vector3(8.4f, 0.2f, 8.4f));
+        return go;
+    }
+
+    static void Lair(GameObject parent, string creature, Vector3 position) =>
+        Child(parent, "Spawner_" + creature, position).AddComponent<CreatureSpawner>().m_creaturePrefab = ActorPrefabs.Build().Find(p => p.name == creature);
+
+    static GameObject TrollCave(Transform root)
+    {
+        // The door's teleport leads to the hall kept far above (as the game keeps its dungeon interiors), and back.
+        GameObject go = Make(root, "TrollCave", false);
+        go.layer = LayerMask.NameToLayer("static_solid");
+        go.AddComponent<Location>();
+        Teleport door = Child(go, "entrance", new Vector3(0f, 0.5f, 0f)).AddComponent<Teleport>();
+        GameObject hall = Child(go, "Interior", new Vector3(0f, 5000f, 0f));
+        Child(hall, "cave_floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
+        Teleport exit = Child(hall, "exit", new Vector3(0f, 0.5f, -16f)).AddComponent<Teleport>();
+        door.m_targetPoint = exit;
+        exit.m_targetPoint = door;
+        Lair(hall, "Troll", Vector3.zero);
+        return go;
+    }
+
+    static GameObject MountainCave(Transform root)
+    {
+        GameObject go = Make(root, "MountainCave", false);
+        go.layer = LayerMask.NameToLayer("static_solid");
+        go.AddComponent<Location>();
+        Lair(go, "StoneGolem", new Vector3(12f, 0f, 0f));
         return go;
     }
 }

@@ -171,15 +171,21 @@ public class ZoneSystem : MonoBehaviour
         ZDO proxy = ZDOMan.instance.CreateNewZDO(site.m_position, m_locationProxyPrefab.name.GetStableHashCode());
         proxy.Persistent = true;
         proxy.Set(ZDOVars.s_location, site.m_location.Hash);
+        GameObject prefab = site.m_location.m_prefab.Asset;
+        foreach (CreatureSpawner spawner in prefab.GetComponentsInChildren<CreatureSpawner>(true))
+            ZDOMan.instance.CreateNewZDO(site.m_position + spawner.transform.position - prefab.transform.position, spawner.m_creaturePrefab.name.GetStableHashCode()).Persistent = true;
         site.m_placed = true;
         m_locationInstances[zone] = site;
     }
 
     internal void PlaceStartLocations()
     {
-        // The start temple sits at the world centre; an abandoned house stands in the next meadow zone.
+        // The start temple sits at the world centre; an abandoned house stands in the next meadow zone;
+        // a troll cave in the Black Forest and a mountain cave further out, both west of the start.
         RegisterLocation("StartTemple", Vector3.zero);
         RegisterLocation("WoodHouse1", new Vector3(64f, 0f, 20f));
+        RegisterLocation("TrollCave", new Vector3(-1400f, 0f, -250f));
+        RegisterLocation("MountainCave", new Vector3(-2800f, 0f, -500f));
     }
 
     void RegisterLocation(string name, Vector3 pos)
