@@ -186,5 +186,5 @@ static class Voices
     /// other.
     /// </summary>
     static readonly string[] Fr = { "Salut, voyageur !", "Je t'écoute.", "Marché conclu !", "Je te suis.", "Je veille ici.", "Vous remercie !", "À moi !", "Attention, on te vise !", "Que les vents te portent.", "Retrouve-moi aux stèles…", "Nos routes se rejoignent !", "Je me replie !" };
-    static readonly string[] En = { "Greetings, traveller!", "I'm listening.", "A deal!", "Lead the way.", "I'll guard this place.", "Thanks you!", "Come at me!", "Look out, you're their target!", "Fair winds.", "Find me at the stones…", "Together again!", "I'm falling back!" };
+    static readonly string[] En = { "Greetings, traveller!", "I'm listening.", "A deal!", "Lead the way.", "I'll guard this place.", "Thank you!", "Come at me!", "Look out, you're their target!", "Fair winds.", "Find me at the stones…", "Together again!", "I'm falling back!" };
 }

@@ -155,7 +155,7 @@ public sealed class DefenceAndAimTests
     }
 
     [Fact]
-    public void AnArcherHitsAsOftenAsTheSetAccuracyAllows()
+    public void AnArcherHitsAsOftenAsTheSetAccuracyAllowsAndPastItsLeaderBesideTheLine()
     {
         Player p = World.Player;
         Companion c = Hire(new Vector3(-900f, 32f, 300f), "Bow", "ArrowWood");
@@ -184,6 +184,19 @@ public sealed class DefenceAndAimTests
                 Assert.Equal(2, shots);
                 Assert.Equal(accuracy == 0f ? 0 : shots, hits);
             }
+            // Its leader standing just beside the line of fire, outside the lane it keeps clear, does not stop its arrows.
+            Vector3 from = c.GetEyePoint(), to = foe.GetCenterPoint(), side = Vector3.Cross(Vector3.up, to - from).normalized;
+            p.transform.position = Vector3.ProjectOnPlane(Vector3.Lerp(from, to, 0.5f), Vector3.up) + side * 0.78f + Vector3.up * c.transform.position.y;
+            int left = c.GetInventory().CountItems("$item_arrowwood"), struck = 0;
+            float before = foe.GetHealth();
+            Provoke(foe, p);
+            Vikings.RunUntil(() =>
+            {
+                if (foe.GetHealth() < before && foe.m_lastHit.m_ranged) struck++;
+                before = foe.GetHealth();
+                return left - c.GetInventory().CountItems("$item_arrowwood") >= 2 && struck >= 2;
+            }, 12f);
+            Assert.Equal(2, struck);
         }
         finally { Plugin.GroundAccuracy.Value = saved; Engine.Frame(); }
         Vikings.Clean(c, foe);

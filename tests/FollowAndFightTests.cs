@@ -1,6 +1,7 @@
 using System.Linq;
 using Ellavex.SagaCompanions;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace VikingCompanions.Tests;
@@ -11,6 +12,7 @@ public sealed class FollowAndFightTests
     private static Companion Hire(Vector3 at, params string[] kit)
     {
         World.Player.transform.position = at;
+        World.Player.SetLookDir(Vector3.forward);
         World.Player.SetHealth(World.Player.GetMaxHealth());
         Engine.Run(4.5f);
         Companion c = Vikings.Spawn(true);
@@ -103,20 +105,76 @@ public sealed class FollowAndFightTests
     }
 
     [Fact]
-    public void AWeaponTestedThreeTimesOnASpeciesBeatsOneTriedLess()
+    public void AMeleeFollowerKeepsItsWeaponBetweenSwingsAndTheOneLeadingItsRecordByMoreThanFifteenPercent()
     {
         Player p = World.Player;
-        // The club is weaker, so without its experience the companion would take the sword.
-        Companion c = Hire(new Vector3(-300f, 32f, -700f), "Club", "SwordBlackmetal");
+        foreach (string name in new[] { "AxeEarly", "KnifeCopper" })
+            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone());
+        Companion c = Hire(new Vector3(-300f, 32f, -700f), "Club");
         Humanoid foe = Foe("Greydwarf", p.transform.position + new Vector3(0f, 0f, 3f));
+        foe.GetBaseAI().enabled = false;
         foe.SetMaxHealth(5000f); foe.SetHealth(5000f);
-        Strike(c, foe, "Club", 3);
-        Strike(c, foe, "SwordBlackmetal", 1);
-        Vikings.RunUntil(() => c.Brain.GetTargetCreature() == foe && c.GetCurrentWeapon()?.m_shared.m_name == "$item_club", 3f);
-        Assert.Equal(foe, c.Brain.GetTargetCreature());
-        Engine.Run(1f);
-        Assert.Equal("$item_club", c.GetCurrentWeapon().m_shared.m_name);
+        // Each weapon alone first, kept in hand between its swings until it has three hits on record:
+        // per hit the club takes 12, the axe 14, the knife 16.
+        Swings(c, "Club", Skills.SkillType.Clubs);
+        Hand(c, foe, "Club", "AxeEarly");
+        Swings(c, "AxeEarly", Skills.SkillType.Axes);
+        Hand(c, foe, "AxeEarly", "KnifeCopper");
+        Swings(c, "KnifeCopper", Skills.SkillType.Knives);
+        // Handed the club, its choice now, it draws the knife that leads the club by a third and keeps it.
+        Hand(c, foe, null, "Club");
+        Swings(c, "KnifeCopper", Skills.SkillType.Knives);
+        // Handed the axe, it keeps the axe: the knife leads the axe by less than 15%.
+        Hand(c, foe, null, "AxeEarly");
+        Swings(c, "AxeEarly", Skills.SkillType.Axes);
         Vikings.Clean(c, foe);
+    }
+
+    // The follower draws the weapon and strikes the foe with it three more times, holding it all along.
+    private static void Swings(Companion c, string weapon, Skills.SkillType skill)
+    {
+        string key = Experience.Key("Greydwarf".GetStableHashCode(), skill);
+        Vector3 Record() => c.Data.GetVec3(key, Vector3.zero);
+        Assert.True(Vikings.RunUntil(() => c.GetCurrentWeapon()?.m_dropPrefab.name == weapon, 3f));
+        float hits = Record().x;
+        Vikings.RunUntil(() =>
+        {
+            Assert.Equal(weapon, c.GetCurrentWeapon()?.m_dropPrefab.name);
+            return Record().x >= hits + 3f;
+        }, 10f);
+        Assert.True(Record().x >= hits + 3f);
+    }
+
+    // Talks to the follower (from its side away from the foe) and in its inventory panel takes a weapon
+    // back and hands it one from the player's pack, which becomes its choice.
+    private static void Hand(Companion c, Character foe, string take, string give)
+    {
+        Player p = World.Player;
+        p.transform.position = c.transform.position + Vector3.ProjectOnPlane(c.transform.position - foe.transform.position, Vector3.up).normalized * 2f;
+        p.SetLookDir(c.GetCenterPoint() - p.GetEyePoint());
+        Engine.Frame();
+        Input.Tap(KeyCode.E);
+        Engine.Run(0.2f);
+        Assert.True(DrawnControls.Click("Inventory"));
+        Engine.Run(0.2f);
+        var cells = Dialogue.tradePanel.Cells;
+        InventoryGrid grid = InventoryGui.instance.m_playerGrid;
+        if (take != null)
+        {
+            UIPointer.Drag((RectTransform)cells.First(e => e.gameObject.activeInHierarchy && e.Item?.m_dropPrefab.name == take).transform, (RectTransform)grid.transform);
+            Engine.Frame();
+        }
+        ItemDrop.ItemData item = p.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == give);
+        UIPointer.Drag((RectTransform)grid.m_elements.First(e => e.m_pos == item.m_gridPos).transform,
+            (RectTransform)cells.First(e => e.gameObject.activeInHierarchy && e.Special == -1 && e.Item == null).transform);
+        Engine.Frame();
+        Assert.True(c.GetInventory().ContainsItem(item));
+        // The inventory key closes the pack and Escape the talk.
+        Input.Tap(KeyCode.Tab);
+        Engine.Run(0.2f);
+        Input.Tap(KeyCode.Escape);
+        Engine.Run(0.2f);
+        Assert.False(Dialogue.MenuOpen);
     }
 
     [Fact]
@@ -207,18 +265,5 @@ public sealed class FollowAndFightTests
         c.SetHealth(max * (WorldRules.Recover + 0.02f)); Engine.Run(0.5f);
         Assert.False(c.Data.GetBool("zsf_retreat", false));
         Vikings.Clean(c, foe);
-    }
-
-    // Hits as the game lands them: the companion's weapon damage through Character.Damage.
-    private static void Strike(Companion c, Character foe, string weapon, int times)
-    {
-        ItemDrop.ItemData item = c.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == weapon);
-        for (int i = 0; i < times; i++)
-        {
-            var hit = new HitData { m_damage = item.GetDamage(), m_skill = item.m_shared.m_skillType, m_point = foe.GetCenterPoint() };
-            hit.SetAttacker(c);
-            foe.Damage(hit);
-            Engine.Frame();
-        }
     }
 }

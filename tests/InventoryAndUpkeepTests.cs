@@ -62,7 +62,7 @@ public sealed class InventoryAndUpkeepTests
         inventory.GetAllItems().First(i => i.m_shared.m_name == name || i.m_dropPrefab && i.m_dropPrefab.name == name);
 
     [Fact]
-    public void InventoryDepositsTakesBackRearrangesAndRefusesTheFixedCell()
+    public void InventoryDepositsTakesBackRearrangesRefusesTheFixedCellAndShowsEachVikingItsOwnKit()
     {
         Companion v = Hired(450f, -450f);
         Inventory pack = World.Player.GetInventory(), bag = v.GetInventory();
@@ -105,7 +105,34 @@ public sealed class InventoryAndUpkeepTests
         Assert.Equal(20, Count(pack, hides));
         Assert.Contains(view.GetComponentsInChildren<Text>(), t => t.text.Contains("Fixed slot"));
         pack.RemoveItem(Find(pack, hides));
+        ShowsItsOwnKit(v);
+        // A second Viking hired: each one's panel shows its own kit.
+        Input.Tap(KeyCode.Tab);
+        Engine.Run(0.2f);
+        Input.Tap(KeyCode.Escape);
+        Engine.Run(0.2f);
+        Companion w = Hired(450f, -440f);
+        OpenInventory();
+        ShowsItsOwnKit(w);
+        Input.Tap(KeyCode.Tab);
+        Engine.Run(0.2f);
+        Input.Tap(KeyCode.Escape);
+        Engine.Run(0.2f);
+        World.Player.SetLookDir(v.GetCenterPoint() - World.Player.GetEyePoint());
+        Engine.Frame();
+        OpenInventory();
+        ShowsItsOwnKit(v);
         Close(v);
+        Vikings.Clean(w);
+    }
+
+    // The kit the panel shows is the one issued to this Viking.
+    static void ShowsItsOwnKit(Companion v)
+    {
+        Engine.Frame();
+        var kit = Dialogue.tradePanel.Cells.Where(c => c.gameObject.activeInHierarchy && c.Item != null && c.Item.m_customData.ContainsKey("Ellavex.SagaCompanions.Issued")).ToList();
+        Assert.Contains(kit, c => c.Special == CompanionTradeCell.KitSlot);
+        Assert.All(kit, c => Assert.Equal(v.SoulId, c.Item.m_customData["Ellavex.SagaCompanions.Issued"]));
     }
 
     static void Deposit(ItemDrop.ItemData item)

@@ -142,15 +142,20 @@ public sealed class ShipsAndPortalsTests
     }
 
     [Fact]
-    public void FollowersCrossAPortalAndLandOneByOneAroundTheExit()
+    public void FollowersWalkIntoAPortalBehindTheLeaderAndLandOneByOneAroundAFarExit()
     {
-        Goto(new Vector3(-700f, 32f, 650f));
+        Goto(new Vector3(-703f, 32f, 644f));
         List<Companion> party = Hire(2);
-        (TeleportWorld entrance, TeleportWorld exit) = Portals(new Vector3(-703f, 32f, 650f), new Vector3(-760f, 32f, 700f), "ships-test-1");
+        // The exit stands several zones away, beyond the zones loaded around the player.
+        (TeleportWorld entrance, TeleportWorld exit) = Portals(new Vector3(-703f, 32f, 650f), new Vector3(-640f, 32f, 250f), "ships-test-1");
         try
         {
-            entrance.Teleport(World.Player);
-            Assert.True(World.Player.IsTeleporting());
+            // The player walks into the entrance.
+            World.Player.SetLookDir(Vector3.forward);
+            Input.Press(KeyCode.W);
+            bool entered = Vikings.RunUntil(() => World.Player.IsTeleporting(), 4f);
+            Input.Release(KeyCode.W);
+            Assert.True(entered);
             Assert.True(Vikings.RunUntil(() => !World.Player.IsTeleporting(), 5f));
             Vector3 arrival = World.Player.transform.position;
             Assert.True(Utils.DistanceXZ(arrival, exit.transform.position) < 3f);

@@ -91,10 +91,13 @@ public sealed class SwimAndCampTests
     }
 
     [Fact]
-    public void AGuardAtAWorkbenchRestocksFromTheCampChestThenSingsInTheChairByTheFire()
+    public void AGuardThatHasFoughtAndWonRestocksFromTheCampChestThenSingsInTheChairByTheFire()
     {
         Plugin.Instance.Config.TryGetEntry("Inventory", "Restock from camp chests", out ConfigEntry<bool> supplies);
         Companion c = Guard(new Vector3(-520f, 32f, 760f));
+        // First a creature comes at its post, and it fights and wins.
+        GameObject foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), c.GuardPost + new Vector3(0f, 0f, 8f), Quaternion.identity);
+        Assert.True(Vikings.RunUntil(() => !foe, 30f));
         c.UnequipAllItems(); c.GetInventory().RemoveAll(); c.BoundKit.RemoveAll();
         c.PickupPrefab(ObjectDB.instance.GetItemPrefab("Bow"), 0);
         c.PickupPrefab(ObjectDB.instance.GetItemPrefab("ArrowWood"), 10);

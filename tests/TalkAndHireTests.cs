@@ -140,7 +140,7 @@ public sealed class TalkAndHireTests
         Reply("Recruit · 125 coins");
         Assert.Equal(0L, c.Patron);
         Assert.Equal(200, Count("Coins"));
-        Assert.True(Shown(Recruitment.LockedText(Heightmap.Biome.BlackForest)));
+        Assert.True(Shown("Defeat Eikthyr in this world to recruit this Viking."));
         ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
         try
         {
@@ -227,11 +227,12 @@ public sealed class TalkAndHireTests
         c.SetHealth(20f);
         Talk(c);
         Reply("Heal");
-        Reply("cookedmeat");
+        Reply("Cooked meat");
         Assert.Equal(1, Count("CookedMeat"));
         Assert.True(c.GetHealth() > 20f);
         Assert.True(c.HeartsActive);
         Assert.True(Shown("thanks you!"));
+        Assert.Equal("Thank you!", Chat.instance.m_npcTexts.FirstOrDefault(t => t.m_go == c.gameObject)?.m_text);
         Done(c);
     }
 
@@ -338,6 +339,7 @@ public sealed class TalkAndHireTests
             troll.Damage(hit);
             Engine.Run(0.5f);
             ItemDrop pack = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.name.StartsWith(QuestParcel.Name));
+            Assert.Equal("Sealed weapon pack\n[<color=yellow><b>E</b></color>] Pick up", pack.GetHoverText());
             Assert.False(c.Pickup(pack.gameObject, false, false));
             World.Player.transform.position = pack.transform.position + Vector3.back;
             World.Player.SetLookDir(pack.transform.position - World.Player.GetEyePoint());

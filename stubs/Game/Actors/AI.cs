@@ -87,7 +87,7 @@ public class BaseAI : MonoBehaviour
         if (item == null) return false;
         bool flying = m_character.IsFlying(), swimming = m_character.IsSwimming();
         if (flying && !item.m_shared.m_aiWhenFlying || swimming && !item.m_shared.m_aiWhenSwiming || !flying && !swimming && !item.m_shared.m_aiWhenWalking) return false;
-        return Time.time - item.m_lastAttackTime >= item.m_shared.m_aiAttackInterval;
+        return true;
     }
 
     public bool HavePath(Vector3 target) => true;
@@ -220,7 +220,7 @@ public class MonsterAI : BaseAI
     protected Character m_targetCreature;
     protected StaticTarget m_targetStatic;
     protected GameObject m_follow;
-    protected float m_timeSinceAttacking, m_updateTargetTimer, m_wakeUpTimer;
+    protected float m_timeSinceAttacking, m_updateTargetTimer, m_wakeUpTimer, m_timeSinceTarget;
 
     public override Character GetTargetCreature() => m_targetCreature;
     public GameObject GetFollowTarget() => m_follow;
@@ -267,7 +267,7 @@ public class MonsterAI : BaseAI
         }
         StopMoving();
         LookAt(m_targetCreature.GetCenterPoint());
-        if (weapon != null && CanUseAttack(weapon) && m_timeSinceAttacking >= m_minAttackInterval &&
+        if (weapon != null && CanUseAttack(weapon) && m_timeSinceAttacking >= m_minAttackInterval && Time.time - weapon.m_lastAttackTime >= weapon.m_shared.m_aiAttackInterval &&
             IsLookingAt(target, weapon.m_shared.m_aiAttackMaxAngle, weapon.m_shared.m_aiInvertAngleCheck))
             DoAttack(m_targetCreature, false);
         return true;
@@ -276,7 +276,7 @@ public class MonsterAI : BaseAI
     public bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
         m_updateTargetTimer -= dt;
-        if (m_targetCreature && (m_targetCreature.IsDead() || !IsEnemy(m_targetCreature) ||
+        if (m_targetCreature is not null && (!m_targetCreature || m_targetCreature.IsDead() || !IsEnemy(m_targetCreature) ||
             m_maxChaseDistance > 0f && Vector3.Distance(m_targetCreature.transform.position, m_spawnPoint) > m_maxChaseDistance * 2f))
             SetTarget(null);
         if (m_updateTargetTimer <= 0f && !m_character.m_aiCannotTargetOthers)
@@ -295,7 +295,10 @@ public class MonsterAI : BaseAI
         }
         canHearTarget = m_targetCreature && CanHearTarget(m_targetCreature);
         canSeeTarget = m_targetCreature && CanSeeTarget(m_targetCreature);
+        // The alert ends after a quiet spell with no target.
+        m_timeSinceTarget = m_targetCreature ? 0f : m_timeSinceTarget + dt;
         if (m_targetCreature) SetAlerted(true);
+        else if (m_alerted && m_timeSinceTarget > 10f && m_timeSinceHurt > 10f) SetAlerted(false);
         return true;
     }
 

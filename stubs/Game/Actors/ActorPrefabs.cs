@@ -1,6 +1,7 @@
 // Plain stand-in for the game, written from this project's callers.
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using T = ItemDrop.ItemData.ItemType;
 using S = Skills.SkillType;
@@ -168,6 +169,9 @@ internal static class ActorPrefabs
         s.m_name = sharedName; s.m_itemType = type; s.m_weight = weight; s.m_maxStackSize = stack;
         s.m_icons = new[] { s_icon };
         setup?.Invoke(s);
+        // Its word: the prefab name spaced out, "CookedMeat" reads "Cooked meat".
+        string words = Regex.Replace(name, "(?<=[a-z])(?=[A-Z0-9])", " ");
+        Localization.Word(sharedName.Substring(1), words.Substring(0, 1) + words.Substring(1).ToLowerInvariant());
         drop.m_itemData.m_dropPrefab = go;
         drop.m_itemData.m_durability = drop.m_itemData.GetMaxDurability();
         return go;

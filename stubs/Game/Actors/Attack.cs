@@ -228,11 +228,12 @@ public class Projectile : MonoBehaviour
         foreach (Character c in Character.GetAllCharacters().ToArray())
         {
             if (!c || c == m_owner || c.IsDead()) continue;
-            Vector3 center = c.GetCenterPoint();
-            Vector3 seg = to - from;
-            float k = seg.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(center - from, seg) / seg.sqrMagnitude) : 0f;
+            // The body: an upright capsule of the character's radius and height standing on its position.
+            Vector3 foot = c.transform.position, seg = to - from, flat = new Vector3(seg.x, 0f, seg.z);
+            float r = c.GetRadius(), k = flat.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(foot - from, flat) / flat.sqrMagnitude) : 0f;
             Vector3 closest = from + seg * k;
-            if ((closest - center).magnitude <= c.GetRadius() + m_rayRadius + c.GetHeight() * 0.25f)
+            Vector3 axis = new Vector3(foot.x, Mathf.Clamp(closest.y, foot.y + r, foot.y + Mathf.Max(r, c.GetHeight() - r)), foot.z);
+            if ((closest - axis).magnitude <= r + m_rayRadius)
             {
                 transform.position = closest;
                 OnHit(c.GetComponent<Collider>(), closest, false);

@@ -161,7 +161,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
-    public string GetHoverText() => GetHoverName() + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "") + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup";
+    public string GetHoverText() => Localization.instance.Localize(GetHoverName() + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "") + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
     public string GetHoverName() => m_itemData.m_shared.m_name;
     public bool Interact(Humanoid character, bool repeat, bool alt) => !repeat && character.Pickup(gameObject, true, false);
     public bool UseItem(Humanoid user, ItemData item) => false;

@@ -208,6 +208,7 @@ public class Player : Humanoid
     public override float GetSkillFactor(Skills.SkillType skill) => m_skills ? m_skills.GetSkillFactor(skill) : 0f;
     public override void RaiseSkill(Skills.SkillType skill, float value = 1f) { if (m_skills) m_skills.RaiseSkill(skill, value); }
     public override bool IsTeleporting() => m_teleporting;
+    internal Vector3 TeleportTarget => m_teleportTargetPos;
     public override bool IsAttached() => m_attached;
 
     public override void CustomFixedUpdate(float dt)

@@ -107,7 +107,28 @@ public class Localization
         ["piece_portal_unconnected"] = "(not connected)", ["piece_chest"] = "Chest", ["piece_container_open"] = "Open",
         ["piece_barber"] = "Barber station", ["piece_barber_use"] = "Change hairstyle", ["piece_workbench"] = "Workbench",
         ["msg_cantsleep"] = "You can only sleep at night", ["msg_noteleport"] = "Some items cannot pass through portals",
+        ["inventory_pickup"] = "Pick up",
     };
+    // The creatures and bosses of the stand-in world: its own creatures, and those its biomes and the plug-in's texts name.
+    const string Creatures =
+        "abomination Abomination|blobtar Blobtar|bonemass Bonemass|charred_melee_Dyrnwyn Dyrnwyn|deathsquito Deathsquito|dragon Dragon|drake Drake|" +
+        "dverger Dverger|eikthyr Eikthyr|fader Fader|fallenvalkyrie Fallen valkyrie|fenringcultist_hildir Fenring cultist|frozenking Frozen king|" +
+        "frozenking_p3 Frozen king|gdking Elder|gjall Gjall|goblin_hildir Goblin|goblinbrute Goblin brute|goblinbrute_hildir Goblin brute|" +
+        "goblinbrute_hildircombined Goblin brothers|goblinking Goblin king|greydwarf Greydwarf|jotun_witch Jotun witch|morgen Morgen|neck Neck|" +
+        "seekerbrute Seeker brute|seekerqueen Seeker queen|serpent Serpent|skeletonfire Fire skeleton|stonegolem Stone golem|troll Troll|" +
+        "trollfrost Frost troll|wolf Wolf";
+
+    static Localization()
+    {
+        foreach (string row in Creatures.Split('|')) s_english["enemy_" + row.Substring(0, row.IndexOf(' '))] = row.Substring(row.IndexOf(' ') + 1);
+    }
+
+    // A word of the stand-in world, added as its items are built.
+    internal static void Word(string key, string text)
+    {
+        s_english[key] = text;
+        s_instance?.AddWord(key, text);
+    }
     readonly Dictionary<string, string> m_words = new();
     string m_language = "English";
 

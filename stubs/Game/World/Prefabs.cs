@@ -85,6 +85,7 @@ internal static class WorldPrefabs
         list.Add(barber);
         GameObject portal = Piece(root, "portal_wood", "$piece_portal", new Vector3(2f, 3f, 0.4f));
         portal.AddComponent<TeleportWorld>().m_exitDistance = 1.5f;
+        portal.GetComponent<BoxCollider>().isTrigger = true;
         list.Add(portal);
 
         GameObject ship = Make(root, "Karve");

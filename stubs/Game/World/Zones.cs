@@ -127,8 +127,10 @@ public class ZoneSystem : MonoBehaviour
 
     void Update()
     {
-        Transform reference = Player.m_localPlayer ? Player.m_localPlayer.transform : Camera.main ? Camera.main.transform : null;
-        GenerateAround(reference ? reference.position : Vector3.zero);
+        // The zones load around the local player, or around the place it teleports to.
+        Player player = Player.m_localPlayer;
+        Transform reference = player ? player.transform : Camera.main ? Camera.main.transform : null;
+        GenerateAround(player && player.IsTeleporting() ? player.TeleportTarget : reference ? reference.position : Vector3.zero);
     }
 
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));

@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    // Object.Instantiate: copies a hierarchy with its components and field values.
+    // Object.Instantiate: copies a hierarchy with its components and the field values the engine serialises.
     internal static class Cloner
     {
         static readonly Dictionary<Type, FieldInfo[]> s_fields = new Dictionary<Type, FieldInfo[]>();
@@ -73,9 +73,13 @@ namespace UnityEngine
             var list = new List<FieldInfo>();
             for (var t = type; t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 foreach (var fi in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!fi.IsDefined(typeof(NonSerializedAttribute), false) && !typeof(Delegate).IsAssignableFrom(fi.FieldType)) list.Add(fi);
+                    if (!fi.IsInitOnly && !fi.IsDefined(typeof(NonSerializedAttribute), false) && !typeof(Delegate).IsAssignableFrom(fi.FieldType) && !Plain(fi.FieldType)) list.Add(fi);
             return s_fields[type] = list.ToArray();
         }
+
+        // An object of a class the engine does not serialise: the copy keeps its own initial value.
+        static bool Plain(Type t) => t.IsClass && t != typeof(string) && t != typeof(Type) && !t.IsArray && !t.IsGenericType &&
+            !typeof(Object).IsAssignableFrom(t) && !t.IsDefined(typeof(SerializableAttribute), false);
 
         static void CopyFields(object src, object dst, Dictionary<object, object> map)
         {

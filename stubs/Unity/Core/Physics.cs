@@ -318,6 +318,28 @@ namespace UnityEngine
                 if (rb.angularVelocity.sqrMagnitude > 0f)
                     rb.transform.rotation = Quaternion.AngleAxis(rb.angularVelocity.magnitude * dt * Mathf.Rad2Deg, rb.angularVelocity) * rb.transform.rotation;
             }
+            Triggers();
+        }
+
+        static HashSet<(Collider, Collider)> s_inside = new HashSet<(Collider, Collider)>();
+
+        // A body's collider that comes to overlap a trigger collider raises OnTriggerEnter on the trigger's object.
+        static void Triggers()
+        {
+            var inside = new HashSet<(Collider, Collider)>();
+            var all = Scene.AllColliders().ToArray();
+            foreach (var trigger in all)
+            {
+                if (!trigger.isTrigger || !trigger.u_enabled || !trigger.gameObject.activeInHierarchy) continue;
+                foreach (var body in all)
+                {
+                    if (body.isTrigger || !body.u_enabled || !body.gameObject.activeInHierarchy || !trigger.Near(body.transform.position, Vector3.zero, 0f, body.Reach) || !body.attachedRigidbody) continue;
+                    Vector3 p = body.Closest(trigger.Closest(body.WorldBounds().center));
+                    if ((trigger.Closest(p) - p).sqrMagnitude > 1e-6f || !inside.Add((trigger, body)) || s_inside.Contains((trigger, body))) continue;
+                    Scene.Send(trigger.gameObject, "OnTriggerEnter", body);
+                }
+            }
+            s_inside = inside;
         }
     }
 }

@@ -55,6 +55,14 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Report(e.InnerException, b); }
         }
 
+        // A message with a collider to the live behaviours of an object that take one (OnTriggerEnter).
+        internal static void Send(GameObject g, string message, Collider other)
+        {
+            foreach (var c in g.u_components.ToArray())
+                if (c is Behaviour b && b.u_live && !b.u_destroyed && b.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Collider) }, null) is MethodInfo m)
+                    try { m.Invoke(b, new object[] { other }); } catch (TargetInvocationException e) { Report(e.InnerException, b); }
+        }
+
         internal static void Report(Exception e, Object context) => Console.Error.WriteLine($"[Engine] {e.GetType().Name} in {context}: {e}");
 
         // Brings each behaviour of the object and its children to the state its activity asks for.
