@@ -15,4 +15,6 @@ Paths.ConfigPath = Path.Combine(folder, "config");
 Chainloader.Load(typeof(Ellavex.SagaCompanions.Plugin).Assembly);
 GameWorld.Start(Path.Combine(folder, "saves"));
 Engine.Run(seconds);
-System.Console.WriteLine($"Ran {Time.frameCount} frames; {ZNetScene.instance.m_prefabs.Count} prefabs; player at {Player.m_localPlayer.transform.position}.");
+// The player quits: the world is saved.
+GameWorld.Save();
+System.Console.WriteLine($"Ran {Time.frameCount} frames; {ZNetScene.instance.m_prefabs.Count} prefabs; player at {Player.m_localPlayer.transform.position}; world saved to {GameWorld.WorldFile}.");

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -17,15 +18,29 @@ public sealed class PluginLoadTests
     {
         Assert.True(Chainloader.PluginInfos.ContainsKey("com.ellavex.sagacompanions"));
         string text = File.ReadAllText(World.ConfigFile);
+        // The file as loading left it: every key bound (the plug-in's own and its parts', 124 in
+        // all) holds its default, but for the two set in the older file.
+        var rows = new List<(string Section, string Key, string Value, string Default)>();
+        string section = null, fallback = null;
+        foreach (string line in World.SettingsAtLoad.Split('\n'))
+        {
+            if (line.StartsWith('[')) section = line.Trim('[', ']');
+            else if (line.StartsWith("# Default value: ")) fallback = line["# Default value: ".Length..];
+            else if (!line.StartsWith('#') && line.Contains(" = "))
+            {
+                string[] pair = line.Split(" = ", 2);
+                rows.Add((section, pair[0], pair[1], fallback));
+                fallback = null;
+            }
+        }
+        Assert.Equal(124, rows.Count);
+        Assert.Equal(new[] { "Audio", "Combat", "Companions", "Economy", "Interface", "Inventory", "Personal" }
+            .Concat(CampRules.Regions.Select(r => "Regional variants - " + r)).Order(), rows.Select(r => r.Section).Distinct().Order());
+        Assert.All(rows.Where(r => r.Key is not ("Guard radius" or "Voice volume")), r => Assert.Equal(r.Default, r.Value));
         var entries = typeof(Plugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic)
             .Where(f => typeof(ConfigEntryBase).IsAssignableFrom(f.FieldType))
             .Select(f => (ConfigEntryBase)f.GetValue(null)).ToList();
-        Assert.True(entries.Count > 50);
-        foreach (ConfigEntryBase entry in entries)
-        {
-            Assert.Contains("[" + entry.Definition.Section + "]", text);
-            Assert.Contains("\n" + entry.Definition.Key + " = ", text);
-        }
+        Assert.All(entries, e => Assert.Contains(rows, r => r.Section == e.Definition.Section && r.Key == e.Definition.Key));
         // The older file is kept once, an edited value is read back and an out-of-range one clamped.
         Assert.Equal(World.OlderSettings, File.ReadAllText(World.ConfigFile + ".pre-0.1.3.bak"));
         Assert.Equal(0.3f, Plugin.VoiceVolume.Value);

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using Ellavex.SagaCompanions;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -125,13 +126,33 @@ public sealed class SettlingAndSavesTests
         Assert.Equal("Einar", CompanionNames.Pick(0, fresh, 1000.0, 3600.0, 5, 0.03));
         Assert.Equal("Haldorik", CompanionNames.Pick(0, drawn, 1000.0, 3600.0, 5, 0.03));
         Assert.Equal("Einar", CompanionNames.Pick(0, drawn, 4600.0, 3600.0, 5, 0.03));
-        // The host's draw for a newborn lands in the ledger at the world's time.
-        Companion viking = NewWild();
-        string name = viking.Data.GetString("zsf_name");
-        Assert.Contains(name, AllNames);
-        long now = (long)ZNet.instance.GetTimeSeconds();
-        Assert.InRange(CompanionNames.LastDraw(name), now - 5L, now);
-        ZNetScene.instance.Destroy(viking.gameObject);
+        // Newborns one after another, with the host's weight of a recent name at its lowest (1 %)
+        // and every older draw recovered (four mornings on): of the first 14 names drawn from
+        // each pool, at most 3 repeat one drawn before (an even draw would repeat about 9).
+        int weight = Plugin.RecentNameWeight.Value;
+        Plugin.RecentNameWeight.Value = 1;
+        try
+        {
+            for (int i = 0; i < 4; i++) EnvMan.instance.SkipToMorning();
+            MoveTo(Meadow);
+            var seen = new[] { new HashSet<string>(), new HashSet<string>() };
+            int[] count = { 0, 0 };
+            int repeats = 0;
+            while (count.Min() < 14)
+            {
+                Companion viking = Vikings.Spawn(false);
+                string name = viking.Data.GetString("zsf_name");
+                Vikings.Clean(viking);
+                Engine.Run(0.2f);
+                // The host's draw lands in the ledger at the world's time.
+                long now = (long)ZNet.instance.GetTimeSeconds();
+                Assert.InRange(CompanionNames.LastDraw(name), now - 2L, now);
+                int pool = CompanionNames.Pools[0].Contains(name) ? 0 : 1;
+                if (count[pool]++ < 14 && !seen[pool].Add(name)) repeats++;
+            }
+            Assert.InRange(repeats, 0, 3);
+        }
+        finally { Plugin.RecentNameWeight.Value = weight; }
     }
 
     static Companion NewWild()
@@ -157,12 +178,20 @@ public sealed class SettlingAndSavesTests
         ItemDrop.ItemData amber = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>().m_itemData.Clone();
         amber.m_stack = 7;
         Assert.True(viking.GetInventory().AddItem(amber));
+        // Dawn comes (the clock set forward to the next one) and the Viking remarks on it: the
+        // camp where one spoke is kept for the rest of the window.
+        long day = EnvMan.instance.m_dayLengthSec;
+        long dawn = (long)(ZNet.instance.GetTimeSeconds() / day) + 1L;
+        Traverse.Create(ZNet.instance).Field("m_netTime").SetValue((dawn + 0.15) * day);
+        int heard = AudioSource.Played.Count;
+        Assert.True(Vikings.RunUntil(() => AudioSource.Played.Skip(heard).Any(p => p.clip.name.Contains("_Dawn_")), 3f));
 
         GameWorld.Save();
         string saved = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(GameWorld.WorldFile));
         Assert.Contains($"zvc_names53 {name} {drawn}", saved);
         Assert.Contains("zvc_hire54 1 ", saved);
         Assert.Contains("zvc_visited_v1 ", saved);
+        Assert.Contains($"zvc_sky54 {dawn * 2 + 1} ", saved);
         // A zone first entered after the save is forgotten by the load; the rest comes back
         // (read before any frame runs, so nothing is merely sampled again).
         Vector3 later = Meadow + new Vector3(200f, 0f, 0f);
@@ -186,6 +215,9 @@ public sealed class SettlingAndSavesTests
         ZNetScene.instance.Destroy(back.gameObject);
         Companion next = NewWild();
         ZNetScene.instance.Destroy(next.gameObject);
+        // On into the day, as others expect daylight.
+        EnvMan.instance.SkipToMorning();
+        Engine.Frame();
     }
 
     [Fact]
@@ -206,12 +238,17 @@ public sealed class SettlingAndSavesTests
         }
         finally { File.Delete(marker); }
         // The start, launched with the marker in its config folder: a matching -savedir moves the
-        // saves there, another folder does not.
+        // saves there, with cloud storage reported unsupported, so the world it saves on quitting
+        // lands in the local worlds of that folder; another folder changes nothing.
         string folder = Path.Combine(World.Folder, "start");
         Directory.CreateDirectory(Path.Combine(folder, "config"));
         File.WriteAllText(Path.Combine(folder, "config", "SagaCompanions.local-test"), saves);
+        string world = Path.Combine(saves, "worlds_local", "World.db");
         Assert.Contains("Local TEST saves: " + saves, RunTheStart(folder, "-savedir", saves));
+        Assert.True(File.Exists(world));
+        File.Delete(world);
         Assert.DoesNotContain("Local TEST saves", RunTheStart(folder, "-savedir", World.Folder));
+        Assert.False(File.Exists(world));
     }
 
     static string RunTheStart(string folder, params string[] arguments)

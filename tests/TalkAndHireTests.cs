@@ -39,6 +39,17 @@ public sealed class TalkAndHireTests
         Assert.True(Dialogue.TalkingTo(c));
     }
 
+    // The player steps up to the object and presses Use on it.
+    private static void Use(GameObject target)
+    {
+        Player p = World.Player;
+        p.transform.position = target.transform.position + Vector3.back * 2f;
+        p.SetLookDir(target.transform.position - p.GetEyePoint());
+        Engine.Frame();
+        Input.Tap(KeyCode.E);
+        Engine.Run(0.3f);
+    }
+
     private static bool Shown(string text) => DrawnControls.Find(text) != null;
 
     private static void Reply(string text)
@@ -113,20 +124,28 @@ public sealed class TalkAndHireTests
     public void HiringTakesTheCoinsOrRefusesWithoutThem()
     {
         Take("Coins");
-        Companion c = Wild();
-        Talk(c);
-        Reply("Recruit · 50 coins");
-        Assert.True(Shown("You need more coins."));
-        Assert.Equal(0L, c.Patron);
-        Give("Coins", 80);
-        Reply("Recruit · 50 coins");
-        Assert.Equal(30, Count("Coins"));
-        Assert.Equal(World.Player.GetPlayerID(), c.Data.GetLong(Companion.OwnerKey));
-        Assert.True(c.Following);
-        Assert.Contains(c.GetInventory().GetAllItems(), Gear.ReadyFood);
-        Assert.True(Shown("Stand guard"));
-        Assert.True(Shown("Release companion"));
-        Done(c);
+        // The host hands out 4 of each meal at recruitment.
+        int rations = Plugin.RecruitRations.Value;
+        Plugin.RecruitRations.Value = 4;
+        try
+        {
+            Companion c = Wild();
+            Talk(c);
+            Reply("Recruit · 50 coins");
+            Assert.True(Shown("You need more coins."));
+            Assert.Equal(0L, c.Patron);
+            Give("Coins", 80);
+            Reply("Recruit · 50 coins");
+            Assert.Equal(30, Count("Coins"));
+            Assert.Equal(World.Player.GetPlayerID(), c.Data.GetLong(Companion.OwnerKey));
+            Assert.True(c.Following);
+            // Its three meals, as many of each as the host's rations.
+            Assert.Equal(new[] { 4, 4, 4 }, c.GetInventory().GetAllItems().Where(Gear.ReadyFood).Select(i => i.m_stack));
+            Assert.True(Shown("Stand guard"));
+            Assert.True(Shown("Release companion"));
+            Done(c);
+        }
+        finally { Plugin.RecruitRations.Value = rations; }
     }
 
     [Fact]
@@ -134,7 +153,13 @@ public sealed class TalkAndHireTests
     {
         Take("Coins");
         Give("Coins", 200);
-        Companion c = Wild("coins", Heightmap.Biome.BlackForest);
+        // The player has carried a bronze axe, so knows it.
+        Give("AxeBronze", 1);
+        Take("AxeBronze");
+        // A Viking in plain gear (a club, not a regional kit of its own), born in the forest.
+        Companion c = null;
+        for (int i = 0; i < 10 && !(c && c.BoundKit.GetAllItems().Any(k => k.m_dropPrefab.name == "Club")); i++)
+            c = Wild("coins", Heightmap.Biome.BlackForest);
         Talk(c);
         Assert.True(Shown("Defeat"));
         Reply("Recruit · 125 coins");
@@ -148,6 +173,9 @@ public sealed class TalkAndHireTests
             Reply("Recruit · 125 coins");
             Assert.Equal(75, Count("Coins"));
             Assert.Equal(World.Player.GetPlayerID(), c.Patron);
+            // Hired, it is fitted with the forest's outfit as far as the player knows its pieces.
+            Assert.Contains(c.BoundKit.GetAllItems(), i => i.m_dropPrefab.name == "AxeBronze");
+            Assert.Contains(c.BoundKit.GetAllItems(), i => i.m_dropPrefab.name == "ArmorRagsChest");
         }
         finally { ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"); }
         Done(c);
@@ -224,37 +252,73 @@ public sealed class TalkAndHireTests
         Companion c = Viking(true);
         Take("CookedMeat");
         Give("CookedMeat", 2);
-        c.SetHealth(20f);
+        // Wounded by blows until well below its full health.
+        for (int i = 0; i < 10 && c.GetHealth() > c.GetMaxHealth() - 45f; i++)
+        {
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = 50f;
+            c.Damage(hit);
+            Engine.Run(0.1f);
+        }
         Talk(c);
         Reply("Heal");
+        float wounded = c.GetHealth();
+        Assert.True(wounded < c.GetMaxHealth() - 40f);
         Reply("cookedmeat");
         Assert.Equal(1, Count("CookedMeat"));
-        Assert.True(c.GetHealth() > 20f);
+        // Cooked meat (30 health, 2 regeneration) heals 30 + 2 × 3.
+        Assert.Equal(wounded + 36f, c.GetHealth(), 0.5f);
         Assert.True(c.HeartsActive);
         Assert.True(Shown("thanks you!"));
         Done(c);
     }
 
     [Fact]
-    public void ReleaseReturnsOrLeavesTheBelongings()
+    public void ReleaseReturnsOrLeavesTheBelongingsAndFreesTheBed()
     {
-        foreach (bool takeBack in new[] { true, false })
+        bool beds = Plugin.BedRespawn.Value;
+        Plugin.BedRespawn.Value = true;
+        try
         {
-            Companion c = Viking(true);
-            Take("Feathers");
-            Give("Feathers", 5);
-            ItemDrop.ItemData resin = World.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "Feathers");
-            c.GetInventory().MoveItemToThis(World.Player.GetInventory(), resin);
-            Talk(c);
-            Reply("Release companion");
-            Reply(takeBack ? "Take my belongings back" : "Let them keep my belongings");
-            Reply("Confirm");
-            Assert.Equal(0L, c.Patron);
-            Assert.False(Dialogue.MenuOpen);
-            Assert.Equal(takeBack ? 5 : 0, Count("Feathers"));
-            Assert.Equal(!takeBack, c.GetInventory().GetAllItems().Any(i => i.m_dropPrefab && i.m_dropPrefab.name == "Feathers"));
-            Done(c);
+            foreach (bool takeBack in new[] { true, false })
+            {
+                Companion c = Viking(true);
+                Take("Feathers");
+                Give("Feathers", 5);
+                // Handed over through its pack: dragged from the player's grid onto a free cell.
+                Talk(c);
+                Reply("Inventory");
+                Inventory pack = World.Player.GetInventory();
+                ItemDrop.ItemData feathers = pack.GetAllItems().First(i => i.m_dropPrefab.name == "Feathers");
+                var cell = (RectTransform)InventoryGui.instance.m_playerGrid.m_elements.First(e => e.m_pos == feathers.m_gridPos).transform;
+                CompanionTradeCell free = Dialogue.tradePanel.Cells.First(e => e.gameObject.activeInHierarchy && e.Special == -1 && e.Item == null);
+                UnityEngine.EventSystems.UIPointer.Drag(cell, (RectTransform)free.transform);
+                Engine.Frame();
+                Input.Tap(KeyCode.Tab);
+                Engine.Run(0.2f);
+                Assert.Equal(0, Count("Feathers"));
+                // Its own bed: "Assign a bed", then Use on the bed.
+                Bed bed = Object.Instantiate(ZNetScene.instance.GetPrefab("bed"), c.transform.position + Vector3.right * 3f, Quaternion.identity).GetComponent<Bed>();
+                ZDO marks = bed.GetComponent<ZNetView>().GetZDO();
+                Engine.Run(0.3f);
+                Talk(c);
+                Reply("Assign a bed");
+                Use(bed.gameObject);
+                Assert.Equal(c.SoulId, marks.GetString(CompanionBeds.Soul));
+                Talk(c);
+                Reply("Release companion");
+                Reply(takeBack ? "Take my belongings back" : "Let them keep my belongings");
+                Reply("Confirm");
+                Assert.Equal(0L, c.Patron);
+                Assert.False(Dialogue.MenuOpen);
+                Assert.Equal(takeBack ? 5 : 0, Count("Feathers"));
+                Assert.Equal(!takeBack, c.GetInventory().GetAllItems().Any(i => i.m_dropPrefab && i.m_dropPrefab.name == "Feathers"));
+                Assert.Equal("", marks.GetString(CompanionBeds.Soul));
+                Done(c);
+                ZNetScene.instance.Destroy(bed.gameObject);
+            }
         }
+        finally { Plugin.BedRespawn.Value = beds; }
     }
 
     [Fact]

@@ -228,6 +228,45 @@ public sealed class VoicesAndSongsTests
     }
 
     [Fact]
+    public void EnteringABiomeAHiredVikingGivesATipOnItInTheWindowsThatOfferOne()
+    {
+        // West along z = -380 the meadows end at x = -928, where the Black Forest begins.
+        var start = new Vector3(-915f, 32f, -380f);
+        foreach (Companion old in Companion.All.Where(o => o && Vector3.Distance(o.transform.position, start) < 80f).ToList())
+            ZNetScene.instance.Destroy(old.gameObject);
+        P.transform.position = start;
+        P.transform.rotation = Quaternion.LookRotation(Vector3.left);
+        P.SetLookDir(Vector3.left);
+        Engine.Run(4f);
+        Companion v = Spawn(true);
+        long id = P.GetPlayerID(), day = EnvMan.instance.m_dayLengthSec;
+        // The start of the next 480 s window, by day, that offers a forest tip or not, and no
+        // meadow tip.
+        double Window(bool tip) => Enumerable.Range(1, 200).Select(i => ((long)ZNet.instance.GetTimeSeconds() / 480L + i) * 480L)
+            .First(at => at % day > day * 0.3 && at % day < day * 0.65 && !BiomePassage.OffersTip(id, Heightmap.Biome.Meadows, at)
+                && BiomePassage.OffersTip(id, Heightmap.Biome.BlackForest, at) == tip) + 1;
+        // The player walks west (or back east) past the border and waits there with the Viking
+        // for a tip (the topic it gave, kept in its data: whether the player hears it depends on
+        // when they last heard one from any Viking).
+        bool Cross(Vector3 way)
+        {
+            P.transform.rotation = Quaternion.LookRotation(way);
+            P.SetLookDir(way);
+            Input.Press(KeyCode.W);
+            Vikings.RunUntil(() => Mathf.Abs(P.transform.position.x + 928f) > 8f && (P.transform.position.x < -928f) == (way.x < 0f), 8f);
+            Input.Release(KeyCode.W);
+            return Vikings.RunUntil(() => v.Data.GetInt(Companion.AdviceTopic) != 0, 16f);
+        }
+        SetClock(Window(false));
+        Assert.False(Cross(Vector3.left));
+        Assert.False(Cross(Vector3.right));
+        SetClock(Window(true));
+        Assert.True(Cross(Vector3.left));
+        Assert.Equal(Heightmap.Biome.BlackForest, FieldGuide.Topics[v.Data.GetInt(Companion.AdviceTopic) - 1].Biome);
+        Remove(v);
+    }
+
+    [Fact]
     public void DrinkingFromATankardStartsASongTheHiredVikingsSingTogether()
     {
         MoveTo(650f);

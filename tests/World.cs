@@ -16,6 +16,8 @@ public sealed class World
 {
     public static readonly string Folder = Path.Combine(Path.GetTempPath(), "vikings-tests-" + Environment.ProcessId);
     public static string ConfigFile => Path.Combine(Paths.ConfigPath, "com.ellavex.sagacompanions.cfg");
+    // The settings file as loading left it.
+    public static string SettingsAtLoad { get; private set; }
     public const string OlderSettings = "[Companions]\nGuard radius = 500\n\n[Audio]\nVoice volume = 0.3\n";
 
     public World()
@@ -25,6 +27,7 @@ public sealed class World
         Directory.CreateDirectory(Paths.ConfigPath);
         File.WriteAllText(ConfigFile, OlderSettings);
         Chainloader.Load(typeof(Plugin).Assembly);
+        SettingsAtLoad = File.ReadAllText(ConfigFile);
         GameWorld.Start(Path.Combine(Folder, "saves"));
         Engine.Run(1f);
     }

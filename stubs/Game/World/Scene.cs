@@ -120,7 +120,8 @@ public class Game : MonoBehaviour
 public static class GameWorld
 {
     public static GameObject Root { get; private set; }
-    public static string WorldFile => Path.Combine(Utils.GetSaveDataPath(), "worlds_local", "World.db");
+    // The world goes to the platform's cloud storage where that is supported, else to the local folder.
+    public static string WorldFile => Path.Combine(Utils.GetSaveDataPath(), FileHelpers.CloudStorageSupported ? "worlds_cloud" : "worlds_local", "World.db");
     const int Version = 1;
 
     public static void Start(string worldFolder)
