@@ -111,7 +111,8 @@ public sealed class FollowAndFightTests
         foreach (string name in new[] { "AxeEarly", "KnifeCopper" })
             p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone());
         Companion c = Hire(new Vector3(-300f, 32f, -700f), "Club");
-        Humanoid foe = Foe("Greydwarf", p.transform.position + new Vector3(0f, 0f, 3f));
+        // Beyond the Viking, not on the spot ahead of the player where it was brought in.
+        Humanoid foe = Foe("Greydwarf", c.transform.position + new Vector3(0f, 0f, 1.5f));
         foe.GetBaseAI().enabled = false;
         foe.SetMaxHealth(5000f); foe.SetHealth(5000f);
         // Each weapon alone first, kept in hand between its swings until it has three hits on record:
@@ -210,7 +211,7 @@ public sealed class FollowAndFightTests
         // A wolf the player has started to tame is no foe of the companion.
         Humanoid wolf = Foe("Wolf", p.transform.position + new Vector3(3f, 0f, 0f));
         wolf.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tameTimeLeft, 100f);
-        ((MonsterAI)wolf.GetBaseAI()).m_sleeping = true;
+        wolf.GetBaseAI().enabled = false;
         Assert.False(BaseAI.IsEnemy(c, wolf));
         Engine.Run(3f);
         Assert.NotEqual<Character>(wolf, c.Brain.GetTargetCreature());

@@ -294,7 +294,6 @@ public class Character : MonoBehaviour, Hoverable
         if (m_baseAI && attacker) m_baseAI.Damaged(hit.GetTotalDamage(), attacker);
         WeakSpot spot = hit.m_weakSpot >= 0 && m_weakSpots != null && hit.m_weakSpot < m_weakSpots.Length ? m_weakSpots[hit.m_weakSpot] : null;
         hit.ApplyResistance(GetDamageModifiers(spot), out _);
-        hit.ApplyArmor(GetBodyArmor());
         float physical = hit.m_damage.m_damage + hit.m_damage.GetTotalPhysicalDamage();
         ApplyDamage(hit, physical);
         AddFireDamage(hit.m_damage.m_fire);

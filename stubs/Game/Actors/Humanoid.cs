@@ -168,14 +168,6 @@ public class Humanoid : Character
 
     protected override void OnDamaged(HitData hit) { m_lastCombatTimer = 0f; }
 
-    public override float GetBodyArmor()
-    {
-        float armor = 0f;
-        foreach (ItemDrop.ItemData item in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem })
-            if (item != null) armor += item.GetArmor();
-        return armor;
-    }
-
     protected override float GetMovementModifier() => GetEquipmentMovementModifier();
     public float GetEquipmentMovementModifier() => SumEquipment(i => i.m_shared.m_movementModifier);
     public float GetEquipmentBlockStaminaModifier() => SumEquipment(i => i.m_shared.m_blockStaminaModifier);
