@@ -95,8 +95,10 @@ public sealed class SwimAndCampTests
     {
         Plugin.Instance.Config.TryGetEntry("Inventory", "Restock from camp chests", out ConfigEntry<bool> supplies);
         Companion c = Guard(new Vector3(-520f, 32f, 760f));
-        // First a creature comes at its post, and it fights and wins.
-        GameObject foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), c.GuardPost + new Vector3(0f, 0f, 8f), Quaternion.identity);
+        // First a creature comes at its post from the way it looks out, the player behind it, and it fights and wins.
+        Vector3 ahead = c.transform.forward;
+        World.Player.transform.position = c.GuardPost - ahead * 3f;
+        GameObject foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), c.GuardPost + ahead * 8f, Quaternion.LookRotation(-ahead));
         Assert.True(Vikings.RunUntil(() => !foe, 30f));
         c.UnequipAllItems(); c.GetInventory().RemoveAll(); c.BoundKit.RemoveAll();
         c.PickupPrefab(ObjectDB.instance.GetItemPrefab("Bow"), 0);
