@@ -173,19 +173,39 @@ public sealed class SettlingAndSavesTests
         // A resident of this meadow, hired: its home closes for the resettlement time.
         SettlementHome home = SettlementHome.At(viking.transform.position, Heightmap.Biome.Meadows);
         SettlementPopulation.Born(viking.Data, home);
+        // Hurt by blows, it eats from its rations.
+        for (int i = 0; i < 20 && viking.GetHealthPercentage() >= 0.8f; i++)
+        {
+            HitData blow = new HitData();
+            blow.m_damage.m_blunt = 50f;
+            viking.Damage(blow);
+            Engine.Run(0.1f);
+        }
+        Assert.True(Vikings.RunUntil(() => viking.Data.GetFloat("zvc_foodTime0") > 0f, 3f));
         Hire(viking);
         Assert.False(SettlementPopulation.Allows(home));
         ItemDrop.ItemData amber = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>().m_itemData.Clone();
         amber.m_stack = 7;
         Assert.True(viking.GetInventory().AddItem(amber));
         // Dawn comes (the clock set forward to the next one) and the Viking remarks on it: the
-        // camp where one spoke is kept for the rest of the window.
+        // camp where one spoke is kept for the rest of the window. The clock set forward ends its
+        // rest on the ground, and one that rises to greet its patron keeps quiet a few seconds.
         long day = EnvMan.instance.m_dayLengthSec;
         long dawn = (long)(ZNet.instance.GetTimeSeconds() / day) + 1L;
         Traverse.Create(ZNet.instance).Field("m_netTime").SetValue((dawn + 0.15) * day);
         int heard = AudioSource.Played.Count;
-        Assert.True(Vikings.RunUntil(() => AudioSource.Played.Skip(heard).Any(p => p.clip.name.Contains("_Dawn_")), 3f));
+        Assert.True(Vikings.RunUntil(() => AudioSource.Played.Skip(heard).Any(p => p.clip.name.Contains("_Dawn_")), 10f));
 
+        // Its meal digests by the second but is written only now and then: the world is saved 4 s
+        // after the last write.
+        float written = -1f, quiet = 0f;
+        Assert.True(Vikings.RunUntil(() =>
+        {
+            float left = viking.Data.GetFloat("zvc_foodTime0");
+            quiet = left == written ? quiet + Engine.FrameTime : 0f;
+            written = left;
+            return quiet >= 4f;
+        }, 20f));
         GameWorld.Save();
         string saved = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(GameWorld.WorldFile));
         Assert.Contains($"zvc_names53 {name} {drawn}", saved);
@@ -203,6 +223,8 @@ public sealed class SettlingAndSavesTests
         Assert.Equal(drawn, CompanionNames.LastDraw(name));
         Assert.False(SettlementPopulation.Allows(home));
         Assert.DoesNotContain(ZoneSystem.instance.GetGlobalKeys(), k => k.StartsWith("zvc_"));
+        // The meal comes back digested as far as at the save, not as at the last write.
+        Assert.InRange(ZDOMan.instance.GetZDO(id).GetFloat("zvc_foodTime0"), 1f, written - 2.5f);
 
         // Back at its meadow, the Viking returns with its name, kit and pack; the world goes on.
         MoveTo(Meadow);
