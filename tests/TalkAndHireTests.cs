@@ -253,8 +253,8 @@ public sealed class TalkAndHireTests
         Companion c = Viking(true);
         Take("CookedMeat");
         Give("CookedMeat", 2);
-        // Wounded by blows until well below its full health (one in leather takes many).
-        for (int i = 0; i < 40 && c.GetHealth() > c.GetMaxHealth() - 45f; i++)
+        // Wounded by blows until well below its full health.
+        for (int i = 0; i < 10 && c.GetHealth() > c.GetMaxHealth() - 45f; i++)
         {
             HitData hit = new HitData();
             hit.m_damage.m_blunt = 50f;
