@@ -48,19 +48,7 @@ public sealed class DeathAndRevivalTests
         Engine.Run(1f);
     }
 
-    // Stands 2 m before the target, looks at it and presses Use.
-    private static void Use(Component target, Vector3 aim)
-    {
-        var p = World.Player;
-        Vector3 at = target.transform.position + Vector3.back * 2f;
-        p.transform.position = at;
-        p.SetLookDir(aim - p.GetEyePoint());
-        Engine.Run(0.1f);
-        Input.Tap(KeyCode.E);
-        Engine.Run(0.3f);
-    }
-
-    private static void Talk(Companion c) => Use(c, c.GetCenterPoint());
+    private static void Talk(Companion c) => Vikings.Use(c, c.GetCenterPoint());
 
     private static void Reply(string text)
     {
@@ -122,7 +110,7 @@ public sealed class DeathAndRevivalTests
         Engine.Run(1f);
         Assert.True(memorial);
         Assert.Contains("Pay respects", memorial.GetComponent<TombStone>().GetHoverText());
-        Use(memorial, memorial.transform.position);
+        Vikings.Use(memorial, memorial.transform.position);
         Engine.Run(0.5f);
 
         Assert.False(memorial);
@@ -213,7 +201,7 @@ public sealed class DeathAndRevivalTests
         Engine.Run(0.5f);
         Talk(viking);
         Reply("Assign a bed");
-        Use(bed, bed.transform.position);
+        Vikings.Use(bed, bed.transform.position);
         return bed;
     }
 
@@ -232,16 +220,16 @@ public sealed class DeathAndRevivalTests
         var zdo = bed.GetComponent<ZNetView>().GetZDO();
         Assert.Equal(viking.SoulId, zdo.GetString(CompanionBeds.Soul));
         Assert.Equal(viking.DisplayName + "’s bed", bed.GetHoverText());
-        Use(bed, bed.transform.position);
+        Vikings.Use(bed, bed.transform.position);
         Assert.Equal(0L, zdo.GetLong(ZDOVars.s_owner));
 
         // The player claims a bed of their own, sleeps at night: the follower goes to its bed, and rises at dawn.
         var own = PlaceBed(bed.transform.position + new Vector3(-2.5f, 0f, 0f));
         Engine.Run(0.2f);
-        Use(own, own.transform.position);
+        Vikings.Use(own, own.transform.position);
         Assert.Equal(World.Player.GetPlayerID(), own.GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_owner));
         SetNight(true);
-        Use(own, own.transform.position);
+        Vikings.Use(own, own.transform.position);
         bool slept = false;
         for (int i = 0; i < 120 && !slept; i++) { Engine.Frame(); slept = viking.Pose == RestPose.Bed; }
         Assert.True(slept);

@@ -43,8 +43,6 @@ public sealed class DefenceAndAimTests
         return foe;
     }
 
-
-
     // The creature roars and its first blow lands on the leader (a stone thrown from afar): the followers take it on.
     private static void Provoke(Humanoid foe, Player p)
     {

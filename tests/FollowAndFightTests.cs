@@ -28,8 +28,6 @@ public sealed class FollowAndFightTests
     private static Humanoid Foe(string prefab, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at,
         Quaternion.LookRotation(Vector3.ProjectOnPlane(World.Player.transform.position - at, Vector3.up))).GetComponent<Humanoid>();
 
-
-
     [Fact]
     public void FollowerWalksBehindTheLeaderSneaksWithHimAndAnswersARecall()
     {

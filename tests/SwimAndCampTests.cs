@@ -36,24 +36,11 @@ public sealed class SwimAndCampTests
         return go;
     }
 
-
-
     private static ItemDrop.ItemData Item(string name, int stack)
     {
         ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_stack = stack;
         return item;
-    }
-
-    // Stands 2 m before the target, looks at it and presses Use.
-    private static void Use(Component target, Vector3 aim)
-    {
-        Player p = World.Player;
-        p.transform.position = target.transform.position + Vector3.back * 2f;
-        p.SetLookDir(aim - p.GetEyePoint());
-        Engine.Run(0.1f);
-        Input.Tap(KeyCode.E);
-        Engine.Run(0.3f);
     }
 
     private static void SetNight()
@@ -142,10 +129,10 @@ public sealed class SwimAndCampTests
         Bed bed = Build("bed", post + new Vector3(-3f, 0f, -4f)).GetComponent<Bed>();
         Engine.Run(0.5f);
         // "Assign a bed" in its card, then Use on the bed.
-        Use(c, c.GetCenterPoint());
+        Vikings.Use(c, c.GetCenterPoint());
         Assert.True(DrawnControls.Click("Assign a bed"), DrawnControls.Print());
         Engine.Run(0.3f);
-        Use(bed, bed.transform.position);
+        Vikings.Use(bed, bed.transform.position);
         Assert.Equal(c.SoulId, bed.GetComponent<ZNetView>().GetZDO().GetString(CompanionBeds.Soul));
         World.Player.transform.position = post + new Vector3(0f, 0f, -12f);
 

@@ -31,24 +31,8 @@ public sealed class TalkAndHireTests
 
     private static void Talk(Companion c)
     {
-        Player p = World.Player;
-        p.transform.position = c.transform.position + Vector3.back * 2f;
-        p.SetLookDir(c.GetCenterPoint() - p.GetEyePoint());
-        Engine.Frame();
-        Input.Tap(KeyCode.E);
-        Engine.Run(0.3f);
+        Vikings.Use(c, c.GetCenterPoint());
         Assert.True(Dialogue.TalkingTo(c));
-    }
-
-    // The player steps up to the object and presses Use on it.
-    private static void Use(GameObject target)
-    {
-        Player p = World.Player;
-        p.transform.position = target.transform.position + Vector3.back * 2f;
-        p.SetLookDir(target.transform.position - p.GetEyePoint());
-        Engine.Frame();
-        Input.Tap(KeyCode.E);
-        Engine.Run(0.3f);
     }
 
     private static bool Shown(string text) => DrawnControls.Find(text) != null;
@@ -305,7 +289,7 @@ public sealed class TalkAndHireTests
                 Engine.Run(0.3f);
                 Talk(c);
                 Reply("Assign a bed");
-                Use(bed.gameObject);
+                Vikings.Use(bed, bed.transform.position);
                 Assert.Equal(c.SoulId, marks.GetString(CompanionBeds.Soul));
                 Talk(c);
                 Reply("Release companion");

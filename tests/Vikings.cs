@@ -20,6 +20,17 @@ public static class Vikings
         return Companion.All.Single(c => c && !before.Contains(c));
     }
 
+    // Stands 2 m before the target, looks at the aim point and presses Use.
+    public static void Use(Component target, Vector3 aim)
+    {
+        Player p = Player.m_localPlayer;
+        p.transform.position = target.transform.position + Vector3.back * 2f;
+        p.SetLookDir(aim - p.GetEyePoint());
+        Engine.Run(0.1f);
+        Input.Tap(KeyCode.E);
+        Engine.Run(0.3f);
+    }
+
     // Runs frames until the condition holds or the time is up.
     public static bool RunUntil(Func<bool> done, float seconds)
     {
