@@ -181,7 +181,7 @@ public sealed class DeathAndRevivalTests
         Engine.Run(0.5f);
         Assert.NotNull(DrawnControls.Find("Fallen companions"));
         var row = DrawnControls.Find(viking.SavedName + " · ", "Button");
-        Assert.EndsWith(" · " + price + " coins", row.Text);
+        Assert.Equal(viking.SavedName + " · Meadows · " + price + " coins", row.Text);
         Reply(row.Text);
         Engine.Run(0.5f);
         Assert.False(viking.Spirit);

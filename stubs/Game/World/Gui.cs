@@ -117,10 +117,15 @@ public class Localization
         "goblinbrute_hildircombined Goblin brothers|goblinking Goblin king|greydwarf Greydwarf|jotun_witch Jotun witch|morgen Morgen|neck Neck|" +
         "seekerbrute Seeker brute|seekerqueen Seeker queen|serpent Serpent|skeletonfire Fire skeleton|stonegolem Stone golem|troll Troll|" +
         "trollfrost Frost troll|wolf Wolf";
+    // The biomes of Heightmap.Biome.
+    const string Biomes =
+        "meadows Meadows|swamp Swamp|mountain Mountain|blackforest Black Forest|plains Plains|ashlands Ashlands|deepnorth Deep North|" +
+        "ocean Ocean|mistlands Mistlands";
 
     static Localization()
     {
         foreach (string row in Creatures.Split('|')) s_english["enemy_" + row.Substring(0, row.IndexOf(' '))] = row.Substring(row.IndexOf(' ') + 1);
+        foreach (string row in Biomes.Split('|')) s_english["biome_" + row.Substring(0, row.IndexOf(' '))] = row.Substring(row.IndexOf(' ') + 1);
     }
 
     // A word of the stand-in world, added as its items are built.
