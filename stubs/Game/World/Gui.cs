@@ -124,8 +124,8 @@ public class Localization
 
     static Localization()
     {
-        foreach (string row in Creatures.Split('|')) s_english["enemy_" + row.Substring(0, row.IndexOf(' '))] = row.Substring(row.IndexOf(' ') + 1);
-        foreach (string row in Biomes.Split('|')) s_english["biome_" + row.Substring(0, row.IndexOf(' '))] = row.Substring(row.IndexOf(' ') + 1);
+        foreach (var (prefix, rows) in new[] { ("enemy_", Creatures), ("biome_", Biomes) })
+            foreach (string row in rows.Split('|')) s_english[prefix + row.Substring(0, row.IndexOf(' '))] = row.Substring(row.IndexOf(' ') + 1);
     }
 
     // A word of the stand-in world, added as its items are built.
