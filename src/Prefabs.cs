@@ -100,7 +100,7 @@ internal static class Prefabs
             SpawnSystemList list = __instance.gameObject.AddComponent<SpawnSystemList>();
             // The chance is read once, here. If WorldRules is not ready yet, this list never
             // spawns for this SpawnSystem.
-            list.m_spawners = new() { new SpawnSystem.SpawnData { m_name = Name, m_prefab = Actor, m_biome = Heightmap.Biome.Meadows | Heightmap.Biome.Mountain | Heightmap.Biome.BlackForest | Heightmap.Biome.Plains | Heightmap.Biome.DeepNorth | Heightmap.Biome.Mistlands, m_maxSpawned = 0, m_spawnInterval = 90f, m_spawnChance = WorldRules.Ready ? WorldRules.Chance : 0f, m_spawnDistance = 0f, m_spawnRadiusMin = 32f, m_spawnRadiusMax = 96f, m_groundOffset = 0f, m_minAltitude = .15f, m_maxTilt = 32f } };
+            list.m_spawners = new() { new SpawnSystem.SpawnData { m_name = Name, m_prefab = Actor, m_biome = Heightmap.Biome.Meadows | Heightmap.Biome.Mountain | Heightmap.Biome.BlackForest | Heightmap.Biome.Plains | Heightmap.Biome.DeepNorth | Heightmap.Biome.Mistlands, m_maxSpawned = 1, m_spawnInterval = 90f, m_spawnChance = WorldRules.Ready ? WorldRules.Chance : 0f, m_spawnDistance = 0f, m_spawnRadiusMin = 32f, m_spawnRadiusMax = 96f, m_groundOffset = 0f, m_minAltitude = .15f, m_maxTilt = 32f } };
             __instance.m_spawnLists.Add(list);
         }
     }
