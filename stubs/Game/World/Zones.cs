@@ -445,7 +445,7 @@ public class SpawnSystem : MonoBehaviour
             if ((currentTime - last).TotalSeconds < critter.m_spawnInterval) continue;
             zdo.Set(stamp, currentTime.Ticks);
             if (UnityEngine.Random.Range(0f, 100f) > critter.m_spawnChance) continue;
-            if (critter.m_maxSpawned > 0 && CountNearby(critter.m_prefab) >= critter.m_maxSpawned) continue;
+            if (CountNearby(critter.m_prefab) >= critter.m_maxSpawned) continue;
             if (!FindBaseSpawnPoint(critter, allPlayers, out Vector3 spawnCenter, out Player targetPlayer)) continue;
             for (int attempt = 0; attempt < 5; attempt++)
             {
