@@ -8,7 +8,7 @@ using Xunit;
 namespace VikingCompanions.Tests;
 
 /// <summary>
-/// J14's defence and aim: bracing or rolling out of a telegraphed swing and learning from it, sidestepping
+/// Defence and aim: bracing or rolling out of a telegraphed swing and learning from it, sidestepping
 /// an arrow, shooting with the set accuracy, the battle cry with its salute, and flank warnings.
 /// </summary>
 [Collection("World")]

@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace VikingCompanions.Tests;
 
-// J20 (followers ride ships on passenger seats) and J21 (followers cross portals with their leader).
+// Followers ride ships on passenger seats and cross portals with their leader.
 [Collection("World")]
 public sealed class ShipsAndPortalsTests
 {

@@ -10,7 +10,7 @@ using Xunit;
 namespace VikingCompanions.Tests;
 
 /// <summary>
-/// Voices and subtitles (J26), songs and toasts (J27): clips recorded by AudioSource.Played, subtitles
+/// Voices and subtitles, songs and toasts: clips recorded by AudioSource.Played, subtitles
 /// by Chat's NPC texts. Each test works in its own patch of meadow at z = -650.
 /// </summary>
 [Collection("World")]
