@@ -87,6 +87,8 @@ public sealed class SwimAndCampTests
         World.Player.transform.position = c.GuardPost - ahead * 3f;
         GameObject foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), c.GuardPost + ahead * 8f, Quaternion.LookRotation(-ahead));
         Assert.True(Vikings.RunUntil(() => !foe, 30f));
+        // The player steps back beside the post, clear of the pieces built next.
+        World.Player.transform.position = c.GuardPost + new Vector3(3f, 0f, -3f);
         c.UnequipAllItems(); c.GetInventory().RemoveAll(); c.BoundKit.RemoveAll();
         c.PickupPrefab(ObjectDB.instance.GetItemPrefab("Bow"), 0);
         c.PickupPrefab(ObjectDB.instance.GetItemPrefab("ArrowWood"), 10);
