@@ -207,11 +207,11 @@ internal static class AbandonedHomes
         FulingVillage? enclosingVillage = null;
         // Every location proxy shares this prefab hash, and the location itself is read from its
         // s_location value.
-        int vikingHall = zones.m_locationProxyPrefab.name.GetStableHashCode();
+        int proxyPrefabHash = zones.m_locationProxyPrefab.name.GetStableHashCode();
         foreach (ZDO obj in Nearby)
         {
             Vector3 delta = obj.GetPosition() - point;
-            if (obj.GetPrefab() == vikingHall)
+            if (obj.GetPrefab() == proxyPrefabHash)
             {
                 ZoneSystem.ZoneLocation site =
                     LocationByHash(zones, obj.GetInt(ZDOVars.s_location));
@@ -289,13 +289,13 @@ internal static class AbandonedHomes
         if (hitSite == site)
             return true;
 
-        ZNetView sturdyObject =
+        ZNetView networkedObject =
             collider.GetComponentInParent<ZNetView>();
         // Networked objects with a creator were placed by a player and never count.
-        if (!sturdyObject || !sturdyObject.IsValid() ||
-            sturdyObject.GetZDO().GetLong(ZDOVars.s_creator, 0L) != 0)
+        if (!networkedObject || !networkedObject.IsValid() ||
+            networkedObject.GetZDO().GetLong(ZDOVars.s_creator, 0L) != 0)
             return false;
-        string model = sturdyObject.name;
+        string model = networkedObject.name;
         // Enclosed models count as both wall and ceiling.
         if (Contains(model, EnclosedModels))
             return true;
