@@ -153,7 +153,7 @@ sealed class BattleSalute : MonoBehaviour
     if(shoulder && bladeAxis == Vector3.zero && Time.time >= nextWeaponCheck)
       ReadWeapon();
     var outward = transform.right * (left ? -1f : 1f);
-    var prop = shoulder ?
+    var upperArmAim = shoulder ?
       (outward * .64f + Vector3.up * .9f + transform.forward * .13f).normalized :
       (outward * .5f + Vector3.up * .55f + transform.forward * .6f).normalized;
     // Eases in over .22 s and out over the last .27 s. With duration .95 and age .1, min(.45,
@@ -174,7 +174,7 @@ sealed class BattleSalute : MonoBehaviour
         posedHead = head.localRotation;
       }
     }
-    upper.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(forearm.position - upper.position, prop), weight) * upper.rotation;
+    upper.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(forearm.position - upper.position, upperArmAim), weight) * upper.rotation;
     var forearmAim = shoulder ?
       (Vector3.up * .95f - outward * .12f + transform.forward * .34f).normalized :
       (Vector3.up * .72f + outward * .18f + transform.forward * .56f).normalized;
