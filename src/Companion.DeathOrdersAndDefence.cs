@@ -532,10 +532,9 @@ namespace Ellavex.SagaCompanions
                 StatusEffect effect = item.m_itemData.m_shared.m_consumeStatusEffect;
                 long ends = Data.GetLong(DrinkEnd + ((UnityEngine.Object)item.gameObject).name, 0L);
                 if (ends == 0 || effect.m_ttl <= 0f || Spirit || PendingDeath) continue;
-                // Despite its name this is the time left, in seconds: ticks divided by 10,000,000.
-                float elapsed = (ends - ZNet.instance.GetTime().Ticks) / 1E+07f;
+                float remaining = (ends - ZNet.instance.GetTime().Ticks) / 1E+07f;
                 StatusEffect existing = m_seman.GetStatusEffect(effect.NameHash());
-                if (elapsed <= 0f)
+                if (remaining <= 0f)
                 {
                     if (existing) m_seman.RemoveStatusEffect(existing, true);
                     continue;
@@ -550,7 +549,7 @@ namespace Ellavex.SagaCompanions
                 if (!existing) continue;
                 // The duration is set to the time already spent. Example: ttl 600 with 150 s left
                 // gives 450.
-                float spent = Mathf.Max(0f, existing.m_ttl - elapsed);
+                float spent = Mathf.Max(0f, existing.m_ttl - remaining);
                 existing.SetDuration(spent);
                 if (existing is SE_Stats kept)
                 {
