@@ -491,12 +491,12 @@ namespace Ellavex.SagaCompanions
 
         /// <summary>Samples the followed player's biome every two seconds while
         /// they are near, and reports a biome they have just entered.</summary>
-        private Heightmap.Biome ObservePassage(Player followerOf)
+        private Heightmap.Biome ObservePassage(Player leader)
         {
             // A leader who is absent, dead, teleporting or farther than 32 m resets the sampler,
             // so a return starts fresh.
-            if (!followerOf || followerOf.IsDead() || followerOf.IsTeleporting() ||
-                (followerOf.transform.position - transform.position).sqrMagnitude > 32f * 32f)
+            if (!leader || leader.IsDead() || leader.IsTeleporting() ||
+                (leader.transform.position - transform.position).sqrMagnitude > 32f * 32f)
             {
                 passage = default;
                 nextBiomeSample = 0f;
@@ -504,7 +504,7 @@ namespace Ellavex.SagaCompanions
             }
             if (Time.time < nextBiomeSample) return Heightmap.Biome.None;
             nextBiomeSample = Time.time + 2f;
-            return passage.Observe(followerOf.GetPlayerID(), Recruitment.At(followerOf.transform.position), Time.time);
+            return passage.Observe(leader.GetPlayerID(), Recruitment.At(leader.transform.position), Time.time);
         }
 
         private bool TryTravelAdvice(Player leader, Heightmap.Biome entered)
@@ -570,8 +570,8 @@ namespace Ellavex.SagaCompanions
             int own = Data.GetInt(AdviceTopic) - 1;
             // Masking with int.MaxValue clears the sign bit, so a negative seed still gives a
             // valid index after the modulo.
-            int unvisited = own >= 0 ? (own + 1) % FieldGuide.Topics.Length : (Data.GetInt(SeedKey) & int.MaxValue) % FieldGuide.Topics.Length;
-            int topic = FieldGuide.NextTopic(here, home, unvisited, own);
+            int start = own >= 0 ? (own + 1) % FieldGuide.Topics.Length : (Data.GetInt(SeedKey) & int.MaxValue) % FieldGuide.Topics.Length;
+            int topic = FieldGuide.NextTopic(here, home, start, own);
             if (topic < 0) return false;      // Complete advice is not an endless chatter source.
             Data.Set(AdviceTopic, topic + 1);
             Data.Set(LastAdvice, seconds);
