@@ -520,7 +520,7 @@ namespace Ellavex.SagaCompanions
         {
             ZPackage package = new ZPackage();
             foreach (ItemDrop item in activeDrinks)
-                package.Write(((UnityEngine.Object)item.gameObject).name.GetStableHashCode());
+                package.Write(item.gameObject.name.GetStableHashCode());
             Data.Set(PotionIcons, package.GetArray());
         }
 
@@ -530,7 +530,7 @@ namespace Ellavex.SagaCompanions
             foreach (ItemDrop item in activeDrinks)
             {
                 StatusEffect effect = item.m_itemData.m_shared.m_consumeStatusEffect;
-                long ends = Data.GetLong(DrinkEnd + ((UnityEngine.Object)item.gameObject).name, 0L);
+                long ends = Data.GetLong(DrinkEnd + item.gameObject.name, 0L);
                 if (ends == 0 || effect.m_ttl <= 0f || Spirit || PendingDeath) continue;
                 float remaining = (ends - ZNet.instance.GetTime().Ticks) / 1E+07f;
                 StatusEffect existing = m_seman.GetStatusEffect(effect.NameHash());
@@ -592,7 +592,7 @@ namespace Ellavex.SagaCompanions
             // gets one icon.
             if (item.m_shared.m_consumeStatusEffect is SE_Stats stats && stats.m_ttl > 0f &&
                 (RecoveryMeads.Health(stats) || RecoveryMeads.Stamina(stats) || ResistanceMeads.Protection(item) != 0))
-                Data.Set(DrinkEnd + ((UnityEngine.Object)drop.gameObject).name, ZNet.instance.GetTime().AddSeconds(stats.m_ttl).Ticks);
+                Data.Set(DrinkEnd + drop.gameObject.name, ZNet.instance.GetTime().AddSeconds(stats.m_ttl).Ticks);
             if (activeDrinks.Contains(drop)) return;
             activeDrinks.Add(drop);
             PublishDrinks();
