@@ -423,8 +423,7 @@ internal static class AbandonedHomes
         }
 
         // This reads the static list of loaded locations by reflection.
-        var all = (List<Location>)Locations.GetValue(null);
-        foreach (Location location in all)
+        foreach (Location location in (List<Location>)Locations.GetValue(null))
         {
             // Locations whose edge lies beyond max from the player are skipped.
             if (!location || !Contains(location.name, BuildingNames) ||
