@@ -112,7 +112,7 @@ internal static class AbandonedHomes
         float minimum = WorldRules.Spacing;
         // For example, a spacing of 100 gives ceil(100/64) + 1 = 3 sectors around the zone, so
         // neighbours just past a zone edge are still seen.
-        int sectors = Mathf.CeilToInt(minimum / 64f) + 1;
+        int sectors = Mathf.CeilToInt(minimum / ZoneSystem.c_ZoneSize) + 1;
         ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point),
             new SimulationDistance(sectors), Nearby);
         SettlementHome? first = null;
