@@ -455,7 +455,7 @@ namespace Ellavex.SagaCompanions
             if (item == null || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Utility)
                 return false;
             // Checks indices 0 to 10 and takes the first empty utility slot.
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < CompanionSlots.Equipment; i++)
             {
                 if (!CompanionSlots.UtilitySlot(i))
                     continue;
