@@ -172,7 +172,7 @@ namespace Ellavex.SagaCompanions
                     if ((type == ItemDrop.ItemData.ItemType.Ammo || type == ItemDrop.ItemData.ItemType.AmmoNonEquipable) &&
                         item.m_shared.m_ammoType == launcher.m_shared.m_ammoType)
                         shots += item.m_stack;
-                    if (shots >= 10) return true;
+                    if (shots >= ArrowAlert.Threshold) return true;
                 }
                 return false;
             }
