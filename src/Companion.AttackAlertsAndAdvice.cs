@@ -550,7 +550,7 @@ namespace Ellavex.SagaCompanions
             long own = Data.GetLong(LastAdvice);
             // A value of zero or less means this companion has never given advice. Otherwise 480 s
             // must pass between tips.
-            return own <= 0L || seconds - own >= 480L;
+            return own <= 0L || seconds - own >= AdviceInterval;
         }
 
         private bool ShareAdvice(Player listener, Heightmap.Biome here, Heightmap.Biome home, long seconds)
@@ -562,7 +562,7 @@ namespace Ellavex.SagaCompanions
                     (ally.transform.position - listener.transform.position).sqrMagnitude <= 16f * 16f)
                 {
                     long last = ally.Data.GetLong(LastAdvice);
-                    if (last > 0L && seconds - last < 480L) return false;
+                    if (last > 0L && seconds - last < AdviceInterval) return false;
                 }
             // AdviceTopic stores the topic plus one, so zero means no topic yet. With ten topics
             // and a stored 4, own is 3 and the search starts at topic 4. Without a stored topic it
@@ -596,7 +596,7 @@ namespace Ellavex.SagaCompanions
             if (!clip) return;
             if (!speaker) speaker = CompanionVoice.Create(m_head, GetHeadPoint());
             speaker.TellAdvice(clip, listener);
-            nextHeardAdvice = Time.unscaledTime + 480f; // local cooldown shared by all companions on this client
+            nextHeardAdvice = Time.unscaledTime + AdviceInterval; // local cooldown shared by all companions on this client
             if (Plugin.Subtitles.Value && Chat.instance && Hud.instance)
                 Chat.instance.SetNpcText(gameObject, GetHeadPoint() - transform.position + Vector3.up * 0.43f, 12f, 9f,
                     "", FieldGuide.Topics[index].Caption());
