@@ -559,9 +559,9 @@ public sealed partial class Companion
         int chosenPriority = -1;
         // Elite means a boss or any creature above level 1.
         bool elite = enemy != null && (enemy.IsBoss() || enemy.GetLevel() > 1);
-        bool cabinConservation = Patron != 0L && Data.GetBool("zsf_saveAmmo", true);
-        bool relicArm = Patron != 0L && FieldGuide.Known(enemy);
-        var profile = relicArm ? enemy.GetDamageModifiers() : default(HitData.DamageModifiers);
+        bool conserveAmmo = Patron != 0L && Data.GetBool("zsf_saveAmmo", true);
+        bool knownEnemy = Patron != 0L && FieldGuide.Known(enemy);
+        var profile = knownEnemy ? enemy.GetDamageModifiers() : default(HitData.DamageModifiers);
         float chosenDamage = -1f;
         foreach (var ammo in m_inventory.GetAllItems())
         {
@@ -573,15 +573,15 @@ public sealed partial class Companion
                 !ammo.m_dropPrefab) continue;
             // Reserved is only read while conserving, so with conservation off the per-ammo flags
             // are ignored entirely.
-            int priority = AmmoPriority(cabinConservation, cabinConservation && Reserved(ammo), elite);
+            int priority = AmmoPriority(conserveAmmo, conserveAmmo && Reserved(ammo), elite);
             // Lower priority never displaces a pick. Within equal priority, higher expected damage
             // wins, and ties keep the earlier stack.
             if (priority < 0 || priority < chosenPriority) continue;
-            float expected = relicArm ? ExpectedDamage(weapon, ammo, profile) :
+            float expected = knownEnemy ? ExpectedDamage(weapon, ammo, profile) :
                 ammo.GetDamage().GetTotalDamage();
             // Against a known enemy, ammo whose damage its modifiers reduce to zero is never
             // chosen, even if it is the only match.
-            if (relicArm && expected <= 0f) continue;
+            if (knownEnemy && expected <= 0f) continue;
             if (chosen == null || priority > chosenPriority || expected > chosenDamage)
             {
                 chosen = ammo;
