@@ -484,7 +484,7 @@ public sealed partial class Companion
         {
             string custom = Data?.GetString("zsf_called", "");
             return string.IsNullOrEmpty(custom) ? Data?.GetString(NameKey, Plugin.Text("Viking", "Viking")) ?? Plugin.Text("Viking", "Viking") :
-                CensorShittyWords.FilterUGC(custom, (UGCType)2, Data.GetLong("zsf_namedBy", 0L));
+                CensorShittyWords.FilterUGC(custom, UGCType.CharacterName, Data.GetLong("zsf_namedBy", 0L));
         }
     }
     internal bool MayPersonalize(Player player) { return player && Patron != 0L && MayInteract(player) && !Spirit && HoldDialogue(player); }
