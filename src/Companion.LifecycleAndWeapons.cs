@@ -142,7 +142,7 @@ namespace Ellavex.SagaCompanions
             // Distance is measured to the target's surface and clamped to 0 when the bodies
             // overlap.
             float range = Mathf.Max(0f, Vector3.Distance(transform.position, target.transform.position) - target.GetRadius());
-            bool flankCoverage = false;
+            bool diving = false;
             bool holdFire = false;
             if (mosquito && melee != null)
             {
@@ -152,7 +152,7 @@ namespace Ellavex.SagaCompanions
                 float hitTime = SwingTiming.FirstHit(melee.m_shared.m_attack, m_animator.speed);
                 // The danger window is at least 0.85 s, or the first-hit time plus 0.25 s.
                 // holdFire is set when the target is more than 1 m beyond reach.
-                flankCoverage = ChargingMe(target, offset, reach)
+                diving = ChargingMe(target, offset, reach)
                     || CombatTactics.Incoming(offset, targetVelocity, reach, Mathf.Max(0.85f, hitTime + 0.25f));
                 holdFire = offset.sqrMagnitude > (reach + 1f) * (reach + 1f);
             }
@@ -161,7 +161,7 @@ namespace Ellavex.SagaCompanions
                 melee != null,
                 archer != null,
                 range,
-                flankCoverage,
+                diving,
                 holdFire
             );
             ItemDrop.ItemData selected = backup;
@@ -182,12 +182,12 @@ namespace Ellavex.SagaCompanions
                 // bow was not remembered. Otherwise the bow wins, falling back to the staff.
                 ItemDrop.ItemData formationRanged = archer != null && ranged != null && (remembered == ranged || remembered != archer && current == ranged)
                     ? ranged : archer ?? ranged;
-                selected = RangedFormationWeapon(target, melee, formationRanged, current, range, flankCoverage);
+                selected = RangedFormationWeapon(target, melee, formationRanged, current, range, diving);
                 if (selected == null && !ProjectileStaff(backup)) selected = backup;
             }
             // Against a flyer above melee reach (height gap greater than attack range plus
             // radius), switch to a ranged weapon unless the target is charging.
-            if (known && !flankCoverage && target.IsFlying() && melee != null
+            if (known && !diving && target.IsFlying() && melee != null
                 && target.GetCenterPoint().y - GetCenterPoint().y > melee.m_shared.m_attack.m_attackRange + target.GetRadius())
                 selected = ranged != null && (archer == null || remembered == ranged)
                     ? ranged : archer ?? selected;
@@ -197,7 +197,7 @@ namespace Ellavex.SagaCompanions
             {
                 ItemDrop.ItemData standoffRanged = archer ?? (CanCastInFormation(backup) ? backup : null);
                 if (standoffRanged != null)
-                    selected = RangedFormationWeapon(target, selected, standoffRanged, current, range, flankCoverage);
+                    selected = RangedFormationWeapon(target, selected, standoffRanged, current, range, diving);
             }
             // Stows the torch when leaving it, or whenever one sits in the left hand. current is
             // re-read because stowing changes the held weapon.
@@ -283,10 +283,10 @@ namespace Ellavex.SagaCompanions
             if (!ai || !netView || !netView.IsValid()) return false;
             // The target creature's choice is read straight from its AI only on the peer that owns
             // it. Other peers read the synced ZDO field instead.
-            bool synchronizedTarget = netView.IsOwner()
+            bool targetsMe = netView.IsOwner()
                 ? ai.GetTargetCreature() == this
                 : netView.GetZDO().GetZDOID("zsf_visible_threat") == GetZDOID();
-            return synchronizedTarget && CombatTactics.Incoming(offset, target.GetVelocity(), reach + 0.45f, 1.15f);
+            return targetsMe && CombatTactics.Incoming(offset, target.GetVelocity(), reach + 0.45f, 1.15f);
         }
 
         internal bool HoldsDive(Character target)
@@ -439,9 +439,9 @@ namespace Ellavex.SagaCompanions
             {
                 if (PackSizeChanged)
                 {
-                    bool wallet = UpdateCargoSpace();
+                    bool moved = UpdateCargoSpace();
                     RefreshAccessories();
-                    if (wallet) WritePack();
+                    if (moved) WritePack();
                 }
                 FinishMenuOutfit();
                 return true;
@@ -543,9 +543,9 @@ namespace Ellavex.SagaCompanions
                 ApplyAppearance();
                 sampledLeader = null;
                 loaded = priorOwner = true;
-                bool walletChanged = UpdateCargoSpace();
+                bool moved = UpdateCargoSpace();
                 RefreshAccessories();
-                if (walletChanged) WritePack();
+                if (moved) WritePack();
                 else RefreshSupplyAlerts();
                 return true;
             }
