@@ -373,9 +373,9 @@ if(AudioSettings.dspTime-dspStart>=TankardSongs.Length(song))return;
 chantStart=start;chantEnd=start+(long)(TankardSongs.Length(song)*(float)TimeSpan.TicksPerSecond);ChooseSongDance();
 AudioListener ear=Player.m_localPlayer&&AudioMan.instance?AudioMan.instance.GetActiveAudioListener():null;
 if(!ear||Plugin.ChantVolume.Value<=0f)return;if(!speaker)speaker=CompanionVoice.Create(m_head,GetHeadPoint());
-AudioClip art=Voices.Song(VoiceStyle,song);
-if(!art)return;
-speaker.Sing(art,announce?Voices.Instruments(song):null,ear,dspStart,song,count,announce);
+AudioClip clip=Voices.Song(VoiceStyle,song);
+if(!clip)return;
+speaker.Sing(clip,announce?Voices.Instruments(song):null,ear,dspStart,song,count,announce);
 if(announce)StartCoroutine(AnnounceSong(song,start,dspStart));}
 private IEnumerator AnnounceSong(int song,long start,double dspStart)
 {while(Singing&&chantStart==start&&(AudioSettings.dspTime<dspStart||(speaker&&speaker.Cheering)))yield return null;
