@@ -25,12 +25,12 @@ namespace Ellavex.SagaCompanions
         }
         private void SpeakLastWords()
         {
-            int songs = Voices.Takes(Line.LastWords);
-            // With a patron there is one extra slot, equal to songs, that plays the generic Fallen
-            // line. With 3 songs, takes 0 to 2 are last words and 3 is Fallen. The random first
+            int lastWordTakes = Voices.Takes(Line.LastWords);
+            // With a patron there is one extra slot, equal to lastWordTakes, that plays the generic Fallen
+            // line. With 3 last-words takes, 0 to 2 are last words and 3 is Fallen. The random first
             // pick never lands on 3, but the rotation reaches it.
-            int take = NextVerse(LastFarewell, Patron == 0L ? songs : songs + 1, songs);
-            if (take == songs) Speak(Line.Fallen, important: true);
+            int take = NextVerse(LastFarewell, Patron == 0L ? lastWordTakes : lastWordTakes + 1, lastWordTakes);
+            if (take == lastWordTakes) Speak(Line.Fallen, important: true);
             else SayTake(Line.LastWords, take, important: true);
         }
         internal void Speak(Line line, bool important = false)
@@ -299,11 +299,11 @@ namespace Ellavex.SagaCompanions
             private static void Postfix(Player __instance, string emote, bool __result)
             {
                 if (!__result || emote != "dance" || __instance != Player.m_localPlayer || !ZNet.instance) return;
-                ZDO pitch = CompanionBeds.Data(__instance);
-                // Only the owner of the bed ZDO writes the cue. Network-time ticks let every peer
+                ZDO playerData = CompanionBeds.Data(__instance);
+                // Only the owner of the player's ZDO writes the cue. Network-time ticks let every peer
                 // compare against the same clock.
-                if (pitch == null || !pitch.IsOwner()) return;
-                pitch.Set(DanceCue, ZNet.instance.GetTime().Ticks);
+                if (playerData == null || !playerData.IsOwner()) return;
+                playerData.Set(DanceCue, ZNet.instance.GetTime().Ticks);
             }
         }
         private static readonly Action<Inventory> Reweigh = AccessTools.MethodDelegate<Action<Inventory>>(AccessTools.Method(typeof(Inventory), "UpdateTotalWeight"));
