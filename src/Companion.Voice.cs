@@ -157,10 +157,9 @@ namespace Ellavex.SagaCompanions
                 {
                     Character allied = target;
                     if (!allied && ZNetScene.instance) allied = ZNetScene.instance.FindInstance(targetID)?.GetComponent<Character>();
-                    bool allyThreat = commandedAttack || targetID == GetZDOID()
+                    withCompanion = commandedAttack || targetID == GetZDOID()
                         || allied is Player firstPlayer && !HostileTo(firstPlayer)
                         || allied is Companion firstCompanion && firstCompanion.Patron != 0L && !Brain.IsEnemy(firstCompanion);
-                    withCompanion = allyThreat;
                 }
                 // Creatures not aimed at the leader or this companion, not charging, and not
                 // fighting an ally are ignored.
