@@ -273,11 +273,11 @@ namespace Ellavex.SagaCompanions
             HitData.DamageModifiers modifiers)
         {
             var attack = weapon.m_shared.m_attack;
-            formationEstimate.m_damage = weapon.GetDamage();
+            damageEstimate.m_damage = weapon.GetDamage();
             if (ammo != null)
-                formationEstimate.m_damage.Add(ammo.GetDamage());
-            formationEstimate.ApplyResistance(modifiers, out _);
-            var damage = formationEstimate.m_damage;
+                damageEstimate.m_damage.Add(ammo.GetDamage());
+            damageEstimate.ApplyResistance(modifiers, out _);
+            var damage = damageEstimate.m_damage;
             // Chop and pickaxe damage are left out of the combat estimate.
             return (damage.GetTotalDamage() - damage.m_chop - damage.m_pickaxe) * attack.m_damageMultiplier;
         }

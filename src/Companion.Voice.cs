@@ -331,7 +331,7 @@ namespace Ellavex.SagaCompanions
         private static readonly string[] IdleGestures = new[] { "flex", "thumbsup", "cheer" };
         private static readonly int LastFarewell = "zvc_lastFarewell52".GetStableHashCode(), LastBossOath = "zvc_lastBossOath52".GetStableHashCode();
         private readonly List<Character> teachersNearby = new List<Character>();
-        private readonly HitData formationEstimate = new HitData();
+        private readonly HitData damageEstimate = new HitData();
         private readonly List<Character> audibleCreatures = new List<Character>();
     }
     internal struct AlertLayout
