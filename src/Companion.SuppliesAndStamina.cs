@@ -56,10 +56,10 @@ public sealed partial class Companion : Humanoid, Interactable {
     private ItemDrop.ItemData NextRation() => (
         from item in m_inventory.GetAllItems()
         where Gear.ReadyFood(item)
-        let notAwarded = !meals.Any(m => m.Food && m.Food.m_itemData.m_shared.m_name == item.m_shared.m_name)
-        let main = CompanionSlots.Index(m_inventory, item.m_gridPos)
-        let rank = (IssuedMeal(item) ? 2 : 0) + (main is >= 11 and < 14 ? 0 : 1)
-        where notAwarded && rank < 4
+        let notBeingEaten = !meals.Any(m => m.Food && m.Food.m_itemData.m_shared.m_name == item.m_shared.m_name)
+        let slot = CompanionSlots.Index(m_inventory, item.m_gridPos)
+        let rank = (IssuedMeal(item) ? 2 : 0) + (slot is >= 11 and < 14 ? 0 : 1)
+        where notBeingEaten && rank < 4
         orderby rank
         select item).FirstOrDefault();
 
@@ -92,14 +92,14 @@ public sealed partial class Companion : Humanoid, Interactable {
         RegionalKit kit = RegionalKit.Saved(this);
         if (Patron == 0 && !Data.GetBool("zsf_hiredOnce") && kit != null) {
             if (Data.GetString(WildPackBackup).Length == 0) Data.Set(WildPackBackup, originalPack);
-            ItemDrop.ItemData[] meals = m_inventory.GetAllItems().Where(it => it.m_dropPrefab && it.m_customData.Count == 0).ToArray();
-            foreach (ItemDrop.ItemData item in meals)
+            ItemDrop.ItemData[] untagged = m_inventory.GetAllItems().Where(it => it.m_dropPrefab && it.m_customData.Count == 0).ToArray();
+            foreach (ItemDrop.ItemData item in untagged)
                 if (kit.Meals.Contains(item.m_dropPrefab.name) || kit.RawMushroom && item.m_dropPrefab.name == "MagicallyStuffedShroomUncooked")
                     item.m_customData[ProvisionKey] = SoulId;
 
             if (kit.Arrows != null) {
                 string former = kit.Id == "north-bow" ? "ArrowBloodGold" : kit.Arrows;
-                ItemDrop.ItemData[] arrows = meals.Where(it => it.m_dropPrefab.name == former ||
+                ItemDrop.ItemData[] arrows = untagged.Where(it => it.m_dropPrefab.name == former ||
                     it.m_dropPrefab.name == kit.Arrows || it.m_dropPrefab.name == "ArrowFlint" &&
                     (kit.Id == "mountain-bow" || kit.Id == "mist-polearm" || kit.Id == "north-bow")).ToArray();
                 if (arrows.Length != 0) {
@@ -193,17 +193,17 @@ public sealed partial class Companion : Humanoid, Interactable {
         int limit = supply.m_shared.m_maxStackSize;
         if (Patron != 0 && Gear.ReadyFood(supply)) {
             limit = Math.Min(limit, WorldRules.RecruitRations);
-            bool food = true;
+            bool reservedSlotsTaken = true;
             // A patron's companion skips this food when all three reserved slots already hold
             // ready food and none of them is an issued stack of this prefab. That counts as
             // delivered.
             for (int i = 0; i < 3; i++) {
                 Vector2i pos = CompanionSlots.Position(m_inventory, 11 + i);
-                ItemDrop.ItemData saved = m_inventory.GetItemAt(pos.x, pos.y);
-                if (!Gear.ReadyFood(saved) || (IssuedMeal(saved) && saved.m_dropPrefab == supply.m_dropPrefab))
-                { food = false; break; }
+                ItemDrop.ItemData occupant = m_inventory.GetItemAt(pos.x, pos.y);
+                if (!Gear.ReadyFood(occupant) || (IssuedMeal(occupant) && occupant.m_dropPrefab == supply.m_dropPrefab))
+                { reservedSlotsTaken = false; break; }
             }
-            if (food) return true;
+            if (reservedSlotsTaken) return true;
         }
         // At least one item is owed even if the limit is zero. A value of zero or less means the
         // stock is already full.
@@ -251,19 +251,19 @@ public sealed partial class Companion : Humanoid, Interactable {
         received = null;
         int target = -1, targetRank = int.MaxValue;
         for (int i = 0; i < 3; i++) {
-            int main = 11 + i;
-            if (preferred >= 0 && preferred != main) continue;
-            Vector2i cell = CompanionSlots.Position(m_inventory, main);
-            ItemDrop.ItemData saved = m_inventory.GetItemAt(cell.x, cell.y);
+            int slot = 11 + i;
+            if (preferred >= 0 && preferred != slot) continue;
+            Vector2i cell = CompanionSlots.Position(m_inventory, slot);
+            ItemDrop.ItemData occupant = m_inventory.GetItemAt(cell.x, cell.y);
             // Lower rank wins, and ties keep the earlier slot. 0: same stack with room for all of
             // it. 1: an issued stack of the same prefab. 2: empty. 3: an issued stack of another
             // prefab. 4: a foreign item in the explicitly preferred slot. Any other slot is never
             // chosen.
-            int rank = saved == null ? 2
-                : SameStack(saved, item) && amount <= saved.m_shared.m_maxStackSize - saved.m_stack ? 0
-                : IssuedMeal(saved) ? saved.m_dropPrefab == item.m_dropPrefab ? 1 : 3
-                : preferred == main && !SameStack(saved, item) ? 4 : int.MaxValue;
-            if (rank < targetRank) { target = main; targetRank = rank; }
+            int rank = occupant == null ? 2
+                : SameStack(occupant, item) && amount <= occupant.m_shared.m_maxStackSize - occupant.m_stack ? 0
+                : IssuedMeal(occupant) ? occupant.m_dropPrefab == item.m_dropPrefab ? 1 : 3
+                : preferred == slot && !SameStack(occupant, item) ? 4 : int.MaxValue;
+            if (rank < targetRank) { target = slot; targetRank = rank; }
         }
         // With no usable reserved slot, or more than one stack's worth, this falls back to normal
         // placement.
@@ -342,7 +342,7 @@ public sealed partial class Companion : Humanoid, Interactable {
         Player leader = ActiveLeader();
         if (!leader) { sampledLeader = null; return; }
         Vector3 ownPosition = transform.position, leaderPosition = leader.transform.position;
-        float levelDistance = Utils.DistanceXZ(ownPosition, leaderPosition), closure = levelDistance - Utils.DistanceXZ(ownPosition, nearestLeaderPosition);
+        float levelDistance = Utils.DistanceXZ(ownPosition, leaderPosition), pulledAway = levelDistance - Utils.DistanceXZ(ownPosition, nearestLeaderPosition);
         // The sample restarts when the leader changes, is over 32 m away, or comes closer than the
         // nearest recorded point.
         if (sampledLeader != leader || Vector3.Distance(ownPosition, leaderPosition) > 32f
@@ -351,7 +351,7 @@ public sealed partial class Companion : Humanoid, Interactable {
         }
         // The call is made once, when the leader is at least 4 m away on the level and has pulled
         // at least 1 m further off. The flag clears in TickResources.
-        if (levelDistance < 4f || closure < 1f) return;
+        if (levelDistance < 4f || pulledAway < 1f) return;
         Data.Set(CarryCalledKey, true);
         Speak(Line.HeavyPack, true);
     }
