@@ -95,7 +95,7 @@ namespace Ellavex.SagaCompanions
             float missingStamina = maximumStamina - stamina;
             // Resting restores stamina at 8 only when stamina is wanted and the companion is not
             // encumbered. Otherwise the rate is 0.
-            float restRate = recoverStamina && !IsEncumbered() ? 8f : 0f;
+            float restRate = recoverStamina && !IsEncumbered() ? BaseStaminaRegen : 0f;
             if (restRate > 0f && SeafarerRules.Enabled && IsSwimming() && InWater())
             {
                 float depth = Mathf.Max(0f, GetLiquidLevel() - transform.position.y);

@@ -409,7 +409,7 @@ public sealed partial class Companion : Humanoid, Interactable {
     /// </summary>
     public override void UseStamina(float v) { if (v > 0f && Mine) { AddStamina(-v); staminaDelay = 1.2f; } }
     public override void UseEitr(float v) { if (v > 0f && Mine) { AddEitr(-v); eitrDelay = 2.5f; } }
-    private float StaminaRegenRate() { float modifier = 1f; m_seman.ModifyStaminaRegen(ref modifier); return 8f * Mathf.Max(0, modifier); }
+    private float StaminaRegenRate() { float modifier = 1f; m_seman.ModifyStaminaRegen(ref modifier); return BaseStaminaRegen * Mathf.Max(0, modifier); }
     private void TickResources(float dt) {
         staminaDelay -= dt; eitrDelay -= dt;
         bool encumbered = IsEncumbered();
