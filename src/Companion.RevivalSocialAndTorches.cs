@@ -73,9 +73,9 @@ return since != 0 && now >= since && now - since < 3 * TimeSpan.TicksPerSecond;
 // Each client advances an identical effect from the same revival token.
 private void AdvanceRevivalAura()
 {
-long age = ZNet.instance ? ZNet.instance.GetTime().Ticks - seenRevival : 5 * TimeSpan.TicksPerSecond;
+long age = ZNet.instance ? ZNet.instance.GetTime().Ticks - seenRevival : RevivalAura.DurationTicks;
 // Negative age or an effect turned off tears down whatever is showing.
-if (age < 0 || age >= 5 * TimeSpan.TicksPerSecond || Plugin.RevivalEffect.Value == RevivalStyle.Off) { ClearRevivalAura(); return; }
+if (age < 0 || age >= RevivalAura.DurationTicks || Plugin.RevivalEffect.Value == RevivalStyle.Off) { ClearRevivalAura(); return; }
 float t = age / (float)TimeSpan.TicksPerSecond;
 revivalRibbons?.Draw(t);
 // Let the return read before posing.
@@ -120,7 +120,7 @@ if (age < 0) return;
 seenRevival = token;
 ClearRevivalAura();
 // Tokens older than 5 s are marked seen but build nothing.
-if (age >= 5 * TimeSpan.TicksPerSecond) return;
+if (age >= RevivalAura.DurationTicks) return;
 float elapsed = (float)(age / (double)TimeSpan.TicksPerSecond);
 Heightmap.Biome biome = Origin;
 RevivalStyle style = RevivalAura.Resolve(Plugin.RevivalEffect.Value, Data.GetBool(RevivedAtBed), biome);
