@@ -58,7 +58,7 @@ public sealed partial class Companion : Humanoid, Interactable {
         where Gear.ReadyFood(item)
         let notBeingEaten = !meals.Any(m => m.Food && m.Food.m_itemData.m_shared.m_name == item.m_shared.m_name)
         let slot = CompanionSlots.Index(m_inventory, item.m_gridPos)
-        let rank = (IssuedMeal(item) ? 2 : 0) + (slot is >= 11 and < 14 ? 0 : 1)
+        let rank = (IssuedMeal(item) ? 2 : 0) + (slot is >= CompanionSlots.FoodStart and < CompanionSlots.AmmoStart ? 0 : 1)
         where notBeingEaten && rank < 4
         orderby rank
         select item).FirstOrDefault();
@@ -197,8 +197,8 @@ public sealed partial class Companion : Humanoid, Interactable {
             // A patron's companion skips this food when all three reserved slots already hold
             // ready food and none of them is an issued stack of this prefab. That counts as
             // delivered.
-            for (int i = 0; i < 3; i++) {
-                Vector2i pos = CompanionSlots.Position(m_inventory, 11 + i);
+            for (int i = 0; i < CompanionSlots.Meals; i++) {
+                Vector2i pos = CompanionSlots.Position(m_inventory, CompanionSlots.FoodStart + i);
                 ItemDrop.ItemData occupant = m_inventory.GetItemAt(pos.x, pos.y);
                 if (!Gear.ReadyFood(occupant) || (IssuedMeal(occupant) && occupant.m_dropPrefab == supply.m_dropPrefab))
                 { reservedSlotsTaken = false; break; }
@@ -250,8 +250,8 @@ public sealed partial class Companion : Humanoid, Interactable {
         out ItemDrop.ItemData received) {
         received = null;
         int target = -1, targetRank = int.MaxValue;
-        for (int i = 0; i < 3; i++) {
-            int slot = 11 + i;
+        for (int i = 0; i < CompanionSlots.Meals; i++) {
+            int slot = CompanionSlots.FoodStart + i;
             if (preferred >= 0 && preferred != slot) continue;
             Vector2i cell = CompanionSlots.Position(m_inventory, slot);
             ItemDrop.ItemData occupant = m_inventory.GetItemAt(cell.x, cell.y);
