@@ -314,7 +314,7 @@ public sealed class CompanionAI : MonsterAI
             if (GetTargetCreature() != attacker) ClearTarget();
         }
         if (damage > 0f && attacker && m_character is Companion companion && companion.Mine && !companion.Spirit &&
-            (attacker is Player victim ? companion.HostileTo(victim) : IsEnemy(attacker)))
+            (attacker is Player playerAttacker ? companion.HostileTo(playerAttacker) : IsEnemy(attacker)))
             companion.ReadyForDanger();
         base.OnDamaged(damage, attacker);
     }
@@ -575,8 +575,8 @@ public sealed class CompanionAI : MonsterAI
                 }
                 // The guard is held back until 0.16 s before impact. Without any timing it waits
                 // until 0.24 s have passed since the windup started.
-                bool toolEarly = live ? remaining > .16f : elapsed < .24f;
-                if (toolEarly) return true;
+                bool tooEarly = live ? remaining > .16f : elapsed < .24f;
+                if (tooEarly) return true;
             }
             // Once the guard is raised for a swing it stays raised, so the timing check does not
             // lower it again on a later update.
@@ -810,16 +810,16 @@ public sealed class CompanionAI : MonsterAI
             foreach (Character candidate in threatCandidates)
             {
                 if (!candidate || candidate == actor || candidate == leader || !EscortRules.Inside(candidate.transform.position, leader.transform.position, radius) || !IsEnemy(candidate)) continue;
-                EscortThreat cls = ThreatToEscort(candidate, leader);
+                EscortThreat rank = ThreatToEscort(candidate, leader);
                 // A lower threat rank than the worst found so far is skipped. Higher ranks
                 // replace, and within a rank the smaller distance wins.
-                if (cls == EscortThreat.None || cls < worst || !PerceivesThreat(candidate)) continue;
+                if (rank == EscortThreat.None || rank < worst || !PerceivesThreat(candidate)) continue;
                 // Threats to the leader are measured from the leader, others from this companion.
-                Vector3 toLeader = candidate.transform.position - (cls == EscortThreat.Leader ? leader.transform.position : transform.position);
+                Vector3 toLeader = candidate.transform.position - (rank == EscortThreat.Leader ? leader.transform.position : transform.position);
                 // The current target gets 1.25 m of advantage, so a slightly nearer rival does not
                 // steal it.
                 float distance = toLeader.magnitude - (candidate == current ? 1.25f : 0f);
-                if (!melee && cls == EscortThreat.Leader)
+                if (!melee && rank == EscortThreat.Leader)
                 {
                     // A ranged companion prefers foes no melee partner has taken, and those behind the leader.
                     if (AssignedToMelee(candidate)) distance += radius;
@@ -827,8 +827,8 @@ public sealed class CompanionAI : MonsterAI
                     // the leader.
                     if (Vector3.Dot(toLeader, leader.transform.forward) < 0f) distance -= 2f;
                 }
-                // Since lower ranks were skipped, cls != worst means a higher rank.
-                if (cls != worst || distance < severity) { worst = cls; severity = distance; priorityTarget = candidate; }
+                // Since lower ranks were skipped, rank != worst means a higher rank.
+                if (rank != worst || distance < severity) { worst = rank; severity = distance; priorityTarget = candidate; }
             }
         }
         if (!priorityTarget || priorityTarget == current || actor.Committed || actor.Withdrawing || actor.m_aiCannotTargetOthers ||
@@ -914,9 +914,9 @@ public sealed class CompanionAI : MonsterAI
         ZDO z = CompanionBeds.Data(attacker);
         if (!ActiveSwing(z)) return;
         int parryKey = ParryKey(z);
-        int parse = actor.Data.GetInt(parryKey, 0);
+        int parries = actor.Data.GetInt(parryKey, 0);
         // The parry count stops at 16. A perfect block counts twice.
-        if (parse < 16) actor.Data.Set(parryKey, Mathf.Min(16, parse + (perfect ? 2 : 1)), false);
+        if (parries < 16) actor.Data.Set(parryKey, Mathf.Min(16, parries + (perfect ? 2 : 1)), false);
     }
     private void FinishDefenceLesson()
     {
@@ -1096,11 +1096,11 @@ public sealed class CompanionAI : MonsterAI
         if (Time.time >= stealthCheck)
         {
             stealthCheck = Time.time + .18f;
-            Vector3 eyes = transform.position;
-            NearbyCharacters.Collect(eyes, 32f, scouts);
+            Vector3 here = transform.position;
+            NearbyCharacters.Collect(here, 32f, scouts);
             // Threats are checked within 32 m (1024 = 32²) every 0.18 s, after any fight pause.
             foreach (Character candidate in scouts)
-                if (candidate && !candidate.IsDead() && !EscortThreats.ProtectedAnimal(candidate) && (candidate.transform.position - eyes).sqrMagnitude <= 1024f &&
+                if (candidate && !candidate.IsDead() && !EscortThreats.ProtectedAnimal(candidate) && (candidate.transform.position - here).sqrMagnitude <= 1024f &&
                     (Threatens(candidate, actor) || Threatens(candidate, leader)) && (CanSeeTarget(candidate) || CanHearTarget(candidate)))
                 { BreakStealth(); return; }
         }
@@ -1327,12 +1327,12 @@ public sealed class CompanionAI : MonsterAI
         // The slot is behind the leader along his heading, alternating sides at 1.05 m, 2.5 m plus
         // 0.35 m per place back, capped at 45% of the radius. Example: place 3 is 3.55 m back on
         // the left.
-        Vector3 goal2 = goal - attention * Mathf.Min(2.5f + place * .35f, FollowRadius * .45f) +
+        Vector3 slot = goal - attention * Mathf.Min(2.5f + place * .35f, FollowRadius * .45f) +
                        Vector3.Cross(Vector3.up, attention) * side;
         // The leader's own position is used when the slot is walled off or has no floor within 1.2
         // m.
-        if (!ClearWalk(goal, goal2) || !ClearWalk(here, goal2) || !Physics.Raycast(goal2 + Vector3.up * .5f, Vector3.down, 1.2f, WallMask, QueryTriggerInteraction.Ignore)) goal2 = goal;
-        WalkLeg(dt, here, goal2, hurry || gap > 6f);
+        if (!ClearWalk(goal, slot) || !ClearWalk(here, slot) || !Physics.Raycast(slot + Vector3.up * .5f, Vector3.down, 1.2f, WallMask, QueryTriggerInteraction.Ignore)) slot = goal;
+        WalkLeg(dt, here, slot, hurry || gap > 6f);
         return true;
     }
 
@@ -1377,7 +1377,7 @@ public sealed class CompanionAI : MonsterAI
         return view && view.IsValid() && !view.IsOwner() && view.GetZDO().GetZDOID("zsf_visible_threat") != ZDOID.None;
     }
 
-    private readonly List<Character> nearbyDefenders = new List<Character>();
+    private readonly List<Character> assailantCandidates = new List<Character>();
     internal Character NearbyAssailant()
     {
         if (!actor) actor = GetComponent<Companion>();
@@ -1390,8 +1390,8 @@ public sealed class CompanionAI : MonsterAI
         float closest = 81f; bool attacking = false;
         Vector3 here = transform.position;
         long now = ZNet.instance.GetTime().Ticks;
-        NearbyCharacters.Collect(here, 9f, nearbyDefenders);
-        foreach (Character candidate in nearbyDefenders)
+        NearbyCharacters.Collect(here, 9f, assailantCandidates);
+        foreach (Character candidate in assailantCandidates)
         {
             if (!candidate || candidate == actor) continue;
             float distance = (candidate.transform.position - here).sqrMagnitude;
@@ -1399,17 +1399,17 @@ public sealed class CompanionAI : MonsterAI
             // are a hostile player who is attacking.
             if (distance > 81f || candidate.IsDead() || EscortThreats.ProtectedAnimal(candidate) ||
                 !Threatens(candidate, actor) && (candidate != lastAggressor || Time.time >= aggressorUntil) &&
-                    (candidate is not Player injured || !actor.HostileTo(injured) || !candidate.InAttack())) continue;
+                    (candidate is not Player player || !actor.HostileTo(player) || !candidate.InAttack())) continue;
             // An attacker whose swing is aimed at this companion is preferred.
             ZNetView netView = candidate.GetComponent<ZNetView>();
             ZDO z = netView && netView.IsValid() ? netView.GetZDO() : null;
-            bool same = z != null && z.GetLong("zsf_trollWindup", 0) > now &&
+            bool aimedHere = z != null && z.GetLong("zsf_trollWindup", 0) > now &&
                 HeavyBlow.InArc(here - candidate.transform.position, candidate.transform.forward,
                     z.GetFloat("zsf_trollReach", 0f), z.GetFloat("zsf_trollArc", 0f));
             // A foe whose pending swing reaches this companion beats any other. Within each group
             // the nearer wins, and foes behind a wall are skipped.
-            if (attacking && !same || attacking == same && distance >= closest || Physics.Linecast(actor.GetCenterPoint(), candidate.GetCenterPoint(), WallMask, QueryTriggerInteraction.Ignore)) continue;
-            nearAttacker = candidate; closest = distance; attacking = same;
+            if (attacking && !aimedHere || attacking == aimedHere && distance >= closest || Physics.Linecast(actor.GetCenterPoint(), candidate.GetCenterPoint(), WallMask, QueryTriggerInteraction.Ignore)) continue;
+            nearAttacker = candidate; closest = distance; attacking = aimedHere;
         }
         return nearAttacker;
     }
@@ -1727,12 +1727,12 @@ public sealed class CompanionAI : MonsterAI
 
     private void RestWalk(float dt)
     {
-        Vector3 now = transform.position, post = actor.GuardPost;
+        Vector3 here = transform.position, post = actor.GuardPost;
         float limit = Mathf.Min(m_randomMoveRange, WorldRules.Radius);
         // A guard outside the walk limit plus 1 m, or off the rest level, goes back to the post
         // first.
-        if (Utils.DistanceXZ(now, post) > limit + 1f || !actor.OnRestLevel(now)) { walkingAtPost = false; MoveTo(dt, post, .7f, false); return; }
-        if (walkingAtPost && (Time.time >= endIdleWalk || Utils.DistanceXZ(now, idleDestination) < .45f || !ClearWalk(now, idleDestination))) walkingAtPost = false;
+        if (Utils.DistanceXZ(here, post) > limit + 1f || !actor.OnRestLevel(here)) { walkingAtPost = false; MoveTo(dt, post, .7f, false); return; }
+        if (walkingAtPost && (Time.time >= endIdleWalk || Utils.DistanceXZ(here, idleDestination) < .45f || !ClearWalk(here, idleDestination))) walkingAtPost = false;
         if (!walkingAtPost && Time.time >= nextIdleWalk)
         {
             // Walks come 22–38 s apart, with up to five random targets tried each time.
@@ -1741,15 +1741,15 @@ public sealed class CompanionAI : MonsterAI
             {
                 Vector2 ring = Random.insideUnitCircle * limit;
                 Vector3 target = post + new Vector3(ring.x, 0f, ring.y);
-                if (Utils.DistanceXZ(now, target) < .8f) continue;
-                if (LevelWalk(now, target, out idleDestination))
+                if (Utils.DistanceXZ(here, target) < .8f) continue;
+                if (LevelWalk(here, target, out idleDestination))
                 {
                     // A walk lasts at most 5 s, even if it has not arrived.
                     walkingAtPost = true; endIdleWalk = Time.time + 5f; break;
                 }
             }
         }
-        if (walkingAtPost) MoveTowards(idleDestination - now, false);
+        if (walkingAtPost) MoveTowards(idleDestination - here, false);
         else StopMoving();
     }
 
