@@ -1852,7 +1852,7 @@ public sealed class CompanionAI : MonsterAI
                 ProjectileLesson.Transfer(actor.KnownDefence(shot.Pattern),
                     actor.Data.GetVec3(ProjectileLesson.FamilyKey(shot.Family), Vector3.zero),
                     actor.Data.GetInt(ProjectileLesson.Practice, 0)) : Vector3.zero;
-            float clearance = ((Character)actor).GetRadius() + .35f;
+            float clearance = actor.GetRadius() + .35f;
             Vector3 closing = velocity - actor.GetVelocity();
             float remaining = ProjectileLesson.Horizon(transferred);
             // A direct hit is tested first with the shot width. Only shots with splash get a
@@ -1869,11 +1869,11 @@ public sealed class CompanionAI : MonsterAI
                 if (!Physics.SphereCast(shot.transform.position, shot.Width, predicted.normalized, out RaycastHit lethal, predicted.magnitude, CoverMask, QueryTriggerInteraction.Ignore)) continue;
                 // The blast must land within clearance plus splash of where the body will be at
                 // closest approach.
-                if ((lethal.point - (body + ((Character)actor).GetVelocity() * byPhysics)).sqrMagnitude > (clearance + shot.Splash) * (clearance + shot.Splash)) continue;
+                if ((lethal.point - (body + actor.GetVelocity() * byPhysics)).sqrMagnitude > (clearance + shot.Splash) * (clearance + shot.Splash)) continue;
             }
             // The shot arriving first wins. Shots that cannot be seen, and shots the body is
             // already covered from, are ignored.
-            if (byPhysics >= arrival || !VisibleMissile(shot, offset) || BehindCover(shot.transform.position, body, shot.Splash + ((Character)actor).GetRadius())) continue;
+            if (byPhysics >= arrival || !VisibleMissile(shot, offset) || BehindCover(shot.transform.position, body, shot.Splash + actor.GetRadius())) continue;
             found = shot; incoming = velocity; arrival = byPhysics; experience = transferred;
         }
         return found;
@@ -1889,7 +1889,7 @@ public sealed class CompanionAI : MonsterAI
         // The step length is the distance the companion can run before impact, less 0.09 s,
         // clamped to 0.85–4.25 m. Example: run speed 7 and 0.4 s gives about 2.17 m.
         float distance = Mathf.Clamp(actor.m_runSpeed * Mathf.Max(.12f, arrival - .09f), .85f, 4.25f);
-        float extent = ((Character)actor).GetRadius() + .35f + Mathf.Max(shot.Width, shot.Splash);
+        float extent = actor.GetRadius() + .35f + Mathf.Max(shot.Width, shot.Splash);
         float score = float.NegativeInfinity; point = from; choice = MissileResponse.None;
         for (int ring = 0; ring < 3; ring++)
         {
@@ -1904,8 +1904,8 @@ public sealed class CompanionAI : MonsterAI
                 Vector3 candidate = ((attempt % 2 == 0 ? beyond : -beyond) + away * attemptSide).normalized;
                 if (!CombatFooting(from, from + candidate * stride, out Vector3 stand)) continue;
                 Vector3 body = stand + aim;
-                bool covered = BehindCover(shot.transform.position, body, shot.Splash + ((Character)actor).GetRadius()) &&
-                    BehindCover(shot.Shooter.GetCenterPoint(), body, shot.Splash + ((Character)actor).GetRadius());
+                bool covered = BehindCover(shot.transform.position, body, shot.Splash + actor.GetRadius()) &&
+                    BehindCover(shot.Shooter.GetCenterPoint(), body, shot.Splash + actor.GetRadius());
                 Vector3 incoming = shot.transform.position + velocity * arrival + Vector3.down * (.5f * shot.Gravity * arrival * arrival);
                 float centerline = Vector3.ProjectOnPlane(incoming - body, velocity.normalized).magnitude;
                 // Distance from the predicted impact line counts up to 1.5 extents. Cover adds
@@ -2001,7 +2001,7 @@ public sealed class CompanionAI : MonsterAI
         {
             if (!shot || (shot.transform.position - body).sqrMagnitude > 100f) continue;
             if (!shot.Read(out Vector3 velocity) || shot.Shooter != volleySource) continue;
-            if (!BehindCover(shot.transform.position, body, shot.Splash + ((Character)actor).GetRadius())) continue;
+            if (!BehindCover(shot.transform.position, body, shot.Splash + actor.GetRadius())) continue;
             // Only shots whose path in the next 0.24 s hits within 5 m of the body extend the
             // cover wait. The wait grows by at most 0.4 s and never past coverLimit.
             if (!Physics.SphereCast(shot.transform.position, shot.Width, velocity.normalized, out RaycastHit finish,
