@@ -79,7 +79,7 @@ namespace Ellavex.SagaCompanions
 
         internal static bool ChooseGround(Player p, out Vector3 point)
         {
-            int m = LayerMask.GetMask("terrain", "piece", "static_solid", "Default", "Default_small");
+            int mask = LayerMask.GetMask("terrain", "piece", "static_solid", "Default", "Default_small");
             foreach (int degrees in GroundAngles)
             {
                 // Candidate 3 m ahead, turned by 0, ±30 or ±60 degrees about the vertical axis.
@@ -88,12 +88,12 @@ namespace Ellavex.SagaCompanions
                 // The ray runs from 2 m above the candidate to 3 m below it. A normal with y below
                 // 0.65 means a slope steeper than about 49 degrees. Ground below water level is
                 // also refused.
-                if (!Physics.Raycast(point + Vector3.up * 2f, Vector3.down, out hit, 5f, m, QueryTriggerInteraction.Ignore) ||
+                if (!Physics.Raycast(point + Vector3.up * 2f, Vector3.down, out hit, 5f, mask, QueryTriggerInteraction.Ignore) ||
                     hit.normal.y < 0.65f || hit.point.y < ZoneSystem.instance.m_waterLevel) continue;
                 // The capsule's lower sphere reaches down to 0.12 m (0.45 - 0.33), so the floor
                 // just hit does not count as an obstacle. The body then occupies 0.12 m to 2.03 m.
                 Vector3 halfBody = hit.point + Vector3.up * 0.45f, highBody = hit.point + Vector3.up * 1.7f;
-                if (!Physics.CheckCapsule(halfBody, highBody, 0.33f, m, QueryTriggerInteraction.Ignore))
+                if (!Physics.CheckCapsule(halfBody, highBody, 0.33f, mask, QueryTriggerInteraction.Ignore))
                 {
                     // Lift matches the capsule's lowest point checked above.
                     point = hit.point + Vector3.up * 0.12f;
@@ -209,19 +209,19 @@ namespace Ellavex.SagaCompanions
         {
             // A Chance of zero or less turns natural settling off entirely.
             if (!ZNet.instance.IsServer() || !WorldRules.Ready || WorldRules.Chance <= 0f || !Finite(point)) return;
-            ZDO owner = ZDOMan.instance.GetZDO(zone);
+            ZDO zoneControl = ZDOMan.instance.GetZDO(zone);
             // Only the owner of a genuine zone-control ZDO may settle, and only within 170 m
             // horizontally of it.
-            if (owner == null || owner.GetOwner() != sender ||
-                owner.GetPrefab() != ZoneSystem.instance.m_zoneCtrlPrefab.name.GetStableHashCode() ||
-                Utils.DistanceXZ(point, owner.GetPosition()) > 170f || AbandonedHomes.WildNearby(point, true)) return;
+            if (zoneControl == null || zoneControl.GetOwner() != sender ||
+                zoneControl.GetPrefab() != ZoneSystem.instance.m_zoneCtrlPrefab.name.GetStableHashCode() ||
+                Utils.DistanceXZ(point, zoneControl.GetPosition()) > 170f || AbandonedHomes.WildNearby(point, true)) return;
             // Visiting a region seeds a small camp, but only after that visit.
             // Unentered plains remain folk-free even if their terrain seed is lucky.
-            Heightmap.Biome raster = Recruitment.At(point);
+            Heightmap.Biome biome = Recruitment.At(point);
             VisitedZones.Sample();
             // A missing kit group counts as disabled.
-            if (!VisitedZones.Has(point, raster) || RegionalKit.Group(raster)?.Enabled != true) return;
-            SettlementHome origin = SettlementHome.At(point, raster);
+            if (!VisitedZones.Has(point, biome) || RegionalKit.Group(biome)?.Enabled != true) return;
+            SettlementHome origin = SettlementHome.At(point, biome);
             if (!SettlementPopulation.Allows(origin)) return;
             // A wild worker needs a roof anchor and a vacant home in a loaded zone.
             if (ZoneSystem.instance.IsZoneLoaded(point))
@@ -234,9 +234,9 @@ namespace Ellavex.SagaCompanions
             else if (!AbandonedHomes.RemoteSite(point)) return;
             // The DeepNorth roll comes after every site check, so random draws are spent only on
             // valid sites.
-            if (raster == Heightmap.Biome.DeepNorth && !AdmitNorth(WorldRules.NorthFrequency, Random.value)) return;
+            if (biome == Heightmap.Biome.DeepNorth && !AdmitNorth(WorldRules.NorthFrequency, Random.value)) return;
             var actor = Object.Instantiate(Prefabs.Actor, point, Quaternion.identity).GetComponent<Companion>();
-            SetBirthRegion(actor, raster);
+            SetBirthRegion(actor, biome);
             SettlementPopulation.Born(actor.Data, origin);
         }
 
