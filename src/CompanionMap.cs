@@ -299,8 +299,7 @@ internal static class CompanionMap
     {
         int i = female ? 1 : 0;
         if (portraits[i]) return portraits[i];
-        string token = female ? "female" : "male";
-        return portraits[i] = CompanionSprites.Load("Map", token);
+        return portraits[i] = CompanionSprites.Load("Map", female ? "female" : "male");
     }
 
     private static void ClearPins()

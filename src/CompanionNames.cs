@@ -118,9 +118,8 @@ namespace Ellavex.SagaCompanions
             // without one.
             if (seeded) return;
             int prefab = "Ellavex_SagaCompanion".GetStableHashCode();
-            int key = BirthName.GetStableHashCode();
             foreach (ZDOID id in ZDOExtraData.GetAllZDOIDsWithHash(
-                ZDOExtraData.Type.String, key))
+                ZDOExtraData.Type.String, BirthName.GetStableHashCode()))
             {
                 ZDO z = ZDOMan.instance.GetZDO(id);
                 if (z != null && z.GetPrefab() == prefab &&

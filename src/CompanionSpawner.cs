@@ -60,8 +60,7 @@ namespace Ellavex.SagaCompanions
                 // With no usable ground, the player's own position is still checked so a region or
                 // border refusal is shown in place of the generic ground text. recruited is false
                 // here, so Boss is never reported from this path.
-                var where = Recruitment.At(player.transform.position);
-                Result(Placement(player.transform.position, where, false) ?? Reply.Ground);
+                Result(Placement(player.transform.position, Recruitment.At(player.transform.position), false) ?? Reply.Ground);
                 return;
             }
             // Set before the local check so a Boss refusal from either side names the right biome.
