@@ -32,8 +32,8 @@ namespace Ellavex.SagaCompanions
         /// Percentage weight of a name drawn just now, relative to an undrawn one. It rises to full
         /// weight over RecoveryDays game days.
         /// </summary>
-        internal static int RepeatWeight = 5;
-        internal static int RecoveryDays = 3;
+        internal static int RepeatWeight = DefaultWeight;
+        internal static int RecoveryDays = DefaultDays;
         internal const int DefaultWeight = 5;
         internal const int DefaultDays = 3;
         internal static bool Supported;
@@ -209,8 +209,8 @@ namespace Ellavex.SagaCompanions
             // Redundant with the default, but makes the negotiated state explicit:
             // a host without this build cannot service the routed name request.
             Supported = false;
-            RepeatWeight = 5;
-            RecoveryDays = 3;
+            RepeatWeight = DefaultWeight;
+            RecoveryDays = DefaultDays;
             var rpc = ZRoutedRpc.instance;
             rpc.Register<ZDOID>(Request, (long sender, ZDOID id) =>
             {
