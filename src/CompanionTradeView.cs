@@ -193,9 +193,9 @@ internal sealed class CompanionTradeView : MonoBehaviour
 
     private float PlacePanes()
     {
-        void Place(RectTransform pane, bool visible, float x, float y, float w, float q)
+        void Place(RectTransform pane, bool visible, float x, float y, float w, float height)
         {
-            Visible(pane, visible); if (visible) Widgets.At(pane, x, y, w, q);
+            Visible(pane, visible); if (visible) Widgets.At(pane, x, y, w, height);
         }
         var layout = Plugin.BagLayout.Value;
         // Changing the layout resets selection, hover and scroll through SwitchSection.
@@ -567,11 +567,11 @@ internal sealed class CompanionTradeView : MonoBehaviour
             return Rect.MinMaxRect(min.x, Screen.height - max.y, max.x, Screen.height - min.y);
         }
         var bag = bounds(native.m_player);
-        var grid2 = bounds(grid.transform as RectTransform);
+        var gridBounds = bounds(grid.transform as RectTransform);
         // If the native player panel covers most of the screen (over 80% of its height or 84% of
         // its width), only the grid rect is used. Otherwise the rect is the union of both.
-        if (bag.height > Screen.height * .8f || bag.width > Screen.width * .84f) bag = grid2;
-        else bag = Rect.MinMaxRect(Mathf.Min(bag.xMin, grid2.xMin), Mathf.Min(bag.yMin, grid2.yMin), Mathf.Max(bag.xMax, grid2.xMax), Mathf.Max(bag.yMax, grid2.yMax));
+        if (bag.height > Screen.height * .8f || bag.width > Screen.width * .84f) bag = gridBounds;
+        else bag = Rect.MinMaxRect(Mathf.Min(bag.xMin, gridBounds.xMin), Mathf.Min(bag.yMin, gridBounds.yMin), Mathf.Max(bag.xMax, gridBounds.xMax), Mathf.Max(bag.yMax, gridBounds.yMax));
         return bag;
     }
 
@@ -638,14 +638,14 @@ internal sealed class CompanionTradeView : MonoBehaviour
         ui.At(Pencil, 9, 5, 27, 26);
         ui.At(nameText, 44, 0, carryWidth, 35);
         ui.At(NameField, 44, 5, Mathf.Min(carryWidth, 235), 27);
-        var weightCenterX = wide ? 156f : compact ? 188f : 323f;
+        var weightX = wide ? 156f : compact ? 188f : 323f;
         var weightWidth = wide ? 70f : compact ? 83f : 142f;
-        ui.At(carryCaption, weightCenterX, 0, weightWidth, 16);
-        ui.At(carryValue, weightCenterX, 14, weightWidth, 22);
+        ui.At(carryCaption, weightX, 0, weightWidth, 16);
+        ui.At(carryValue, weightX, 14, weightWidth, 22);
         var backWidth = compact ? 60f : 80f; var combatX = Width - 96 - backWidth;
-        var legendWidth = Plugin.ShowOwnershipLegend.Value ? Width - 96 : combatX - 4;
-        var chipStart = compact || !Plugin.ShowOwnershipLegend.Value ? weightCenterX + weightWidth + 3 : Width - 277f;
-        ui.At(active, chipStart, 0, legendWidth - chipStart, 36);
+        var chipEnd = Plugin.ShowOwnershipLegend.Value ? Width - 96 : combatX - 4;
+        var chipStart = compact || !Plugin.ShowOwnershipLegend.Value ? weightX + weightWidth + 3 : Width - 277f;
+        ui.At(active, chipStart, 0, chipEnd - chipStart, 36);
         ui.At(Back, Width - 91, 5, 81, 26);
         var actionsBar = Plugin.ShowOwnershipLegend.Value ? actions : header;
         // The Combat button sits in the actions bar when the legend is shown, and in the header
@@ -821,12 +821,12 @@ internal sealed class CompanionTradeView : MonoBehaviour
             tipWidthLimit = maxWidth;
             // The width comes from the text plus 22 units of padding, at least 118 when space
             // allows.
-            var slotWidth = Mathf.Clamp(tipText.preferredWidth + 22f, Mathf.Min(118f, maxWidth), maxWidth);
-            var contentWidth = Mathf.Max(1f, slotWidth - 16f);
+            var tipWidth = Mathf.Clamp(tipText.preferredWidth + 22f, Mathf.Min(118f, maxWidth), maxWidth);
+            var contentWidth = Mathf.Max(1f, tipWidth - 16f);
             tipText.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, contentWidth);
             // Height must describe the final wrap, not the old full-width text.
             var height = Mathf.Max(45f, tipText.preferredHeight + 8f);
-            tip.sizeDelta = new Vector2(slotWidth, height);
+            tip.sizeDelta = new Vector2(tipWidth, height);
             Widgets.At(tipText, 9, 2, contentWidth, height - 4);
         }
         // The tooltip sits 14 px right of and 19 px below the pointer, clamped 3 px inside the
@@ -867,9 +867,9 @@ internal sealed class CompanionTradeView : MonoBehaviour
     {
         var ui = Widgets;
         var item = selected;
-        // bound holds for items that are not personal. Only these show the quantity, take-back and
+        // entrusted holds for items that are not personal. Only these show the quantity, take-back and
         // use controls.
-        var bound = item != null && !Npc.IsPersonalItem(item);
+        var entrusted = item != null && !Npc.IsPersonalItem(item);
         var showOwnershipLegend = item == null && message.Length == 0 && Plugin.ShowOwnershipLegend.Value;
         legend.gameObject.SetActive(item == null && (showOwnershipLegend || message.Length > 0));
         legendLock.gameObject.SetActive(showOwnershipLegend);
@@ -887,8 +887,8 @@ internal sealed class CompanionTradeView : MonoBehaviour
         }
         else if (item == null && message.Length > 0) legend.text = message;
         ui.At(legend, showOwnershipLegend ? 31 : 12, 0, Width - 127, 34);
-        selectedText.gameObject.SetActive(item != null); count.gameObject.SetActive(bound && item.m_stack > 1);
-        QuantitySlider.gameObject.SetActive(bound && item.m_stack > 1); Take.gameObject.SetActive(bound);
+        selectedText.gameObject.SetActive(item != null); count.gameObject.SetActive(entrusted && item.m_stack > 1);
+        QuantitySlider.gameObject.SetActive(entrusted && item.m_stack > 1); Take.gameObject.SetActive(entrusted);
         action.gameObject.SetActive(false);
         var appearance = GooWardrobe.Available(item) && AllowsCosmeticEdit(item);
         AppearanceButton.gameObject.SetActive(appearance);
@@ -903,10 +903,10 @@ internal sealed class CompanionTradeView : MonoBehaviour
         ui.At(count, 12, 30, 71, 26);
         ui.At(QuantitySlider, 89, 32, 160, 22);
         // When there is no quantity slider, the buttons shift left into its place.
-        var nativeX = item.m_stack > 1 ? 263f : 12f;
-        ui.At(Take, nativeX, 30, 104, 27);
-        if (appearance) ui.At(AppearanceButton, bound ? nativeX + 226f : 12f, 30, 117, 27);
-        if (!bound) return;
+        var buttonX = item.m_stack > 1 ? 263f : 12f;
+        ui.At(Take, buttonX, 30, 104, 27);
+        if (appearance) ui.At(AppearanceButton, entrusted ? buttonX + 226f : 12f, 30, 117, 27);
+        if (!entrusted) return;
         var text =
             Gear.Potion(item) ? Plugin.Text("Boire", "Drink") :
             item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo ?
@@ -916,7 +916,7 @@ internal sealed class CompanionTradeView : MonoBehaviour
         if (text == null) return;
         action.gameObject.SetActive(true);
         action.GetComponentInChildren<Text>().text = text;
-        ui.At(action, nativeX + 113f, 30, 105, 27);
+        ui.At(action, buttonX + 113f, 30, 105, 27);
     }
 
     private void UseSelected()
@@ -956,14 +956,14 @@ internal sealed class CompanionTradeView : MonoBehaviour
         // They still return true, so the drop counts as handled and moves nothing.
         if (special == -2) { message = Plugin.Text("Case fixe", "Fixed slot"); return true; }
         if (special == -3) { message = Plugin.Text("À récupérer", "Items to withdraw"); return true; }
-        var source = Dragged(native);
+        var dragged = Dragged(native);
         // Only one transfer runs per frame. When a drop reaches both a cell and the panel's drop
         // target in the same frame, the second call still reports the drop as handled but does not
         // deposit the stack again.
         if (dragFrame == Time.frameCount) return true;
         dragFrame = Time.frameCount;
         selected = null;
-        message = Npc.Transfer(player, source, true, Amount(native), special);
+        message = Npc.Transfer(player, dragged, true, Amount(native), special);
         if (message.Length == 0)
         {
             // The native drag is cleared only when the transfer returns an empty message. On
