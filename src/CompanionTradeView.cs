@@ -7,8 +7,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using M = InventoryGui;
-using Reflect = HarmonyLib.AccessTools;
 
 namespace Ellavex.SagaCompanions;
 
@@ -24,11 +22,11 @@ internal sealed class CompanionTradeView : MonoBehaviour
     /// window. Deposit and preview code depend on them matching the field and method names given
     /// here.
     /// </summary>
-    private static readonly AccessTools.FieldRef<M, ItemDrop.ItemData> Dragged = Reflect.FieldRefAccess<M, ItemDrop.ItemData>("m_dragItem");
-    private static readonly AccessTools.FieldRef<M, Inventory> Source = Reflect.FieldRefAccess<M, Inventory>("m_dragInventory");
-    private static readonly AccessTools.FieldRef<M, int> Amount = Reflect.FieldRefAccess<M, int>("m_dragAmount");
-    private static readonly Action<M, ItemDrop.ItemData, Inventory, int> SetDrag = Reflect.MethodDelegate<Action<M, ItemDrop.ItemData, Inventory, int>>(Reflect.Method(typeof(InventoryGui), "SetupDragItem"));
-    private static readonly Action<M, bool> EndSplit = Reflect.MethodDelegate<Action<M, bool>>(Reflect.PropertySetter(typeof(M), "IsSplitDropping"));
+    private static readonly AccessTools.FieldRef<InventoryGui, ItemDrop.ItemData> Dragged = AccessTools.FieldRefAccess<InventoryGui, ItemDrop.ItemData>("m_dragItem");
+    private static readonly AccessTools.FieldRef<InventoryGui, Inventory> Source = AccessTools.FieldRefAccess<InventoryGui, Inventory>("m_dragInventory");
+    private static readonly AccessTools.FieldRef<InventoryGui, int> Amount = AccessTools.FieldRefAccess<InventoryGui, int>("m_dragAmount");
+    private static readonly Action<InventoryGui, ItemDrop.ItemData, Inventory, int> SetDrag = AccessTools.MethodDelegate<Action<InventoryGui, ItemDrop.ItemData, Inventory, int>>(AccessTools.Method(typeof(InventoryGui), "SetupDragItem"));
+    private static readonly Action<InventoryGui, bool> EndSplit = AccessTools.MethodDelegate<Action<InventoryGui, bool>>(AccessTools.PropertySetter(typeof(InventoryGui), "IsSplitDropping"));
     private readonly Button[] tabs = new Button[3];
     internal Companion Npc;
     internal Rect PlayerBounds;
@@ -249,7 +247,7 @@ internal sealed class CompanionTradeView : MonoBehaviour
 
     private void DrawDepositPreview()
     {
-        var native = M.instance;
+        var native = InventoryGui.instance;
         // Only drags that started in the local player's inventory are previewed.
         var dragged = Source(native) == Player.m_localPlayer.GetInventory() ? Dragged(native) : null;
         previewText.color = Palette.Accent;
@@ -552,7 +550,7 @@ internal sealed class CompanionTradeView : MonoBehaviour
 
     internal Rect NativePackRect()
     {
-        var native = M.instance;
+        var native = InventoryGui.instance;
         var grid = native.m_playerGrid;
         var canvas = grid.GetComponentInParent<Canvas>();
         // Screen-space overlay canvases convert points with a null camera.
