@@ -529,9 +529,9 @@ internal sealed class CompanionTradeView : MonoBehaviour
             var y = 23 + (weapon ? 3 + index / 3 : shownRows + index / shownColumns) * (Cell + Gap) + (weapon ? 0 : 23);
             // A new cell is created only when the pool is exactly one short. The -2 passed here is
             // overwritten just below.
-            if (physicalCells + ordinal == Cells.Count) AddCell(parent, x, y, -2, item.m_gridPos, "");
+            if (physicalCells + ordinal == Cells.Count) AddCell(parent, x, y, CompanionTradeCell.KitSlot, item.m_gridPos, "");
             var cell = Cells[physicalCells + ordinal];
-            cell.Special = weapon ? -2 : -3;
+            cell.Special = weapon ? CompanionTradeCell.KitSlot : -3;
             cell.Position = item.m_gridPos;
             // Pooled cells can move between the gear pane and the bag pane as the lists change, so
             // they are reparented when needed.
@@ -952,7 +952,7 @@ internal sealed class CompanionTradeView : MonoBehaviour
             Source(native) != player.GetInventory() || Dragged(native) == null) return false;
         // Drops on reserve weapon cells (-2) and overflow cells (-3) are refused with a message.
         // They still return true, so the drop counts as handled and moves nothing.
-        if (special == -2) { message = Plugin.Text("Case fixe", "Fixed slot"); return true; }
+        if (special == CompanionTradeCell.KitSlot) { message = Plugin.Text("Case fixe", "Fixed slot"); return true; }
         if (special == -3) { message = Plugin.Text("À récupérer", "Items to withdraw"); return true; }
         var dragged = Dragged(native);
         // Only one transfer runs per frame. When a drop reaches both a cell and the panel's drop
@@ -976,7 +976,7 @@ internal sealed class CompanionTradeView : MonoBehaviour
     internal bool Rearrange(CompanionTradeCell from, CompanionTradeCell to)
     {
         // Items cannot be rearranged onto reserve weapon cells.
-        if (!from || !to || from == to || from.Item == null || from.NpcView != this || to.NpcView != this || to.Special == -2) return false;
+        if (!from || !to || from == to || from.Item == null || from.NpcView != this || to.NpcView != this || to.Special == CompanionTradeCell.KitSlot) return false;
         if (!Npc.MoveInPack(Player.m_localPlayer, from.Item, to.Position)) return false;
         Hover(null);
         Render(Npc, Player.m_localPlayer);
