@@ -77,7 +77,7 @@ internal sealed class CompanionTradeView : MonoBehaviour
     /// <summary>
     /// There are 19 fixed slots: 11 gear, 3 food, 3 ammo and 2 misc, matching BuildSlots.
     /// </summary>
-    private readonly ItemDrop.ItemData[] displayed = new ItemDrop.ItemData[19];
+    private readonly ItemDrop.ItemData[] displayed = new ItemDrop.ItemData[CompanionSlots.Count];
     private bool slotsDirty = true;
     private int shownRevision = -1, shownAccessories = -1;
     private readonly PackSnapshot seenBag = new(), seenKit = new();
@@ -401,13 +401,13 @@ internal sealed class CompanionTradeView : MonoBehaviour
         excessLabel.resizeTextForBestFit = true; excessLabel.resizeTextMinSize = 9; excessLabel.resizeTextMaxSize = 13;
 
         var inventory = Npc.GetInventory();
-        for (var i = 0; i < 19; i++)
+        for (var i = 0; i < CompanionSlots.Count; i++)
         {
             RectTransform pane; var column = 0; int row;
-            if (i < 11) { pane = gearPane; column = i % 3; row = i / 3; }
-            else if (i < 14) { pane = foodPane; row = i - 11; }
-            else if (i < 17) { pane = ammoPane; row = i - 14; }
-            else { pane = miscPane; row = i - 17; }
+            if (i < CompanionSlots.Equipment) { pane = gearPane; column = i % 3; row = i / 3; }
+            else if (i < CompanionSlots.AmmoStart) { pane = foodPane; row = i - CompanionSlots.FoodStart; }
+            else if (i < CompanionSlots.MiscStart) { pane = ammoPane; row = i - CompanionSlots.AmmoStart; }
+            else { pane = miscPane; row = i - CompanionSlots.MiscStart; }
             AddCell(pane, column * (Cell + Gap), 23 + row * (Cell + Gap), i, CompanionSlots.Position(inventory, i), SlotName(i));
         }
     }
@@ -422,7 +422,7 @@ internal sealed class CompanionTradeView : MonoBehaviour
         // Every cell past the 19 fixed ones is removed: bag cells, reserve cells and overflow
         // cells. Each is deactivated first because Destroy only takes effect at the end of the
         // frame. The loop runs backwards so RemoveAt keeps the lower indices valid.
-        for (var index = Cells.Count - 1; index >= 19; index--)
+        for (var index = Cells.Count - 1; index >= CompanionSlots.Count; index--)
         {
             Component part = Cells[index]; part.gameObject.SetActive(false); Destroy(part.gameObject); Cells.RemoveAt(index);
         }
@@ -439,7 +439,7 @@ internal sealed class CompanionTradeView : MonoBehaviour
     /// <summary>
     /// Indices 2, 5, 8, 9 and 10 fall to the Utility label; index 11 and above is unlabeled.
     /// </summary>
-    private string SlotName(int i) => i switch { >=11=>"", 0=>Plugin.Text("Tête","Head"), 1=>Plugin.Text("Dos","Back slot"), 3=>Plugin.Text("Torse","Chest"), 4=>Plugin.Text("Bouclier","Shield"), 6=>Plugin.Text("Jambes","Legs"), 7=>Plugin.Text("Bijou","Trinket"), _=>Plugin.Text("Utilitaire","Utility") };
+    private string SlotName(int i) => i switch { >=CompanionSlots.Equipment=>"", 0=>Plugin.Text("Tête","Head"), 1=>Plugin.Text("Dos","Back slot"), 3=>Plugin.Text("Torse","Chest"), 4=>Plugin.Text("Bouclier","Shield"), 6=>Plugin.Text("Jambes","Legs"), 7=>Plugin.Text("Bijou","Trinket"), _=>Plugin.Text("Utilitaire","Utility") };
 
     private CompanionTradeCell AddCell(RectTransform parent, float x, float y, int special, Vector2i pos, string label)
     {
@@ -499,7 +499,7 @@ internal sealed class CompanionTradeView : MonoBehaviour
         foreach (var item in fixedItems) if (!item.IsWeapon())
             {
                 var slot = -1;
-                for (var index = 0; index < 11; index++) if (displayed[index] == null && CompanionSlots.Accepts(index, item)) { slot = index; break; }
+                for (var index = 0; index < CompanionSlots.Equipment; index++) if (displayed[index] == null && CompanionSlots.Accepts(index, item)) { slot = index; break; }
                 if (slot >= 0) displayed[slot] = item; else reserveKit.Add(item);
             }
 
