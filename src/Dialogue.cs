@@ -976,7 +976,7 @@ namespace Ellavex.SagaCompanions
             // World rules are editable only once the host's rules have arrived, this player is a
             // travel admin, and the host has the inventory protocol. Otherwise the controls are
             // greyed out and show the host's values.
-            bool held = WorldRules.Ready && WorldRules.TravelAdmin && WorldRules.InventoryProtocol;
+            bool canEditRules = WorldRules.Ready && WorldRules.TravelAdmin && WorldRules.InventoryProtocol;
             playerScroll = GUILayout.BeginScrollView(playerScroll);
             GUILayout.Label(Plugin.Text("Sur ce PC", "On this PC"), speakerStyle);
             sizeDraft = SettingSlider(Plugin.Text("Échelle des conversations et de la réinvocation", "Conversation and revival scale"), sizeDraft, 65, 165, "%");
@@ -1031,9 +1031,9 @@ namespace Ellavex.SagaCompanions
             Number(Field.Personal, Plugin.Text("Mon rayon de suivi (m, 0 = limite de l’hôte)", "My follow radius (m, 0 = host limit)"), 0, 60);
             GUI.enabled = true;
             GUILayout.Space(8f);
-            GUILayout.Label(held ? Plugin.Text("Règles du monde", "World rules") :
+            GUILayout.Label(canEditRules ? Plugin.Text("Règles du monde", "World rules") :
                 Plugin.Text("Règles choisies par l’hôte", "Rules set by the host"), speakerStyle);
-            GUI.enabled = held;
+            GUI.enabled = canEditRules;
             Number(Field.PackColumns, Plugin.Text("Colonnes du sac de base", "Base bag columns"), 1, 12);
             if (WorldRules.RationProtocol) rationDraft = (int)SettingSlider(Plugin.Text("Vivres par pile au recrutement", "Food per stack at recruitment"), rationDraft, 1, 50, "");
             Number(Field.PackRows, Plugin.Text("Rangées du sac de base", "Base bag rows"), 1, 8);
@@ -1099,10 +1099,10 @@ namespace Ellavex.SagaCompanions
             boatDraft = GUILayout.Toggle(boatDraft, Plugin.Text("Embarquer avec le joueur suivi", "Board boats while following"));
             if (WorldRules.PortalProtocol)
             {
-                GUI.enabled = held;
+                GUI.enabled = canEditRules;
                 portalDraft = GUILayout.Toggle(portalDraft, Plugin.Text("Suivre le joueur à travers les portails", "Follow the player through portals"));
                 // Portal cargo is editable only while following through portals is on.
-                GUI.enabled = held && portalDraft;
+                GUI.enabled = canEditRules && portalDraft;
                 portalCargoDraft = GUILayout.Toggle(portalCargoDraft, Plugin.Text("Autoriser tous les objets dans le sac des PNJ au portail", "Allow all items in companion packs through portals"));
             }
             GUI.enabled = WorldRules.Ready && WorldRules.TravelAdmin;
@@ -1111,7 +1111,7 @@ namespace Ellavex.SagaCompanions
             GUI.enabled = true;
             GUILayout.EndScrollView();
             if (notice.Length > 0) GUILayout.Label(notice);
-            if (Button(Plugin.Text("Enregistrer les réglages", "Save settings"))) SaveSettings(held);
+            if (Button(Plugin.Text("Enregistrer les réglages", "Save settings"))) SaveSettings(canEditRules);
             if (Button(Plugin.Text("Fermer", "Close"))) Close();
         }
         internal static void SpawnNotice(string result) { if (showing && page == Page.Settings) notice = result; }
