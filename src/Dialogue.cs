@@ -1044,12 +1044,12 @@ namespace Ellavex.SagaCompanions
             allowPickupDraft = GUILayout.Toggle(allowPickupDraft, Plugin.Text("Autoriser le ramassage au sol dans ce monde", "Allow ground pickup in this world"));
             if (RecruitmentPrices.Regional)
                 for (int i = 0; i < hireDrafts.Length; i++)
-                    Number(ref hireDrafts[i], string.Format(Plugin.Text("Piastres pour recruter · {0}", "Recruitment coins · {0}"), CampRules.BiomeName(i)), 0, 10000);
-            else Number(Field.Hire, Plugin.Text("Piastres pour recruter", "Recruitment coins"), 1, 10000);
+                    Number(ref hireDrafts[i], string.Format(Plugin.Text("Piastres pour recruter · {0}", "Recruitment coins · {0}"), CampRules.BiomeName(i)), 0, RecruitmentPrices.Max);
+            else Number(Field.Hire, Plugin.Text("Piastres pour recruter", "Recruitment coins"), 1, RecruitmentPrices.Max);
             if (RecallPrices.Regional)
                 for (int i = 0; i < recallDrafts.Length; i++)
-                    Number(ref recallDrafts[i], string.Format(Plugin.Text("Piastres pour réanimer · {0}", "Revival coins · {0}"), CampRules.BiomeName(i)), 0, 30000);
-            else Number(Field.Recall, Plugin.Text("Piastres pour réinvoquer", "Recall coins"), RecruitmentPrices.Regional ? 0 : 1, 30000);
+                    Number(ref recallDrafts[i], string.Format(Plugin.Text("Piastres pour réanimer · {0}", "Revival coins · {0}"), CampRules.BiomeName(i)), 0, RecruitmentPrices.RecallMax);
+            else Number(Field.Recall, Plugin.Text("Piastres pour réinvoquer", "Recall coins"), RecruitmentPrices.Regional ? 0 : 1, RecruitmentPrices.RecallMax);
             Number(Field.Guard, Plugin.Text("Rayon de garde (m)", "Guard radius (m)"), 5, 60);
             Number(Field.Limit, Plugin.Text("Rayon de suivi maximal (m)", "Maximum follow radius (m)"), 6, 60);
             allowFollowDraft = GUILayout.Toggle(allowFollowDraft, Plugin.Text("Autoriser un rayon de suivi personnel plus court en multijoueur", "Allow a shorter personal follow radius in multiplayer"));
@@ -1135,10 +1135,10 @@ namespace Ellavex.SagaCompanions
                     if (recallDrafts[i] != initialRecall[i])
                     {
                         if (!int.TryParse(recallDrafts[i], System.Globalization.NumberStyles.None, Invariant, out int value) ||
-                            value > 30000)
+                            value > RecruitmentPrices.RecallMax)
                         { notice = string.Format(Plugin.Text(
                             "Saisis un nombre entier de 0 à {0} piastres.",
-                            "Enter a whole number from 0 to {0} coins."), 30000); return; }
+                            "Enter a whole number from 0 to {0} coins."), RecruitmentPrices.RecallMax); return; }
                         changes.Add(RecallPrices.FieldAt(i), value);
                     }
             if (editRules && RecruitmentPrices.Regional)
@@ -1146,10 +1146,10 @@ namespace Ellavex.SagaCompanions
                     if (hireDrafts[i] != initialHire[i])
                     {
                         if (!int.TryParse(hireDrafts[i], System.Globalization.NumberStyles.None, Invariant, out int value) ||
-                            value > 10000)
+                            value > RecruitmentPrices.Max)
                         { notice = string.Format(Plugin.Text(
                             "Saisis un nombre entier de 0 à {0} piastres.",
-                            "Enter a whole number from 0 to {0} coins."), 10000); return; }
+                            "Enter a whole number from 0 to {0} coins."), RecruitmentPrices.Max); return; }
                         changes.Add(RecruitmentPrices.FieldAt(i), value);
                     }
             float[] values = new float[drafts.Length];
