@@ -1034,12 +1034,12 @@ namespace Ellavex.SagaCompanions
             GUILayout.Label(canEditRules ? Plugin.Text("Règles du monde", "World rules") :
                 Plugin.Text("Règles choisies par l’hôte", "Rules set by the host"), speakerStyle);
             GUI.enabled = canEditRules;
-            Number(Field.PackColumns, Plugin.Text("Colonnes du sac de base", "Base bag columns"), 1, 12);
+            Number(Field.PackColumns, Plugin.Text("Colonnes du sac de base", "Base bag columns"), 1, CompanionSlots.MaxColumns);
             if (WorldRules.RationProtocol) rationDraft = (int)SettingSlider(Plugin.Text("Vivres par pile au recrutement", "Food per stack at recruitment"), rationDraft, 1, 50, "");
-            Number(Field.PackRows, Plugin.Text("Rangées du sac de base", "Base bag rows"), 1, 8);
+            Number(Field.PackRows, Plugin.Text("Rangées du sac de base", "Base bag rows"), 1, CompanionSlots.MaxRows);
             // Capacity is shown only for whole values in range. Example: 8 columns by 4 rows gives
             // 32 slots.
-            if (int.TryParse(drafts[(int)Field.PackColumns], out int columns) && int.TryParse(drafts[(int)Field.PackRows], out int rows) && columns >= 1 && columns <= 12 && rows >= 1 && rows <= 8)
+            if (int.TryParse(drafts[(int)Field.PackColumns], out int columns) && int.TryParse(drafts[(int)Field.PackRows], out int rows) && columns >= 1 && columns <= CompanionSlots.MaxColumns && rows >= 1 && rows <= CompanionSlots.MaxRows)
                 GUILayout.Label(string.Format(Plugin.Text("Capacité du sac : {0} cases", "Base bag capacity: {0} slots"), columns * rows));
             allowPickupDraft = GUILayout.Toggle(allowPickupDraft, Plugin.Text("Autoriser le ramassage au sol dans ce monde", "Allow ground pickup in this world"));
             if (RecruitmentPrices.Regional)
@@ -1068,7 +1068,7 @@ namespace Ellavex.SagaCompanions
             if (WorldRules.SettlementProtocol)
             {
                 villageRadiusDraft = Mathf.RoundToInt(SettingSlider(Plugin.Text("Rayon du village (mètres)", "Settlement radius (metres)"), villageRadiusDraft, 80, 400, ""));
-                settleMinutesDraft = Mathf.RoundToInt(SettingSlider(Plugin.Text("Délai après recrutement (minutes réelles)", "Recruitment cooldown (real minutes)"), settleMinutesDraft, 30, 240, ""));
+                settleMinutesDraft = Mathf.RoundToInt(SettingSlider(Plugin.Text("Délai après recrutement (minutes réelles)", "Recruitment cooldown (real minutes)"), settleMinutesDraft, SettlementPopulation.MinimumMinutes, SettlementPopulation.MaximumMinutes, ""));
             }
             Number(Field.Border, Plugin.Text("Largeur de la bordure des Plaines (m)", "Plains border width (m)"), 12, 96);
             if (CampRules.VillageSetting)
