@@ -215,7 +215,7 @@ namespace Ellavex.SagaCompanions
             {
                 // Scrolling up (negative delta) grows the marker by 5 and scrolling down shrinks
                 // it, always within 50–250. Example: Size 100 with delta −3 becomes 105.
-                selected.Size = Mathf.Clamp(selected.Size - (int)Mathf.Sign(wheel) * 5, 50, 250);
+                selected.Size = Mathf.Clamp(selected.Size - (int)Mathf.Sign(wheel) * 5, AlertLayout.MinSize, AlertLayout.MaxSize);
                 return true;
             }
             if (!meters.TryPointerOffset(weightSelected, pointer, out Vector2 press)) return false;
@@ -275,7 +275,7 @@ namespace Ellavex.SagaCompanions
             if (GUILayout.Toggle(weightSelected, Plugin.Text("Alerte de surcharge", "Overload marker"), GUI.skin.button)) weightSelected = true;
             GUILayout.EndHorizontal();
             ref AlertLayout edited = ref SelectedMarker();
-            edited.Size = (int)SettingSlider(Plugin.Text("Échelle", "Scale"), edited.Size, 50, 250, "%");
+            edited.Size = (int)SettingSlider(Plugin.Text("Échelle", "Scale"), edited.Size, AlertLayout.MinSize, AlertLayout.MaxSize, "%");
             GUILayout.BeginHorizontal();
             bool confirm = Button(Plugin.Text("Valider", "Confirm"));
             bool cancel = Button(Plugin.Text("Annuler", "Cancel"));
@@ -946,9 +946,9 @@ namespace Ellavex.SagaCompanions
         private static void MarkerSliders(string label, ref AlertLayout layout)
         {
             GUILayout.Label(label);
-            layout.Size = (int)SettingSlider(Plugin.Text("Échelle", "Scale"), layout.Size, 50, 250, "%");
-            layout.X = (int)SettingSlider(Plugin.Text("Décalage horizontal", "Horizontal offset"), layout.X, -200, 200, "");
-            layout.Y = (int)SettingSlider(Plugin.Text("Décalage vertical", "Vertical offset"), layout.Y, -200, 200, "");
+            layout.Size = (int)SettingSlider(Plugin.Text("Échelle", "Scale"), layout.Size, AlertLayout.MinSize, AlertLayout.MaxSize, "%");
+            layout.X = (int)SettingSlider(Plugin.Text("Décalage horizontal", "Horizontal offset"), layout.X, -AlertLayout.MaxOffset, AlertLayout.MaxOffset, "");
+            layout.Y = (int)SettingSlider(Plugin.Text("Décalage vertical", "Vertical offset"), layout.Y, -AlertLayout.MaxOffset, AlertLayout.MaxOffset, "");
         }
         private static float SettingSlider(string label, float value, int min, int max, string suffix = "%")
         {
