@@ -588,7 +588,7 @@ namespace Ellavex.SagaCompanions
             {
                 GUILayout.Label(Plugin.Text("Choisis la nourriture à lui offrir.", "Choose food to offer."));
                 playerScroll = GUILayout.BeginScrollView(playerScroll);
-                var foods = ((Humanoid)p).GetInventory().GetAllItems().Where(Gear.Food).ToArray();
+                var foods = p.GetInventory().GetAllItems().Where(Gear.Food).ToArray();
                 if (foods.Length == 0) GUILayout.Label(Plugin.Text("Tu ne portes aucune nourriture.", "You have no food."));
                 foreach (var food in foods)
                     if (GUILayout.Button(Label(food)))
@@ -1301,9 +1301,9 @@ namespace Ellavex.SagaCompanions
             if (!renameable) editingName = focusName = false;
             Rect edit = new Rect(speechLeft + 8f, 2f, 24f, 22f);
             float textLeft = renameable ? edit.xMax + 3f : speechLeft + 12f;
-            float limit = speechLeft + speechWidth - textLeft - 38f, twoLine = limit;
+            float limit = speechLeft + speechWidth - textLeft - 38f;
             string full = SpeakerTitle(npc);
-            float width = editingName ? Mathf.Max(38f, twoLine - 48f) : Mathf.Clamp(speakerStyle.CalcSize(new GUIContent(full)).x + 4f, 30f, limit);
+            float width = editingName ? Mathf.Max(38f, limit - 48f) : Mathf.Clamp(speakerStyle.CalcSize(new GUIContent(full)).x + 4f, 30f, limit);
             Rect label = new Rect(textLeft, 1f, width, h - 1f);
             if (editingName)
             {
@@ -1798,7 +1798,7 @@ namespace Ellavex.SagaCompanions
             // Speech and shrine windows use the speech scale; the others use the window scale.
             float uiScale = Mathf.Clamp(Screen.height / 900f, 0.55f, 2.4f) * (speech || page == Page.Shrine ? speechZoom : zoom);
             Vector2 screen = new Vector2(Screen.width / uiScale, Screen.height / uiScale);
-            Vector2 windowSize = new Vector2(Mathf.Min(screen.x - 12f, (float)(page == Page.Settings ? 570 : page == Page.Shrine ? SpiritShrine.Width : 350)),
+            Vector2 windowSize = new Vector2(Mathf.Min(screen.x - 12f, page == Page.Settings ? 570 : page == Page.Shrine ? SpiritShrine.Width : 350),
                 Mathf.Min(screen.y - 12f, page == Page.Settings ? 598f : page == Page.Shrine ? SpiritShrine.PanelHeight : page == Page.Talk && target && target.Patron == 0 ? 188f : 470f));
             Camera camera = Utils.GetMainCamera();
             // Only a companion conversation outside the barber and settings follows the head.
