@@ -1336,16 +1336,15 @@ namespace Ellavex.SagaCompanions
         private static float ScalePercentWidth => TextWidth(rowStyle, "165%");
         private static void DrawDialogueScale(Rect row)
         {
-            const float trackLimit = 150f, spacing = 8f;
             float label = ScaleLabelWidth;
             float percent = ScalePercentWidth;
-            float track = Mathf.Clamp(row.width - label - percent - spacing * 2f, 1f, trackLimit);
+            float track = Mathf.Clamp(row.width - label - percent - ScaleSpacing * 2f, 1f, ScaleTrackWidth);
             GUI.Label(new Rect(row.x, row.y, label, row.height), Plugin.Text("Échelle", "Scale"), rowStyle);
-            float sliderX = row.x + label + spacing;
+            float sliderX = row.x + label + ScaleSpacing;
             float chosen = GUI.HorizontalSlider(new Rect(sliderX, row.y + 7f, track, 17f), speechSlider, 0.65f, 1.65f);
             // Scale snaps to hundredths. Example: 1.234 becomes 1.23.
             if (!Mathf.Approximately(chosen, speechSlider)) speechSlider = Mathf.Round(chosen * 100f) / 100f;
-            GUI.Label(new Rect(sliderX + track + spacing, row.y, percent, row.height), Mathf.RoundToInt(speechSlider * 100f) + "%", rowStyle);
+            GUI.Label(new Rect(sliderX + track + ScaleSpacing, row.y, percent, row.height), Mathf.RoundToInt(speechSlider * 100f) + "%", rowStyle);
         }
         private static float ScrollbarSpace => Mathf.Max(18f, GUI.skin.verticalScrollbar.fixedWidth + GUI.skin.verticalScrollbar.margin.left);
         private static float TextWidth(GUIStyle style, string text) => Mathf.Ceil(style.CalcSize(new GUIContent(text)).x) + 2f;
@@ -1480,7 +1479,7 @@ namespace Ellavex.SagaCompanions
             nameToolsHeight = editingName ? 28f : 0f;
             // While renaming, the card is at least wide enough for the scale row: label, 16 px of
             // spacing, a 150 px track and the percent.
-            if (editingName) speechWidth = Mathf.Max(speechWidth, 28f + ScaleLabelWidth + 16f + 150f + ScalePercentWidth);
+            if (editingName) speechWidth = Mathf.Max(speechWidth, 28f + ScaleLabelWidth + 16f + ScaleTrackWidth + ScalePercentWidth);
             speechWidth = Mathf.Min(maximum, speechWidth);
             MeasureIcons(icons, screen.y);
             float screenBody = Mathf.Max(1f, screen.y - StatusGap);
@@ -1519,7 +1518,7 @@ namespace Ellavex.SagaCompanions
             if (left && anchor.x >= edge || !left && anchor.x <= edge) return;
             // The tail base stays on the speech card, between its header and its bottom.
             float baseY = Mathf.Clamp(anchor.y - bounds.y, 32f, speechTop - 9f) + bounds.y;
-            float length = Mathf.Min(17f, Mathf.Abs(edge - anchor.x));
+            float length = Mathf.Min(SpeechPlacement.PointerLength, Mathf.Abs(edge - anchor.x));
             for (int i = 0; i < Mathf.CeilToInt(length); i++)
             {
                 float t = i / Mathf.Max(1f, length);
