@@ -1285,7 +1285,7 @@ namespace Ellavex.SagaCompanions
             Fill(new Rect(rect.x, rect.yMax - 1f, rect.width, 1f), Edge);
             Fill(new Rect(rect.x, rect.y, 1f, rect.height), Edge);
             Fill(new Rect(rect.xMax - 1f, rect.y, 1f, rect.height), Edge);
-            float header = withHeader ? 26f : 0f;
+            float header = withHeader ? Header : 0f;
             Fill(new Rect(rect.x + 1f, rect.y + header + 1f, rect.width - 2f, rect.height - header - 2f), Panel);
             if (withHeader) Fill(new Rect(rect.x + 1f, rect.y + 1f, rect.width - 2f, header), Band);
         }
@@ -1296,7 +1296,6 @@ namespace Ellavex.SagaCompanions
         }
         private static void SpeakerHeader(Companion npc, Player p)
         {
-            const float h = 26f;
             bool renameable = page == Page.Talk && npc.MayPersonalize(p);
             if (!renameable) editingName = focusName = false;
             Rect edit = new Rect(speechLeft + 8f, 2f, 24f, 22f);
@@ -1304,7 +1303,7 @@ namespace Ellavex.SagaCompanions
             float limit = speechLeft + speechWidth - textLeft - 38f;
             string full = SpeakerTitle(npc);
             float width = editingName ? Mathf.Max(38f, limit - 48f) : Mathf.Clamp(speakerStyle.CalcSize(new GUIContent(full)).x + 4f, 30f, limit);
-            Rect label = new Rect(textLeft, 1f, width, h - 1f);
+            Rect label = new Rect(textLeft, 1f, width, Header - 1f);
             if (editingName)
             {
                 Event e = Event.current;
@@ -1330,7 +1329,7 @@ namespace Ellavex.SagaCompanions
             if (handleRight <= handleLeft) return;
             float x = (handleRight + handleLeft) * .5f - 7f;
             for (int i = 0; i < 3; i++) Fill(new Rect(x, 9f + 3f * i, 14f, 1f), Accent, false);
-            GUI.DragWindow(new Rect(handleLeft, 0f, handleRight - handleLeft, h));
+            GUI.DragWindow(new Rect(handleLeft, 0f, handleRight - handleLeft, Header));
         }
         private static float ScaleLabelWidth => TextWidth(rowStyle, Plugin.Text("Échelle", "Scale"));
         private static float ScalePercentWidth => TextWidth(rowStyle, "165%");
