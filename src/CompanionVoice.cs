@@ -77,10 +77,10 @@ internal sealed class CompanionVoice : MonoBehaviour {
         Silence(); singing = true; score = song; singers = count; songLead = lead;
         PlaceClip(clip, ears);
         double now = AudioSettings.dspTime;
-        double elapsed = dspStart - now;
-        if (-elapsed >= clip.length) { Silence(); return; }
+        double untilStart = dspStart - now;
+        if (-untilStart >= clip.length) { Silence(); return; }
         // The clamp keeps timeSamples inside the clip.
-        int offset = Mathf.Clamp((int)(Math.Max(0d, -elapsed) * clip.frequency), 0, clip.samples - 1);
+        int offset = Mathf.Clamp((int)(Math.Max(0d, -untilStart) * clip.frequency), 0, clip.samples - 1);
         double start = Math.Max(now, dspStart);
         Source.timeSamples = offset; Source.PlayScheduled(start);
         if (backing) {
@@ -88,7 +88,7 @@ internal sealed class CompanionVoice : MonoBehaviour {
             Instruments.spatialize = Source.spatialize;
             Instruments.clip = backing; Instruments.timeSamples = offset; Instruments.PlayScheduled(start);
         }
-        UpdatePlacement(); busyUntil = Time.unscaledTime + (float)elapsed + clip.length; enabled = true;
+        UpdatePlacement(); busyUntil = Time.unscaledTime + (float)untilStart + clip.length; enabled = true;
     }
     /// <summary>
     /// Lines queue while the voice is busy, and a later queued line replaces an earlier one.
