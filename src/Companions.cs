@@ -132,11 +132,11 @@ namespace Ellavex.SagaCompanions
                 if (pose == RestPose.Ship)
                 {
                     if (!leader) return;
-                    Ship seats = furniture.GetComponent<Ship>();
+                    Ship ship = furniture.GetComponent<Ship>();
                     Ship vessel = CompanionTravel.Vessel(leader);
                     // While the leader is on this ship, lastOnBoard is refreshed; the 1.75 s grace
                     // below covers brief gaps in that check.
-                    if (vessel == seats || (!vessel && seats && seats.IsPlayerInBoat(leader))) { lastOnBoard = Time.unscaledTime; return; }
+                    if (vessel == ship || (!vessel && ship && ship.IsPlayerInBoat(leader))) { lastOnBoard = Time.unscaledTime; return; }
                     if (Time.unscaledTime - lastOnBoard < 1.75f) return;
                     // Leader on another vessel within reach: leave this seat and ask for one
                     // there.
