@@ -174,18 +174,18 @@ internal static class CombatTactics {
       Vector3 relativeVelocity,
       float reach,
       float horizon) {
-    float speed = relativeVelocity.sqrMagnitude;
-    float last = -Vector3.Dot(offset, relativeVelocity);
-    // speed holds the squared magnitude, so relative motion under 2 m/s never counts. last must be
-    // positive, meaning the gap is closing.
-    if (speed < 4f || last <= 0f || horizon <= 0f || reach <= 0f) return false;
+    float speedSquared = relativeVelocity.sqrMagnitude;
+    float closing = -Vector3.Dot(offset, relativeVelocity);
+    // speedSquared holds the squared magnitude, so relative motion under 2 m/s never counts.
+    // closing must be positive, meaning the gap is closing.
+    if (speedSquared < 4f || closing <= 0f || horizon <= 0f || reach <= 0f) return false;
     float current = offset.sqrMagnitude - reach * reach;
     if (current <= 0f) return true;
-    float discriminant = last * last - speed * current;
+    float discriminant = closing * closing - speedSquared * current;
     if (discriminant < 0f) return false;
-    // Earliest root of |offset + v·t|² = reach², written as current / (last + √discriminant) to
+    // Earliest root of |offset + v·t|² = reach², written as current / (closing + √discriminant) to
     // avoid cancellation. Offset 10 m closing at 5 m/s with reach 2 gives 96 / (50 + 10) = 1.6 s.
-    return current / (last + Mathf.Sqrt(discriminant)) <= horizon;
+    return current / (closing + Mathf.Sqrt(discriminant)) <= horizon;
   }
 
   internal static bool SwingWillConnect(Vector3 offset, Vector3 velocity, Vector3 forward,
