@@ -45,19 +45,19 @@ internal static class HeavyBlow
             Attack? attack = secondaryAttack ? item?.m_shared.m_secondaryAttack : item?.m_shared.m_attack;
             if (attack is null || (attack.m_attackType != Attack.AttackType.Horizontal && attack.m_attackType != Attack.AttackType.Vertical &&
                 attack.m_attackType != Attack.AttackType.Area)) return;
-            var deed = __instance.GetComponent<ZNetView>();
+            var view = __instance.GetComponent<ZNetView>();
             // Only the owner writes, so a swing is recorded once.
-            if (!deed || !deed.IsValid() || !deed.IsOwner()) return;
+            if (!view || !view.IsValid() || !view.IsOwner()) return;
             bool near = false;
             foreach (Companion candidate in Companion.All) if (candidate && !candidate.Spirit)
                 {
                     // 1024 is 32 squared, so a companion must be within 32 units. A player's swing
                     // counts only near companions hostile to that player.
-                    if ((__instance.transform.position - candidate.transform.position).sqrMagnitude < 1024f && (__instance is not Player deedPlayer || candidate.HostileTo(deedPlayer)))
+                    if ((__instance.transform.position - candidate.transform.position).sqrMagnitude < 1024f && (__instance is not Player attackingPlayer || candidate.HostileTo(attackingPlayer)))
                     { near = true; break; }
                 }
             if (!near) return;
-            ZDO zdo = deed.GetZDO();
+            ZDO zdo = view.GetZDO();
             HitData.DamageTypes damage = item.GetDamage();
             // Each level above 1 adds half. For example, a damage sum of 40, multiplier 1.5 and
             // level 3 give 40 × 1.5 × 2 = 120.
@@ -67,11 +67,11 @@ internal static class HeavyBlow
             zdo.Set(Power, power); zdo.Set(Blockable, item.m_shared.m_blockable);
             // Give the host's physics frame enough time for the usual visual strike to land through geometry such as a log wall.
             zdo.Set(Reach, Mathf.Max(attack.m_attackRange, item.m_shared.m_aiAttackRange) + 0.8f);
-            bool petrol = attack.m_attackType == Attack.AttackType.Area || zdo.GetPrefab() == "Troll".GetStableHashCode() && attack.m_attackAnimation == "attack";
+            bool fullSweep = attack.m_attackType == Attack.AttackType.Area || zdo.GetPrefab() == "Troll".GetStableHashCode() && attack.m_attackAnimation == "attack";
             // Half angle: area attacks and the Troll's "attack" cover 180. Vertical swings cover
             // 32. Others use half the attack angle plus 15, clamped to 30..145, so an angle of 90
             // gives 60.
-            zdo.Set(Arc, petrol ? 180f : attack.m_attackType == Attack.AttackType.Vertical ? 32f : Mathf.Clamp(attack.m_attackAngle * 0.5f + 15f, 30f, 145f));
+            zdo.Set(Arc, fullSweep ? 180f : attack.m_attackType == Attack.AttackType.Vertical ? 32f : Mathf.Clamp(attack.m_attackAngle * 0.5f + 15f, 30f, 145f));
             zdo.Set(Recovery, 0L);
             // Timebase is the shared server clock.
             zdo.Set(Until, ZNet.instance.GetTime().AddSeconds(WindupSeconds).Ticks);
@@ -84,13 +84,13 @@ internal static class HeavyBlow
         private static void Prefix(Humanoid __instance)
         {
             if (__instance is Companion || Companion.All.Count == 0 || !__instance.IsOwner()) return;
-            var deed = __instance.GetComponent<ZNetView>();
+            var view = __instance.GetComponent<ZNetView>();
             // Acts only while a windup is still pending, meaning its end lies in the future.
-            if (!deed || !deed.IsValid() || deed.GetZDO().GetLong(Until, 0L) <= ZNet.instance.GetTime().Ticks) return;
+            if (!view || !view.IsValid() || view.GetZDO().GetLong(Until, 0L) <= ZNet.instance.GetTime().Ticks) return;
             // Clearing the windup here means a second trigger in the same swing records nothing. A
             // one-second recovery window follows.
-            deed.GetZDO().Set(ImpactAt, ZNet.instance.GetTime().Ticks); deed.GetZDO().Set(Until, 0L);
-            deed.GetZDO().Set(Recovery, ZNet.instance.GetTime().AddSeconds(1).Ticks);
+            view.GetZDO().Set(ImpactAt, ZNet.instance.GetTime().Ticks); view.GetZDO().Set(Until, 0L);
+            view.GetZDO().Set(Recovery, ZNet.instance.GetTime().AddSeconds(1).Ticks);
         }
     }
 }
