@@ -21,9 +21,9 @@ internal static class IncomingSwingTiming
             AnimatorStateInfo state = transitioning
                 ? animator.GetNextAnimatorStateInfo(0) : animator.GetCurrentAnimatorStateInfo(0);
             float speed = Mathf.Abs(animator.speed * state.speed * state.speedMultiplier);
-            foreach (AnimatorClipInfo plan in Clips)
+            foreach (AnimatorClipInfo clipInfo in Clips)
             {
-                AnimationClip clip = plan.clip;
+                AnimationClip clip = clipInfo.clip;
                 if (!clip || speed < 0.001f) continue;
                 // Caches the earliest hit event per clip. Clips without one cache infinity, so
                 // their events are scanned only once.
