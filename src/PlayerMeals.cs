@@ -52,8 +52,8 @@ namespace Ellavex.SagaCompanions
                     int protection = table.ReadInt() & 31;
                     // Protection is applied only to ids already listed in the food section; others
                     // are ignored.
-                    if (counts.TryGetValue(id, out int population))
-                        counts[id] = population | (protection << 2);
+                    if (counts.TryGetValue(id, out int food))
+                        counts[id] = food | (protection << 2);
                 }
             });
         }
@@ -112,12 +112,12 @@ namespace Ellavex.SagaCompanions
             // 5 give 2 | 20 = 22.
             int n = p.IsDead() ? 0 : Eaten(p) |
                     (WorldRules.DietProtocol ? ResistanceMeads.Active(p) << 2 : 0);
-            long id2 = p.GetPlayerID();
+            long playerId = p.GetPlayerID();
             // An unchanged value for the same character is resent only when the 8-second heartbeat
             // lapses.
-            if (sent == n && sentFor == id2 && Time.unscaledTime < heartbeat) return;
+            if (sent == n && sentFor == playerId && Time.unscaledTime < heartbeat) return;
             sent = n;
-            sentFor = id2;
+            sentFor = playerId;
             heartbeat = Time.unscaledTime + 8f;
             // The host records its own character directly.
             if (ZNet.instance.IsServer()) Receive(ZNet.GetUID(), p.GetZDOID(), n);
