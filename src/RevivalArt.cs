@@ -152,8 +152,8 @@ namespace Ellavex.SagaCompanions
                 filterMode = FilterMode.Point
             };
             Color32[] pixels = new Color32[12 * 12];
-            for (int index2 = 0; index2 < pixels.Length; ++index2)
-                pixels[index2] = RevivalColours.Tint((RevivalHue)index);
+            for (int i = 0; i < pixels.Length; ++i)
+                pixels[i] = RevivalColours.Tint((RevivalHue)index);
             swatch.SetPixels32(pixels);
             swatch.Apply(false, true);
             return swatches[index] = swatch;
