@@ -11,7 +11,7 @@ internal static class GuardBoundary {
   // a true result.
   private static void Postfix(Character a, Character b, ref bool __result) {
     if (a is Companion c && b is Player p) { __result = c.HostileTo(p); return; }
-    if (b is Companion host && a is Player hostile) { __result = host.HostileTo(hostile); return; }
+    if (b is Companion npc && a is Player player) { __result = npc.HostileTo(player); return; }
     if (b is Companion && EscortThreats.ProtectedAnimal(a)) { __result = false; return; }
     if (a is Companion && EscortThreats.ProtectedAnimal(b)) { __result = false; return; }
     if (a is Companion w && w.Patron == 0 && w.Brain) {
