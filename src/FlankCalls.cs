@@ -55,8 +55,8 @@ internal static class FlankCalls
         // calls Receive directly with its own UID.
         npc.NextFlankCheck = Time.time + 8f;
         if (ZNet.instance.IsServer())
-            Receive(ZNet.GetUID(), ((Character)npc).GetZDOID(), ((Character)leader).GetZDOID(), enemy.GetZDOID());
-        else ZRoutedRpc.instance.InvokeRoutedRPC(Request, ((Character)npc).GetZDOID(), ((Character)leader).GetZDOID(), enemy.GetZDOID());
+            Receive(ZNet.GetUID(), npc.GetZDOID(), leader.GetZDOID(), enemy.GetZDOID());
+        else ZRoutedRpc.instance.InvokeRoutedRPC(Request, npc.GetZDOID(), leader.GetZDOID(), enemy.GetZDOID());
         return true;
     }
 

@@ -157,7 +157,7 @@ internal static class PortalEscort
         GameObject? entrance = ZNetScene.instance.FindInstance(trip.Entrance);
         // Checked again after the round trip: the player must be within 6 m, and the portal must
         // still lead to the booked exit.
-        if (!entrance || !entrance.TryGetComponent(out TeleportWorld portal) || ((Character)player).IsDead() || ((Character)player).IsTeleporting() || (entrance!.transform.position - player.transform.position).sqrMagnitude > 36 || (LinkedExit(CompanionBeds.Data(portal))?.m_uid != trip.Exit)) { journey = null; return; }
+        if (!entrance || !entrance.TryGetComponent(out TeleportWorld portal) || player.IsDead() || player.IsTeleporting() || (entrance!.transform.position - player.transform.position).sqrMagnitude > 36 || (LinkedExit(CompanionBeds.Data(portal))?.m_uid != trip.Exit)) { journey = null; return; }
         if (mode == Permission.Standard)
         {
             // Packs may have changed while waiting, so local followers are checked again.
@@ -168,7 +168,7 @@ internal static class PortalEscort
         // Teleport throws.
         usingPortal = true;
         try { portal.Teleport(player); } finally { usingPortal = false; }
-        if (mode == Permission.PlayerOnly || !((Character)player).IsTeleporting()) { journey = null; return; }
+        if (mode == Permission.PlayerOnly || !player.IsTeleporting()) { journey = null; return; }
         // From here the landing phase gets 300 s.
         trip.InTransit = true; trip.Until = Time.unscaledTime + 300;
     }
@@ -263,7 +263,7 @@ internal static class PortalEscort
                 if (companion.Mine && !WorldRules.FreePortalCargo)
                 {
                     if (!companion.Prepare()) { NotReady(player); return false; }
-                    if (!companion.PortalCargoAllowed(__instance.m_allowAllItems)) { Blocked(player, ((Character)companion).GetHoverName()); return false; }
+                    if (!companion.PortalCargoAllowed(__instance.m_allowAllItems)) { Blocked(player, companion.GetHoverName()); return false; }
                     companion.SavePack(); if (!ZNet.instance.IsServer()) ZDOMan.instance.ForceSendZDO(Host, companion.GetZDOID());
                 }
                 else if (!WorldRules.FreePortalCargo && companion.Data.HasOwner()) trip.BagOwners.Add(companion.GetZDOID(), companion.Data.GetOwner());
