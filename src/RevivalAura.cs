@@ -9,7 +9,7 @@ namespace Ellavex.SagaCompanions
         /// <summary>
         /// Five seconds in 100-nanosecond ticks: 5 × 10,000,000 = 50,000,000.
         /// </summary>
-        internal const long DurationTicks = (long)(5 * 10000000L);
+        internal const long DurationTicks = 5 * 10000000L;
 
         internal static readonly RevivalStyle[] Choices = new[]
         {
