@@ -11,11 +11,10 @@ internal sealed class MenuControls {
     private Color lastSlot;
 
     private static Texture2D Pixel() {
-        Texture2D texture = new Texture2D(1, 1, TextureFormat.RGBA32, false) {
+        return new Texture2D(1, 1, TextureFormat.RGBA32, false) {
             hideFlags = HideFlags.HideAndDontSave,
             wrapMode = TextureWrapMode.Clamp
         };
-        return texture;
     }
 
     private static void Paint(Texture2D texture, Color color, float alpha) {
