@@ -220,7 +220,7 @@ internal readonly struct FulingVillage
     internal bool Clear()
     {
         // Radius 30 gives a range of 2 zones, radius 70 gives 3.
-        int zoneRange = Mathf.CeilToInt(Radius / 64f) + 1;
+        int zoneRange = Mathf.CeilToInt(Radius / ZoneSystem.c_ZoneSize) + 1;
         inhabitants.Clear();
         ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(Centre),
             new SimulationDistance(zoneRange, 0, true), inhabitants);
