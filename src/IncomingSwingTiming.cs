@@ -55,7 +55,7 @@ internal static class IncomingSwingTiming
     /// Ticks are 100 ns, so this is 4 s minus the seconds left until endTicks: 2.5 s left reads as
     /// 1.5 s elapsed.
     /// </summary>
-    internal static float Elapsed(long endTicks) => 4f - (endTicks - ZNet.instance.GetTime().Ticks) / 1e7f;
+    internal static float Elapsed(long endTicks) => HeavyBlow.WindupSeconds - (endTicks - ZNet.instance.GetTime().Ticks) / 1e7f;
 
     internal static bool ReadyToRoll(Character attacker, long endTicks, Vector3 knowledge)
     {
