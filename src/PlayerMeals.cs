@@ -49,7 +49,7 @@ namespace Ellavex.SagaCompanions
                     long id = table.ReadLong();
                     // Five protection bits shifted above the two food bits keep the packed value
                     // within 0–127, the range Receive accepts.
-                    int protection = table.ReadInt() & 31;
+                    int protection = table.ReadInt() & ResistanceMeads.All;
                     // Protection is applied only to ids already listed in the food section; others
                     // are ignored.
                     if (counts.TryGetValue(id, out int food))
