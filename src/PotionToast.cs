@@ -107,7 +107,7 @@ namespace Ellavex.SagaCompanions
             ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(origin), new SimulationDistance(1, 0, true), nearby, null);
             foreach (var other in nearby)
             {
-                if (CompanionMap.Eligible(other) && other.GetLong("zsf_owner", 0L) == playerId && other.GetInt("zvc_pose", 0) != 3
+                if (CompanionMap.Eligible(other) && other.GetLong("zsf_owner", 0L) == playerId && other.GetInt("zvc_pose", 0) != (int)RestPose.Bed
                     && (other.GetPosition() - origin).sqrMagnitude <= Radius * Radius)
                     speakers.Add(other);
             }

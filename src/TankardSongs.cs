@@ -120,7 +120,7 @@ internal static class TankardSongs
         ZDOID nearestSinger = ZDOID.None;
         foreach (ZDO zdo in nearby)
         {
-            if (!CompanionMap.Eligible(zdo) || zdo.GetInt("zvc_pose") == 3 ||
+            if (!CompanionMap.Eligible(zdo) || zdo.GetInt("zvc_pose") == (int)RestPose.Bed ||
                 zdo.GetBool("zsf_retreat") || zdo.GetBool(ZDOVars.s_haveTargetHash)) continue;
             float distanceSquared = (zdo.GetPosition() - drinkerPosition).sqrMagnitude;
             if (distanceSquared > WorldRules.ChantRadius * WorldRules.ChantRadius) continue;
