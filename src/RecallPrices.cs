@@ -27,7 +27,7 @@ namespace Ellavex.SagaCompanions
         /// <summary>
         /// Index 0 maps to field 45, and index 5 to field 50.
         /// </summary>
-        internal static Field FieldAt(int i) => (Field)(45 + i);
+        internal static Field FieldAt(int i) => Field.RecallMeadows + i;
 
         internal static void Bind(ConfigFile cfg, int previous)
         {
