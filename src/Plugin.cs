@@ -150,7 +150,7 @@ namespace Ellavex.SagaCompanions
             }
 
             Recall = Config.Bind("Economy", "Recall coins", 1000,
-                new ConfigDescription("Coins to recall the same fallen companion at the Sacrificial Stones. Zero makes recall free.", new AcceptableValueRange<int>(0, 30000)));
+                new ConfigDescription("Coins to recall the same fallen companion at the Sacrificial Stones. Zero makes recall free.", new AcceptableValueRange<int>(0, RecruitmentPrices.RecallMax)));
             // Receives the recall cost as an int at bind time. A later change to Recall does not
             // reach this call, so Recall must stay bound before it.
             RecallPrices.Bind(Config, Recall.Value);

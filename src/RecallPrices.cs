@@ -33,7 +33,7 @@ namespace Ellavex.SagaCompanions
         {
             var description = new ConfigDescription(
                 "Coins to revive a fallen Viking from this biome. An assigned bed always brings the Viking back for free.",
-                new AcceptableValueRange<int>(0, 30000));
+                new AcceptableValueRange<int>(0, RecruitmentPrices.RecallMax));
             for (var i = 0; i < entries.Length; i++)
                 entries[i] = cfg.Bind("Economy", "Recall coins " + CampRules.Regions[i], previous == 1000 ? defaults[i] : previous, description);
         }
@@ -65,7 +65,7 @@ namespace Ellavex.SagaCompanions
             if (!Regional)
                 return;
             for (var i = 0; i < prices.Length; i++)
-                prices[i] = Math.Min(30000, Math.Max(0, packet.ReadInt()));
+                prices[i] = Math.Min(RecruitmentPrices.RecallMax, Math.Max(0, packet.ReadInt()));
         }
     }
 }
