@@ -208,7 +208,7 @@ namespace Ellavex.SagaCompanions
             ChantRadius = Config.Bind("Companions", "Tankard singing radius", 16f,
                 new ConfigDescription("Recruited Vikings within this distance in metres can join a tankard song. Zero disables singing in this world.",
                     new AcceptableValueRange<float>(0f, 32f)));
-            ToastInterval = Config.Bind("Companions", "Potion toast quiet time", 30f,
+            ToastInterval = Config.Bind("Companions", "Potion toast quiet time", PotionToast.DefaultDelay,
                 new ConfigDescription("Seconds after a player's last potion before their nearby companion can toast again.",
                     new AcceptableValueRange<float>(10f, 180f)));
             FollowLimit = Config.Bind("Companions", "Maximum follow radius", 18f,
