@@ -103,7 +103,7 @@ internal static class SkyRemarks
     private static long Heard(Player player, int stamp) =>
         player.m_customData.TryGetValue(Key(stamp), out string value)
         && long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture,
-            out long id) ? id : -1;
+            out long stored) ? stored : -1;
 
     internal static void Register()
     {
@@ -364,14 +364,14 @@ internal static class SkyRemarks
                 && int.TryParse(fields[0], NumberStyles.None,
                     CultureInfo.InvariantCulture, out int stamp) && stamp > 0
                 && (hostEvent == 0 || hostEvent == stamp)
-                && Rq(1, out float x) && Rq(2, out float y) && Rq(3, out float z))
+                && Coordinate(1, out float x) && Coordinate(2, out float y) && Coordinate(3, out float z))
             {
                 hostEvent = stamp;
                 spokenAt.Add(new Vector3(x, y, z));
             }
             return false;
 
-            bool Rq(int i, out float n) =>
+            bool Coordinate(int i, out float n) =>
                 float.TryParse(fields[i], NumberStyles.Float,
                 CultureInfo.InvariantCulture, out n)
                 && !float.IsNaN(n) && !float.IsInfinity(n);
