@@ -16,7 +16,7 @@ internal sealed class SpectralOutfit
 {
     internal const string Saved = "zvc_deathLook50";
     private static readonly Dictionary<int, int> slots = new();
-    private static readonly int CompanionMapHash = "Ellavex_SagaCompanion".GetStableHashCode();
+    private static readonly int CompanionPrefabHash = "Ellavex_SagaCompanion".GetStableHashCode();
 
     static SpectralOutfit()
     {
@@ -99,7 +99,7 @@ internal sealed class SpectralOutfit
     // The normal dropped object still loads the wearer's clean sheet.  Only
     // actual rendering uses the echoed look while the companion is a spirit.
     internal static int VisualInt(ZDO z, int key, int fallback) =>
-        z.GetPrefab() == CompanionMapHash && z.GetBool("zsf_spirit")
+        z.GetPrefab() == CompanionPrefabHash && z.GetBool("zsf_spirit")
         && z.GetBool(Saved) && slots.TryGetValue(key, out int echo)
             ? z.GetInt(echo, 0) : z.GetInt(key, fallback);
 
