@@ -240,12 +240,12 @@ internal abstract class RevivalRibbons
           float lead = phase + w * Mathf.PI + (f - 0.5F) * 3.1F + seconds * 0.24F;
           float wave = Mathf.Sin(5.8F * f - 0.88F * seconds + w);
           float radius = 0.94F + 0.21F * wave + 0.1F * Mathf.Sin(12F * f + seconds * 0.7F);
-          Vector3 out_ = new Vector3(Mathf.Cos(lead), 0F, Mathf.Sin(lead));
+          Vector3 outward = new Vector3(Mathf.Cos(lead), 0F, Mathf.Sin(lead));
           // Curtain 1 stands 0.3 higher than curtain 0, and both climb 0.105 per second.
           float rise = 0.94F + 0.3F * w + 0.105F * seconds + 0.26F * wave;
           int low = (w * Steps + s) * 2;
-          vertices[low] = out_ * radius + Vector3.up * rise;
-          vertices[low + 1] = out_ * (radius + 0.09F * wave) + Vector3.up * (rise + 0.67F + 0.14F * Mathf.Sin(9F * f + seconds * 0.6F));
+          vertices[low] = outward * radius + Vector3.up * rise;
+          vertices[low + 1] = outward * (radius + 0.09F * wave) + Vector3.up * (rise + 0.67F + 0.14F * Mathf.Sin(9F * f + seconds * 0.6F));
           // Curtains die out where they start and finish.
           float feather = Mathf.SmoothStep(0F, 1F, Mathf.Min(f, 1F - f) / 0.19F);
           Color color = Color.white;
