@@ -236,19 +236,19 @@ namespace Ellavex.SagaCompanions
             Vector3 target;
             if (action == Action.Offer || action == Action.Direct)
             {
-                bool choice = action == Action.Offer;
+                bool moved = action == Action.Offer;
                 // Offer needs the payer at the stones, and the spirit is brought to them. Direct
                 // needs the payer within 6 units, and the spirit stays where it is.
-                if (!permitted || (choice ? !NearCentre(pd.GetPosition()) : !near) || price != RecallPrices.For((Heightmap.Biome)z.GetInt("zvc_birthBiome"))) { Respond(sender, serial, action, false); return; }
-                target = choice ? pd.GetPosition() + Vector3.up * .15f + Vector3.forward * 1.2f : z.GetPosition();
+                if (!permitted || (moved ? !NearCentre(pd.GetPosition()) : !near) || price != RecallPrices.For((Heightmap.Biome)z.GetInt("zvc_birthBiome"))) { Respond(sender, serial, action, false); return; }
+                target = moved ? pd.GetPosition() + Vector3.up * .15f + Vector3.forward * 1.2f : z.GetPosition();
                 // A payer's repeated offer reuses the booking and only extends it. The spirit's
                 // haunt and grave are recorded so expiry can put it back.
-                if (booking == null) { booking = new Reservation { Id = z.m_uid, Fall = fall, Payer = payer, Peer = sender, Moved = choice, AtGrave = z.GetBool("zvc_hauntsGrave50"), Grave = z.GetVec3("zsf_fallPos", z.GetPosition()) }; reservations.Add(booking); }
+                if (booking == null) { booking = new Reservation { Id = z.m_uid, Fall = fall, Payer = payer, Peer = sender, Moved = moved, AtGrave = z.GetBool("zvc_hauntsGrave50"), Grave = z.GetVec3("zsf_fallPos", z.GetPosition()) }; reservations.Add(booking); }
                 booking.Until = ZNet.instance.GetTime().AddSeconds(23).Ticks;
-                z.SetOwner(ZDOMan.GetSessionID()); z.Set("zvc_offeringPlayer50", payer); z.Set("zvc_offeringMoved50", choice); z.Set("zvc_shrineOffer50", booking.Until);
+                z.SetOwner(ZDOMan.GetSessionID()); z.Set("zvc_offeringPlayer50", payer); z.Set("zvc_offeringMoved50", moved); z.Set("zvc_shrineOffer50", booking.Until);
                 z.Set("zsf_leasePeer", sender); z.Set("zsf_leaseEnd", ZNet.instance.GetTime().AddSeconds(5).Ticks);
                 // Direct hands the spirit straight to the sender without moving it.
-                if (!choice) { z.SetOwner(sender); ZDOMan.instance.ForceSendZDO(z.m_uid); if (sender != Host) ZDOMan.instance.ForceSendZDO(sender, z.m_uid); Respond(sender, serial, action, true); return; }
+                if (!moved) { z.SetOwner(sender); ZDOMan.instance.ForceSendZDO(z.m_uid); if (sender != Host) ZDOMan.instance.ForceSendZDO(sender, z.m_uid); Respond(sender, serial, action, true); return; }
             }
             else
             {
