@@ -18,7 +18,7 @@ internal static class WorldRules
     /// </summary>
     internal static int RecruitRations = 10;
     internal static bool SettlementProtocol, RationProtocol, Ready;
-    internal static int ResettlementMinutes = 30, SettlementRadius = 160;
+    internal static int ResettlementMinutes = 30, SettlementRadius = SettlementPopulation.DefaultRadius;
     internal static bool AllowPickup = true, AllowPersonalFollow = true;
     internal static int PackColumns = 8, PackRows = 4;
     internal static bool DietProtocol, InventoryProtocol, MapProtocol, MapChangesProtocol;
@@ -26,7 +26,7 @@ internal static class WorldRules
     internal static float GreetingDelay = 300f, IdleDelay, WarChance;
     internal static bool CampDanceProtocol;
     internal static int CampRestSeconds = 120, SongDancePercent;
-    internal static float ToastDelay, ChantRadius = 16f;
+    internal static float ToastDelay, ChantRadius = TankardSongs.DefaultRadius;
     internal static bool ChantProtocol, Beds, Boarding, TravelAdmin, PortalProtocol, FollowPortals, FreePortalCargo;
     /// <summary>
     /// The single hire price sent to peers is the Meadows price.
@@ -66,7 +66,7 @@ internal static class WorldRules
         SkyRemarks.Register();
         SettlementProtocol = false;
         ResettlementMinutes = 30;
-        SettlementRadius = 160;
+        SettlementRadius = SettlementPopulation.DefaultRadius;
         CampDanceProtocol = false;
         CampRestSeconds = 120;
         SongDancePercent = 0;
@@ -84,7 +84,7 @@ internal static class WorldRules
         FlyingAccuracy = 95f;
         GreetingDelay = 300f;
         ChantProtocol = false;
-        ChantRadius = 16f;
+        ChantRadius = TankardSongs.DefaultRadius;
         ToastDelay = IdleDelay = WarChance = 0f;
         // Clone so later edits to Rates never change Defaults.
         foreach (var group in RegionalKit.Groups) group.Rates = (int[])group.Defaults.Clone();
@@ -309,11 +309,11 @@ internal static class WorldRules
         CampRestSeconds = CampDanceProtocol ? Mathf.Clamp(packet.ReadInt(), 30, 600) : 120;
         SongDancePercent = CampDanceProtocol ? Mathf.Clamp(packet.ReadInt(), 0, 100) : 0;
         CompanionNames.Supported = packet.Size() - packet.GetPos() >= 8;
-        CompanionNames.RepeatWeight = CompanionNames.Supported ? Mathf.Clamp(packet.ReadInt(), 1, 100) : 5;
-        CompanionNames.RecoveryDays = CompanionNames.Supported ? Mathf.Clamp(packet.ReadInt(), 1, 30) : 3;
+        CompanionNames.RepeatWeight = CompanionNames.Supported ? Mathf.Clamp(packet.ReadInt(), 1, 100) : CompanionNames.DefaultWeight;
+        CompanionNames.RecoveryDays = CompanionNames.Supported ? Mathf.Clamp(packet.ReadInt(), 1, 30) : CompanionNames.DefaultDays;
         SettlementProtocol = packet.Size() - packet.GetPos() >= 8;
-        ResettlementMinutes = SettlementProtocol ? Mathf.Clamp(packet.ReadInt(), 30, 240) : 30;
-        SettlementRadius = SettlementProtocol ? Mathf.Clamp(packet.ReadInt(), 80, 400) : 160;
+        ResettlementMinutes = SettlementProtocol ? Mathf.Clamp(packet.ReadInt(), SettlementPopulation.MinimumMinutes, SettlementPopulation.MaximumMinutes) : 30;
+        SettlementRadius = SettlementProtocol ? Mathf.Clamp(packet.ReadInt(), 80, 400) : SettlementPopulation.DefaultRadius;
     }
     internal static void RequestIfNeeded()
     {
