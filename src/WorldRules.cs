@@ -20,7 +20,7 @@ internal static class WorldRules
     internal static bool SettlementProtocol, RationProtocol, Ready;
     internal static int ResettlementMinutes = 30, SettlementRadius = SettlementPopulation.DefaultRadius;
     internal static bool AllowPickup = true, AllowPersonalFollow = true;
-    internal static int PackColumns = 8, PackRows = 4;
+    internal static int PackColumns = CompanionSlots.DefaultColumns, PackRows = CompanionSlots.DefaultRows;
     internal static bool DietProtocol, InventoryProtocol, MapProtocol, MapChangesProtocol;
     internal static float GroundAccuracy = 80f, FlyingAccuracy = 95f;
     internal static float GreetingDelay = 300f, IdleDelay, WarChance;
@@ -77,8 +77,8 @@ internal static class WorldRules
         Ready = InventoryProtocol = false;
         RecruitRations = 10;
         RationProtocol = false;
-        PackColumns = 8;
-        PackRows = 4;
+        PackColumns = CompanionSlots.DefaultColumns;
+        PackRows = CompanionSlots.DefaultRows;
         AllowPickup = AllowPersonalFollow = true; MapProtocol = MapChangesProtocol = DietProtocol = false;
         GroundAccuracy = 80f;
         FlyingAccuracy = 95f;
@@ -285,8 +285,8 @@ internal static class WorldRules
     {
         // 9 bytes is the two pack ints plus the pickup bool.
         InventoryProtocol = packet.Size() - packet.GetPos() >= 9;
-        PackColumns = InventoryProtocol ? Mathf.Clamp(packet.ReadInt(), 1, 12) : 8;
-        PackRows = InventoryProtocol ? Mathf.Clamp(packet.ReadInt(), 1, 8) : 4;
+        PackColumns = InventoryProtocol ? Mathf.Clamp(packet.ReadInt(), 1, CompanionSlots.MaxColumns) : CompanionSlots.DefaultColumns;
+        PackRows = InventoryProtocol ? Mathf.Clamp(packet.ReadInt(), 1, CompanionSlots.MaxRows) : CompanionSlots.DefaultRows;
         AllowPickup = !InventoryProtocol || packet.ReadBool();
         // AllowPersonalFollow stays true when its byte is missing.
         AllowPersonalFollow = !InventoryProtocol || packet.GetPos() >= packet.Size() || packet.ReadBool();
