@@ -35,7 +35,7 @@ internal static class WorldRules
     internal static int Recall;
     internal static float Radius, Chance, NorthFrequency = 20f;
     internal static float OwnerProximity = 30f, Spacing = 60f, PlainsBorder = 48f;
-    internal static float Follow = 18f, Flee = 0.25f, Recover = 0.5f, Melee = 6f, Ranged = 10f;
+    internal static float Follow = 18f, Flee = CompanionRules.FleeAt, Recover = CompanionRules.RecoverAt, Melee = CombatTactics.DrawSteel, Ranged = CombatTactics.TakeAim;
     private static readonly System.Collections.Generic.HashSet<long> updatedPeers = new();
     /// <summary>
     /// Volatile so a write from another thread is seen by the loop in RequestIfNeeded that clears
@@ -95,10 +95,10 @@ internal static class WorldRules
         PlainsBorder = 48f;
         NorthFrequency = 20f;
         Follow = 18f;
-        Flee = 0.25f;
-        Recover = 0.5f;
-        Melee = 6f;
-        Ranged = 10f;
+        Flee = CompanionRules.FleeAt;
+        Recover = CompanionRules.RecoverAt;
+        Melee = CombatTactics.DrawSteel;
+        Ranged = CombatTactics.TakeAim;
         publishedPlayer = null;
         playerView = null;
         lastPreference = -1f;
