@@ -167,9 +167,9 @@ namespace Ellavex.SagaCompanions
                     if (recruited)
                     {
                         // The owner and patron keys hold the s_playerID value, not the peer uid.
-                        long playerName = player.GetLong(ZDOVars.s_playerID, 0L);
-                        companion.Data.Set("zsf_owner", playerName);
-                        companion.Data.Set("zsf_lastPatron", playerName);
+                        long patronId = player.GetLong(ZDOVars.s_playerID, 0L);
+                        companion.Data.Set("zsf_owner", patronId);
+                        companion.Data.Set("zsf_lastPatron", patronId);
                         companion.Data.Set("zsf_hiredOnce", true);
                         companion.Data.Set("zsf_follow", true);
                         // A menu-hired companion should read as belonging to
