@@ -189,7 +189,8 @@ public sealed class VoicesAndSongsTests
             double at = (Math.Floor(now / day) + point) * day;
             SetClock(at > now ? at : at + day);
             int from = AudioSource.Played.Count;
-            for (int i = 0; i < 90 && Remarks(a, from).Count + Remarks(b, from).Count == 0; i++) Engine.Frame();
+            // A Viking that has just given a tip keeps quiet for 9 s, so the wait runs to 12 s.
+            for (int i = 0; i < 360 && Remarks(a, from).Count + Remarks(b, from).Count == 0; i++) Engine.Frame();
             Line cue = point < 0.5 ? Line.Dawn : Line.Dusk;
             List<string> said = Remarks(a, from).Concat(Remarks(b, from)).ToList();
             int take = Parse(Assert.Single(said)).take;
